@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Android.Graphics;
+using System.Runtime.InteropServices.ComTypes;
+using Garvorio.Services;
+using File = Java.IO.File;
+
+
+namespace Garvorio.Droid
+{
+    public class PlatformService: BasePlatformService
+    {
+
+        public override async Task<byte[]> PrepareImage(byte[] originalImage, double rotation)
+        {
+            var adjustedImage = await base.PrepareImage(originalImage, rotation);
+            
+            using (var rawBitmap = await BitmapFactory.DecodeByteArrayAsync(adjustedImage, 0, adjustedImage.Length))
+            {
+                var height = rawBitmap.Height;
+                var width = rawBitmap.Width;
+
+                var rotatedImage = this.RotateImage((int)rotation, rawBitmap);
+                // The source can be recycled here because RotateImage has already produced a new
+                // bitmap from it.
+                rawBitmap.Recycle();
+
+                var reHeight = 1024;
+
+                // The width is computed as 512 × width / height while the height is fixed at 1024.
+                // For example, a 3000 × 4000 source gives 384 × 1024. The width comes from the
+                // dimensions before rotation.
+                var reWidth = (512 * width) / height;
+                using (var reSampleBitmap = Bitmap.CreateScaledBitmap(rotatedImage, reWidth, reHeight, true))
+                {
+                    MemoryStream memoryStreamReSampled = new MemoryStream();
+                    // PNG is lossless, so the quality value of 100 has no effect on the output.
+                    reSampleBitmap.Compress(Bitmap.CompressFormat.Png, 100, memoryStreamReSampled);
+
+                    var byteArrayRe = memoryStreamReSampled.ToArray();
+                    reSampleBitmap.Recycle();
+
+                    return byteArrayRe;
+                }
+            }
+        }
+
+        private Bitmap RotateImage(int angle, Bitmap source)
+        {
+            Matrix matrix = new Matrix();
+            matrix.PostRotate(angle);
+            // Rotating by a non-multiple of 90 grows the bitmap to hold the rotated corners. The
+            // final true enables filtering.
+            return Bitmap.CreateBitmap(source, 0, 0, source.Width, source.Height, matrix, true);
+        }
+    }
+}
