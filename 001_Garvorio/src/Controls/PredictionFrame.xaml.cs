@@ -77,13 +77,13 @@ namespace Garvorio.Controls
                     detectionScale = size / imageWidth;
                 detectionCanvasSize = size;
 
-                foreach (var prediction in Detection.Predictions)
+                foreach (var prediction in Detection.Boxes)
                 {
-
-                    float x = prediction.BoundingBox.Left * detectionScale;
-                    float y = prediction.BoundingBox.Top * detectionScale;
-                    float width = prediction.BoundingBox.Width * detectionScale;
-                    float height = prediction.BoundingBox.Height * detectionScale;
+                    // Box coordinates are fractions of the image, turned into model-input pixels.
+                    float x = (float)prediction.Rectangle.XMin * imageWidth * detectionScale;
+                    float y = (float)prediction.Rectangle.YMin * imageHeight * detectionScale;
+                    float width = (float)(prediction.Rectangle.XMax - prediction.Rectangle.XMin) * imageWidth * detectionScale;
+                    float height = (float)(prediction.Rectangle.YMax - prediction.Rectangle.YMin) * imageHeight * detectionScale;
                     // Every predicted label needs an entry in Colors, or the indexer throws
                     // KeyNotFoundException.
                     var color = Colors[prediction.Label];

@@ -2,6 +2,8 @@ using Newtonsoft.Json;
 using SQLite;
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
 
 namespace Garvorio.Models
 {
@@ -47,6 +49,12 @@ namespace Garvorio.Models
         /// </summary>
         [JsonProperty("inference_items"), Ignore]
         public List<InferenceItem> InferenceItems { get; set; }
+
+        public Task<Stream> StorageImage()
+        {
+            var file = Utils.Utils.StoragePathFromFile(StorageName);
+            return Task.FromResult<Stream>(File.Exists(file) ? new MemoryStream(File.ReadAllBytes(file)) : null);
+        }
 
         [JsonIgnore, Ignore]
         public override string Endpoint

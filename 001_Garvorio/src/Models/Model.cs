@@ -50,6 +50,13 @@ namespace Garvorio.Models
         [JsonProperty("privacy_enabled")]
         public bool PrivacyEnabled { get; set; }
 
+        [JsonProperty("tf_input_width")]
+        public int TFInputWidth { get; set; }
+        [JsonProperty("tf_input_height")]
+        public int TFInputHeight { get; set; }
+        [JsonProperty("tf_input"), Ignore]
+        public List<int> TFInput { get; set; }
+
         /// <summary>
         /// Android installs need a TFLite model.
         /// </summary>
@@ -156,7 +163,7 @@ namespace Garvorio.Models
                 // Without a logo the bundled placeholder image name is used as the source.
                 if (HasLogo)
                 {
-                    return Utils.BaseUrl + "/" + "models/" + Id + "/download/logo";
+                    return Utils.Utils.BaseUrl + "/" + "models/" + Id + "/download/logo";
                 }
                 return PlaceholderImage;
             }

@@ -18,7 +18,7 @@ namespace Garvorio.Utils
   public static class Utils
   {
     static bool migrating = false;
-    public static string BaseUrl => "https://api.vision-models.example/api/v1";
+    public static string BaseUrl => Environment.GetEnvironmentVariable("GARVORIO_API_URL") ?? "https://api.vision-models.example/api/v1";
     
     public static string FilenameFromPath(string path)
     {

@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Garvorio.Services;
 using Garvorio.Models;
 using Garvorio.Views;
+using Garvorio.Utils;
 
 namespace Garvorio.ViewModels
 {

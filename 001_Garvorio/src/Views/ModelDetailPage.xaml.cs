@@ -11,6 +11,7 @@ using SkiaSharp.Views.Forms;
 using System.Collections.Generic;
 using FFImageLoading.Forms;
 using Garvorio.Utils;
+using Rectangle = Xamarin.Forms.Rectangle;
 
 namespace Garvorio.Views
 {
