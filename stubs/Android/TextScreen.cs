@@ -223,6 +223,7 @@ namespace Xamarin.Forms.Platform.Android
                 return "(blank)\n";
             var page = chain.Last();
             text.AppendLine($"page: {page.GetType().Name}" + (string.IsNullOrEmpty(page.Title) ? "" : $" \"{page.Title}\""));
+            text.AppendLine($"resources: {Window.Application?.Resources?.GetType().Name}");
             var tabs = chain.OfType<TabbedPage>().LastOrDefault();
             if (tabs != null)
                 text.AppendLine("tabs: " + string.Join(" | ", tabs.Children.Select((p, i) => $"{i + 1} {TabTitle(p)}{(p == tabs.CurrentPage ? "*" : "")}")));
@@ -312,7 +313,8 @@ namespace Xamarin.Forms.Platform.Android
                         text.AppendLine(indent + "activity indicator running");
                     return;
                 case Image image:
-                    text.AppendLine(indent + "image " + Source(image.Source));
+                    if (!string.IsNullOrEmpty(Source(image.Source)))
+                        text.AppendLine(indent + "image " + Source(image.Source));
                     return;
                 case RefreshView refresh:
                     if (refresh.IsRefreshing)
@@ -329,7 +331,11 @@ namespace Xamarin.Forms.Platform.Android
             }
             var type = element.GetType();
             if (type.Name == "CachedImage")
-                text.AppendLine(indent + "image " + Source(type.GetProperty("Source")?.GetValue(element) as ImageSource));
+            {
+                var source = Source(type.GetProperty("Source")?.GetValue(element) as ImageSource);
+                if (!string.IsNullOrEmpty(source))
+                    text.AppendLine(indent + "image " + source);
+            }
             else if (type.GetProperty("ImageFile") is var file && file != null)
                 text.AppendLine(indent + "canvas " + (file.GetValue(element) ?? "(not painted)"));
             else if (element is View && !(element is Layout) && type.Assembly != typeof(View).Assembly && !Children(element).Any())

@@ -158,8 +158,10 @@ namespace Xamarin.Forms.Platform.Android
             Application = application;
             Application.SetCurrentApplication(application);
             application.NavigationProxy.Inner = new ModalNavigation();
-            MessagingCenter.Subscribe<Page, AlertArguments>(services, Page.AlertSignalName, (page, args) => Dialogs.Add(args));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(services, Page.ActionSheetSignalName, (page, args) => Dialogs.Add(args));
+            // As on Android, a new main page replaces the whole window, modal pages included.
+            application.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Application.MainPage)) Modals.Clear(); };
+            MessagingCenter.Subscribe<Page, AlertArguments>(services, Page.AlertSignalName, (page, args) => UiThread.Current.Enqueue(() => Dialogs.Add(args)));
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(services, Page.ActionSheetSignalName, (page, args) => UiThread.Current.Enqueue(() => Dialogs.Add(args)));
             UiThread.Current.Drained += Update;
             application.SendStart();
             Update();

@@ -27,13 +27,13 @@ namespace Garvorio.ViewModels
         public string WifiOnlyLabel { get; set; }
         /// <summary>
         /// Read and written straight through Preferences, so the setting outlives this view model,
-        /// and it defaults to false (sync over any network) when never set.
+        /// and it defaults to true (sync only on Wi-Fi) when never set, as in SyncService.
         /// </summary>
         public Boolean WifiOnly
         {
             get
             {
-                return (Preferences.Get("wifi_only", false));
+                return (Preferences.Get("wifi_only", true));
             }
             set
             {

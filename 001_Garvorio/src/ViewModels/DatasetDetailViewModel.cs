@@ -134,7 +134,8 @@ namespace Garvorio.ViewModels
 
         /// <summary>
         /// reset clears Items and fetches the first page; otherwise the next page is appended
-        /// (skipped while a load runs). Without a split there is nothing to fetch.
+        /// (skipped while a load runs). Without a split, or for an unsupported dataset type (whose
+        /// pickers still report their first selection), there is nothing to fetch.
         /// </summary>
         public async Task GetItems(bool reset)
         {
@@ -146,9 +147,9 @@ namespace Garvorio.ViewModels
                 _page = 0;
                 Items.Clear();
             }
-            IsBusy = SelectedSplit != null;
+            IsBusy = SelectedSplit != null && DatasetTypeSupported;
             OnPropertyChanged(nameof(MainLabel));
-            if (SelectedSplit == null)
+            if (!IsBusy)
                 return;
 
             var endpoint = $"{Constants.DATASETS_ENDPOINT}/{Dataset.Id}/{Constants.DATASETS_VERSIONS_ENDPOINT}/{SelectedVersion.Id}/{Constants.DATASETS_ITEMS_ENDPOINT}"

@@ -294,6 +294,9 @@ namespace Garvorio.ViewModels
                     var inf = await _predictionService.ClassifyImage(stream);
                     // The timing covers only the ClassifyImage call.
                     timer.Stop();
+                    // As in Detect, the id is generated locally and StorageId reuses it.
+                    inf.Id = Guid.NewGuid().ToString();
+                    inf.StorageId = inf.Id;
                     inf.ModelId = Model.Id;
                     inf.ModelVersionId = Model.InstalledVersionId;
                     inf.UserId = Preferences.Get(Constants.PREFS_USERID, string.Empty);

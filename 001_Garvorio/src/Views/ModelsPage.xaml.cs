@@ -63,6 +63,8 @@ namespace Garvorio.Views
                 first = false;
                 var migrated = Preferences.Get("models_migrated", false);
                 await viewModel.LoadLocalModels();
+                if (!migrated)
+                    await Utils.Utils.MigrateModels();
                 // A network fetch runs only when nothing is stored locally or the stored data is
                 // flagged stale.
                 if (viewModel.Items.Count == 0 || viewModel.DataRefreshNeeded)

@@ -1,0 +1,131 @@
+// Test helper: runs the Android app on the device stand-in (stubs/AndroidDevice) as its own process with a fresh
+// HOME, against the API server stand-in, and uses it through the text screen as a person does.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace Garvorio.Tests
+{
+    public sealed class Device : IDisposable
+    {
+        readonly Process process;
+        readonly List<string> screens = new List<string>();
+        readonly StringBuilder errors = new StringBuilder(), printed = new StringBuilder();
+        int echoes, sent, mark;
+
+        public static string NewHome() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvorio-test-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Starts the app on a device whose storage is home, talking to the API server on the port given.</summary>
+        public Device(string home, int serverPort)
+        {
+            var dll = typeof(Device).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AndroidDevice").Value;
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                ArgumentList = { Path.GetFullPath(dll), home },
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                Environment = { ["GARVORIO_API_URL"] = $"http://127.0.0.1:{serverPort}/api/v1" },
+            };
+            process = Process.Start(start);
+            process.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
+            process.BeginErrorReadLine();
+            new Thread(Read) { IsBackground = true }.Start();
+        }
+
+        void Read()
+        {
+            StringBuilder screen = null;
+            for (string line; (line = process.StandardOutput.ReadLine()) != null;)
+                lock (screens)
+                {
+                    printed.AppendLine(line);
+                    if (line.StartsWith("> "))
+                        echoes++;
+                    else if (line == "--- screen ---")
+                        screen = new StringBuilder();
+                    else if (line == "--- end ---" && screen != null)
+                    {
+                        screens.Add($"#{echoes}\n{screen}");
+                        screen = null;
+                        Monitor.PulseAll(screens);
+                    }
+                    else
+                        screen?.AppendLine(line);
+                }
+            lock (screens)
+                Monitor.PulseAll(screens);
+        }
+
+        /// <summary>The screen last printed.</summary>
+        public string Screen { get { lock (screens) return Body(screens.LastOrDefault()); } }
+
+        /// <summary>Every line the device printed so far, screens included (e.g. "Launcher: ADDRESS").</summary>
+        public string Printed { get { lock (screens) return printed.ToString(); } }
+
+        static string Body(string screen) => screen?.Substring(screen.IndexOf('\n') + 1);
+
+        /// <summary>Gives a command (tap N, type N TEXT, back, ...) and returns the screen printed after it.</summary>
+        public string Do(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            var n = ++sent;
+            return Wait(s => s.StartsWith($"#{n}\n"), $"the screen after '{command}'", 0);
+        }
+
+        /// <summary>Waits until a screen printed since the last command (or the last screen waited for) shows text.</summary>
+        public string WaitFor(string text, int seconds = 20) => Wait(s => s.StartsWith($"#{sent}\n") && s.Contains(text), $"'{text}'", seconds);
+
+        /// <summary>The number the screen last printed gives the element whose line shows text.</summary>
+        public int Number(string text)
+        {
+            var match = Regex.Matches(Screen ?? "", @"\[(\d+)\]([^\[\n]*)").FirstOrDefault(m => m.Value.Contains(text));
+            return match != null ? int.Parse(match.Groups[1].Value) : throw new Exception($"no element '{text}' on the screen:\n{Screen}");
+        }
+
+        string Wait(Func<string, bool> found, string what, int seconds)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds > 0 ? seconds : 60);
+            lock (screens)
+                while (true)
+                {
+                    for (int i = mark; i < screens.Count; i++)
+                        if (found(screens[i]))
+                        {
+                            mark = i;
+                            return Body(screens[i]);
+                        }
+                    var left = end - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero || process.HasExited && !Monitor.Wait(screens, 500))
+                        throw new TimeoutException($"waited for {what}; last screen:\n{Body(screens.LastOrDefault())}\n{(process.HasExited ? "device exited; " : "")}errors:\n{errors}");
+                    Monitor.Wait(screens, left);
+                }
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                try { process.StandardInput.WriteLine("quit"); } catch (IOException) { }
+                if (!process.WaitForExit(5000))
+                    process.Kill(true);
+            }
+            process.Dispose();
+        }
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using GarvorioServer;
+using Xunit;
+
+namespace Garvorio.Tests
+{
+    /// <summary>Issue 5: register, log in, log out, delete account, theme (start is StartTest).</summary>
+    public sealed class Issue5Tests : IDisposable
+    {
+        readonly Server server = Server.Start(Device.FreePort());
+        readonly string home = Device.NewHome();
+
+        public void Dispose() => server.Stop();
+
+        string PrefsFile => Path.Combine(home, ".local/share/preferences.json");
+
+        Dictionary<string, string> Prefs() =>
+            File.Exists(PrefsFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(PrefsFile)) : new Dictionary<string, string>();
+
+        bool OnServer(string username) { lock (server.Data) return server.Data.Users.Any(u => u.Username == username); }
+
+        static void LogIn(Device phone, string username, string password)
+        {
+            phone.WaitFor("page: LoginPage");
+            phone.Do($"type {phone.Number("\"Username\"")} {username}");
+            phone.Do($"type {phone.Number("\"Password\"")} {password}");
+            phone.Do($"tap {phone.Number("button Log In")}");
+        }
+
+        static void About(Device phone)
+        {
+            phone.WaitFor("tabs:");
+            phone.Do("tab 5");
+            phone.WaitFor("button Delete Account");
+        }
+
+        [Fact]
+        public void RegisterLeadsToTheTabsWithTheUserOnTheServerAndStored()
+        {
+            using (var phone = new Device(home, server.Port))
+            {
+                phone.WaitFor("page: LoginPage");
+                phone.Do($"tap {phone.Number("button Register")}");
+                phone.WaitFor("page: RegistrationPage");
+                phone.Do($"type {phone.Number("\"Username\"")} Bob");
+                phone.Do($"type {phone.Number("\"Password\"")} bobpass");
+                phone.Do($"type {phone.Number("\"Email\"")} Bob@Example.COM");
+                phone.Do($"tap {phone.Number("button Register")}");
+                Assert.Contains("tabs: 1 Public Models*", phone.WaitFor("tabs:"));
+            }
+            lock (server.Data)
+            {
+                var bob = server.Data.Users.Single(u => u.Username == "bob");
+                var prefs = Prefs();
+                Assert.Equal(("bob", "bob@example.com", bob.Id, bob.Apikey), (prefs["username"], prefs["email"], prefs["userid"], prefs["apikey"]));
+            }
+        }
+
+        [Fact]
+        public void LogInStoresTheSixPreferences()
+        {
+            using (var phone = new Device(home, server.Port))
+            {
+                LogIn(phone, "Demo", "demo123");
+                Assert.Contains("tabs: 1 Public Models*", phone.WaitFor("tabs:"));
+            }
+            var prefs = Prefs();
+            Assert.Equal(new[] { "demo", "demo-apikey", "Demo User", "Demo", "demo@example.com", "u1" },
+                new[] { "username", "apikey", "name", "firstname", "email", "userid" }.Select(k => prefs[k]));
+        }
+
+        [Fact]
+        public void LogOutForgetsTheLoginAcrossARestart()
+        {
+            using (var phone = new Device(home, server.Port))
+            {
+                LogIn(phone, "demo", "demo123");
+                About(phone);
+                phone.Do($"tap {phone.Number("button Log out")}");
+                phone.WaitFor("page: LoginPage");
+            }
+            Assert.DoesNotContain(Prefs().Keys, k => k is "username" or "apikey" or "userid" or "email" or "firstname" or "name");
+            using (var phone = new Device(home, server.Port))
+                Assert.DoesNotContain("tabs:", phone.WaitFor("page: LoginPage"));
+        }
+
+        [Fact]
+        public void DeleteAccountRemovesTheUserAndLogsOut()
+        {
+            using (var phone = new Device(home, server.Port))
+            {
+                LogIn(phone, "demo", "demo123");
+                About(phone);
+                phone.Do($"tap {phone.Number("button Delete Account")}");
+                phone.WaitFor("alert: Delete account");
+                phone.Do("answer Yes");
+                phone.WaitFor("page: LoginPage");
+                Assert.False(OnServer("demo"));
+                Assert.False(Prefs().ContainsKey("apikey"));
+                LogIn(phone, "demo", "demo123");
+                Assert.Contains("page: LoginPage", phone.WaitFor("Login failed"));
+            }
+        }
+
+        [Fact]
+        public void ThemeDarkAppliesTheDarkResourcesAndLightBringsThemBack()
+        {
+            using var phone = new Device(home, server.Port);
+            Assert.Contains("resources: LightTheme", phone.WaitFor("page: LoginPage"));
+            phone.Do("theme dark");
+            phone.WaitFor("resources: DarkTheme");
+            phone.Do("theme light");
+            phone.WaitFor("resources: LightTheme");
+        }
+
+        [Fact]
+        public void LoginAndRegistrationErrorsStayOnTheirPage()
+        {
+            using (var phone = new Device(home, server.Port))
+            {
+                phone.WaitFor("page: LoginPage");
+                int user = phone.Number("\"Username\""), password = phone.Number("\"Password\""), logIn = phone.Number("button Log In");
+                Assert.Contains("button Log In (disabled)", phone.Do($"type {user} demo"));
+                Assert.Contains("button Log In\n", phone.Do($"type {password} wrong"));
+                Assert.Contains("button Log In (disabled)", phone.Do($"type {user} "));
+                phone.Do($"type {user} demo");
+                phone.Do($"tap {logIn}");
+                Assert.Contains("page: LoginPage", phone.WaitFor("Login failed. / Please check your username and password."));
+
+                phone.Do($"tap {phone.Number("button Register")}");
+                phone.WaitFor("page: RegistrationPage");
+                phone.Do($"type {phone.Number("\"Username\"")} demo");
+                phone.Do($"type {phone.Number("\"Password\"")} other");
+                phone.Do($"type {phone.Number("\"Email\"")} other@example.com");
+                phone.Do($"tap {phone.Number("button Register")}");
+                Assert.Contains("page: RegistrationPage", phone.WaitFor("Registration failed. / Please try again."));
+            }
+            lock (server.Data)
+                Assert.Equal(new[] { "demo", "alice" }, server.Data.Users.Select(u => u.Username));
+            Assert.Empty(Prefs());
+        }
+
+        [Fact]
+        public void DeleteAccountAnsweredNoOrRefusedLeavesAllAsItWas()
+        {
+            using (var phone = new Device(home, server.Port))
+            {
+                LogIn(phone, "demo", "demo123");
+                About(phone);
+                var before = Prefs();
+                phone.Do($"tap {phone.Number("button Delete Account")}");
+                phone.WaitFor("alert: Delete account");
+                Assert.Contains("page: AboutPage", phone.Do("answer No"));
+                Assert.True(OnServer("demo"));
+                Assert.Equal(before, Prefs());
+
+                // The server refuses (the key was revoked): the app stays logged in.
+                lock (server.Data)
+                    server.Data.Users.Single(u => u.Username == "demo").Apikey = "revoked";
+                phone.Do($"tap {phone.Number("button Delete Account")}");
+                phone.WaitFor("alert: Delete account");
+                Assert.Contains("page: AboutPage", phone.Do("answer Yes"));
+                Assert.True(OnServer("demo"));
+                Assert.Equal(before, Prefs());
+            }
+            using (var phone = new Device(home, server.Port))
+                phone.WaitFor("tabs:");
+        }
+    }
+}

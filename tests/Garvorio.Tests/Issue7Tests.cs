@@ -1,0 +1,231 @@
+// Issue 7: install a model on the phone, update it, switch phone/server, classify and detect on the phone.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using GarvorioServer;
+using Newtonsoft.Json.Linq;
+using SkiaSharp;
+using SQLite;
+using Xunit;
+using Inference = Garvorio.Models.Inference;
+using InferenceItem = Garvorio.Models.InferenceItem;
+
+namespace Garvorio.Tests
+{
+    public sealed class Issue7Tests : IDisposable
+    {
+        readonly Server server = Server.Start(Device.FreePort());
+        readonly string home = Device.NewHome();
+        string Docs => Path.Combine(home, "Documents");
+        string Share => Path.Combine(home, ".local", "share");
+
+        public void Dispose() => server.Stop();
+
+        Device LogIn()
+        {
+            var phone = new Device(home, server.Port);
+            phone.WaitFor("page: LoginPage");
+            phone.Do($"type {phone.Number("\"Username\"")} demo");
+            phone.Do($"type {phone.Number("\"Password\"")} demo123");
+            phone.Do($"tap {phone.Number("button Log In")}");
+            phone.WaitFor("Colour Detector");
+            return phone;
+        }
+
+        static string Open(Device phone, string model)
+        {
+            phone.Do($"tap {phone.Number(model)}");
+            return phone.WaitFor("page: ModelDetailPage");
+        }
+
+        static string Install(Device phone, string model)
+        {
+            Open(phone, model);
+            phone.Do($"tap {phone.Number("Install")}");
+            return phone.WaitFor("Use remote");
+        }
+
+        static string Gallery(Device phone, string picture, string prediction)
+        {
+            phone.Do("photo " + picture);
+            phone.Do($"tap {phone.Number("button Gallery")}");
+            return phone.WaitFor("Prediction:  " + prediction);
+        }
+
+        // A 200x200 white picture with the coloured squares given as (colour, left, top, right, bottom).
+        string Picture(params (SKColor colour, int l, int t, int r, int b)[] squares)
+        {
+            using var bitmap = new SKBitmap(200, 200);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                foreach (var s in squares)
+                    canvas.DrawRect(SKRect.Create(s.l, s.t, s.r - s.l, s.b - s.t), new SKPaint { Color = s.colour });
+            }
+            var path = Path.Combine(home, Guid.NewGuid() + ".png");
+            using (var file = File.Create(path))
+                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+            return path;
+        }
+
+        JObject Prefs => JObject.Parse(File.ReadAllText(Path.Combine(Share, "preferences.json")));
+        string[] Files => Directory.GetFiles(Docs).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+        int ServerInferences { get { lock (server.Data) return server.Data.Inferences.Count; } }
+
+        [Fact]
+        public void InstallDownloadsTheActiveVersionAndSwitchesToThePhone()
+        {
+            using (var phone = LogIn())
+            {
+                Assert.Contains("toolbar: [1] Install", Open(phone, "Colour Classifier"));
+                phone.Do($"tap {phone.Number("Install")}");
+                var screen = phone.WaitFor("toolbar: [1] Use remote");
+                Assert.Contains("button U+F3CD", screen); // MobileAlt
+            }
+            Assert.Equal(new[] { "mv11.tflite", "mv11.txt" }, Files);
+            Assert.Equal("mv11", (string)Prefs["m1-installed"]);
+            Assert.Equal("True", (string)Prefs["m1"]);
+        }
+
+        [Fact]
+        public void InstallOnMobileDataAsksFirstAndNoLeavesItUninstalled()
+        {
+            using (var phone = LogIn())
+            {
+                phone.Do("network cellular");
+                Open(phone, "Colour Detector");
+                phone.Do($"tap {phone.Number("Install")}");
+                phone.WaitFor("alert: No wifi");
+                Assert.Contains("toolbar: [1] Install", phone.Do("answer No"));
+                Assert.Empty(Files);
+                Assert.Null(Prefs["m2-installed"]);
+                phone.Do($"tap {phone.Number("U+F019")}"); // the download button
+                phone.WaitFor("alert: No wifi");
+                phone.Do("answer Yes");
+                phone.WaitFor("toolbar: [1] Use remote");
+            }
+            Assert.Equal(new[] { "mv21.names", "mv21.tflite" }, Files);
+            Assert.Equal("mv21", (string)Prefs["m2-installed"]);
+        }
+
+        [Fact]
+        public void UpdateDownloadsTheNewActiveVersionAndRemovesTheOldOne()
+        {
+            using (var phone = LogIn())
+            {
+                Install(phone, "Colour Classifier");
+                lock (server.Data)
+                    server.Data.Models.Single(m => m.Id == "m1").ActiveVersionId = "mv12";
+                phone.Do("back");
+                phone.Do("refresh");
+                Assert.Contains("toolbar: [1] Update  [2] Use remote", Open(phone, "Colour Classifier"));
+                phone.Do($"tap {phone.Number("Update")}");
+                phone.WaitFor("toolbar: [1] Use remote");
+                Gallery(phone, Picture((SKColors.Blue, 20, 20, 180, 180)), "blue");
+            }
+            Assert.Equal(new[] { "mv12.tflite", "mv12.txt" }, Files);
+            Assert.Equal("mv12", (string)Prefs["m1-installed"]);
+            Assert.Equal(0, ServerInferences);
+        }
+
+        [Fact]
+        public void SwitchTogglesPhoneAndServerClearsTheResultAndIsRememberedPerModel()
+        {
+            var red = Picture((SKColors.Red, 20, 20, 180, 180));
+            using (var phone = LogIn())
+            {
+                Install(phone, "Colour Detector");
+                phone.Do("back");
+                Install(phone, "Colour Classifier");
+                Gallery(phone, red, "red");
+                Assert.Equal(0, ServerInferences);
+
+                var screen = phone.Do($"tap {phone.Number("Use remote")}");
+                Assert.Contains("toolbar: [1] Use local", screen);
+                Assert.Contains("button U+F0C2", screen); // Cloud
+                Assert.DoesNotContain("Prediction:  red", screen);
+                Gallery(phone, red, "red");
+                Assert.Equal(1, ServerInferences);
+
+                screen = phone.Do($"tap {phone.Number("U+F0C2")}");
+                Assert.Contains("toolbar: [1] Use remote", screen);
+                Assert.DoesNotContain("Prediction:  red", screen);
+                Assert.Contains("toolbar: [1] Use local", phone.Do($"tap {phone.Number("U+F3CD")}"));
+
+                phone.Do("back");
+                screen = Open(phone, "Colour Detector");
+                Assert.Contains("toolbar: [1] Use remote", screen);
+                Assert.Contains("button U+F3CD", screen);
+                phone.Do("back");
+                screen = Open(phone, "Colour Classifier");
+                Assert.Contains("toolbar: [1] Use local", screen);
+                Assert.Contains("button U+F0C2", screen);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ClassifyOnThePhoneStoresTheInferenceAndItsPictureUnlessPrivate(bool privacy)
+        {
+            lock (server.Data)
+                server.Data.Models.Single(m => m.Id == "m1").PrivacyEnabled = privacy;
+            var green = Picture((SKColors.Lime, 20, 20, 180, 180));
+            using (var phone = LogIn())
+            {
+                Install(phone, "Colour Classifier");
+                Gallery(phone, green, "green");
+            }
+            Assert.Equal(0, ServerInferences);
+            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
+            var inference = db.Table<Inference>().Single(i => i.ModelId == "m1");
+            Assert.Equal("mv11", inference.ModelVersionId);
+            Assert.Equal("u1", inference.UserId);
+            Assert.False(string.IsNullOrEmpty(inference.InferenceTime));
+            var pictures = Directory.GetFiles(Share, "*.png");
+            if (privacy)
+            {
+                Assert.True(inference.PrivacyEnabled);
+                Assert.Null(inference.Prediction);
+                Assert.Null(inference.Name);
+                Assert.Empty(pictures);
+            }
+            else
+            {
+                Assert.Equal("green", inference.Prediction);
+                var saved = Assert.Single(pictures);
+                Assert.Equal(inference.StorageName, Path.GetFileName(saved));
+                var gallery = Directory.GetFiles(Path.Combine(home, "Pictures")).Single();
+                Assert.Equal(Path.GetFileNameWithoutExtension(gallery), inference.Name);
+                Assert.Equal(File.ReadAllBytes(green), File.ReadAllBytes(saved));
+            }
+        }
+
+        [Fact]
+        public void DetectOnThePhoneDrawsOneBoxPerColouredRegionAndStoresItsItems()
+        {
+            var picture = Picture((SKColors.Red, 10, 10, 80, 80), (SKColors.Blue, 120, 110, 190, 190));
+            string canvas;
+            using (var phone = LogIn())
+            {
+                Install(phone, "Colour Detector");
+                var screen = Gallery(phone, picture, "red: 1 / blue: 1 /");
+                canvas = Regex.Match(screen, @"canvas (\S+\.png)").Groups[1].Value;
+            }
+            Assert.Equal(0, ServerInferences);
+            // Each box's stroke sticks out past the right edge of its square, where the picture is white.
+            using (var png = SKBitmap.Decode(canvas))
+            {
+                Assert.Equal(SKColors.Red, png.GetPixel((int)(0.4 * png.Width) + 1, (int)(0.225 * png.Height)));
+                Assert.Equal(SKColors.Blue, png.GetPixel((int)(0.95 * png.Width) + 1, (int)(0.75 * png.Height)));
+            }
+            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
+            var inference = db.Table<Inference>().Single(i => i.ModelId == "m2");
+            Assert.Equal("red: 1\nblue: 1\n", inference.Prediction);
+            Assert.Equal("mv21", inference.ModelVersionId);
+            var items = db.Table<InferenceItem>().Where(i => i.InferenceId == inference.Id).ToList();
+            Assert.Equal(new[] { "blue", "red" }, items.Select(i => i.Prediction).OrderBy(p => p));
+        }
+    }
+}
