@@ -21,6 +21,11 @@ namespace Garvorio.Tests
         Dictionary<string, string> Prefs() =>
             File.Exists(PrefsFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(PrefsFile)) : new Dictionary<string, string>();
 
+        const string Demo = "demo,demo-apikey,Demo User,Demo,demo@example.com,u1", None = ",,,,,";
+
+        /// <summary>The six login preferences, comma-separated (empty where absent).</summary>
+        string Stored() => string.Join(",", new[] { "username", "apikey", "name", "firstname", "email", "userid" }.Select(k => Prefs().GetValueOrDefault(k)));
+
         bool OnServer(string username) { lock (server.Data) return server.Data.Users.Any(u => u.Username == username); }
 
         static void LogIn(Device phone, string username, string password)
@@ -68,9 +73,7 @@ namespace Garvorio.Tests
                 LogIn(phone, "Demo", "demo123");
                 Assert.Contains("tabs: 1 Public Models*", phone.WaitFor("tabs:"));
             }
-            var prefs = Prefs();
-            Assert.Equal(new[] { "demo", "demo-apikey", "Demo User", "Demo", "demo@example.com", "u1" },
-                new[] { "username", "apikey", "name", "firstname", "email", "userid" }.Select(k => prefs[k]));
+            Assert.Equal(Demo, Stored());
         }
 
         [Fact]
@@ -83,7 +86,7 @@ namespace Garvorio.Tests
                 phone.Do($"tap {phone.Number("button Log out")}");
                 phone.WaitFor("page: LoginPage");
             }
-            Assert.DoesNotContain(Prefs().Keys, k => k is "username" or "apikey" or "userid" or "email" or "firstname" or "name");
+            Assert.Equal(None, Stored());
             using (var phone = new Device(home, server.Port))
                 Assert.DoesNotContain("tabs:", phone.WaitFor("page: LoginPage"));
         }
@@ -100,7 +103,7 @@ namespace Garvorio.Tests
                 phone.Do("answer Yes");
                 phone.WaitFor("page: LoginPage");
                 Assert.False(OnServer("demo"));
-                Assert.False(Prefs().ContainsKey("apikey"));
+                Assert.Equal(None, Stored());
                 LogIn(phone, "demo", "demo123");
                 Assert.Contains("page: LoginPage", phone.WaitFor("Login failed"));
             }
@@ -141,7 +144,7 @@ namespace Garvorio.Tests
             }
             lock (server.Data)
                 Assert.Equal(new[] { "demo", "alice" }, server.Data.Users.Select(u => u.Username));
-            Assert.Empty(Prefs());
+            Assert.Equal(None, Stored());
         }
 
         [Fact]
@@ -151,12 +154,11 @@ namespace Garvorio.Tests
             {
                 LogIn(phone, "demo", "demo123");
                 About(phone);
-                var before = Prefs();
                 phone.Do($"tap {phone.Number("button Delete Account")}");
                 phone.WaitFor("alert: Delete account");
                 Assert.Contains("page: AboutPage", phone.Do("answer No"));
                 Assert.True(OnServer("demo"));
-                Assert.Equal(before, Prefs());
+                Assert.Equal(Demo, Stored());
 
                 // The server refuses (the key was revoked): the app stays logged in.
                 lock (server.Data)
@@ -165,7 +167,7 @@ namespace Garvorio.Tests
                 phone.WaitFor("alert: Delete account");
                 Assert.Contains("page: AboutPage", phone.Do("answer Yes"));
                 Assert.True(OnServer("demo"));
-                Assert.Equal(before, Prefs());
+                Assert.Equal(Demo, Stored());
             }
             using (var phone = new Device(home, server.Port))
                 phone.WaitFor("tabs:");

@@ -71,6 +71,7 @@ namespace Garvorio.Views
                 {
                     toolbarItemText = viewModel.ToolbarLbl;
                     FloatingRemoteButton.IsVisible = Utils.Utils.PlatformBool(false, true);
+                    FloatingRemoteButton.ImageSource = viewModel.UseLocal ? MobileIcon : CloudIcon;
                     toolbarAction = () => SwitchRemoteLocal();
                     // An installed version that differs from the active one adds an "Update"
                     // toolbar item and moves the remote button up to make room for the download

@@ -1,0 +1,245 @@
+// Issue 6: model lists, model migration, the model page, classification and detection on the server, actions on a prediction.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using GarvorioServer;
+using Newtonsoft.Json.Linq;
+using SkiaSharp;
+using SQLite;
+using Xunit;
+
+namespace Garvorio.Tests
+{
+    public sealed class Issue6Tests : IDisposable
+    {
+        readonly Server server = Server.Start(Device.FreePort());
+        readonly string home = Device.NewHome();
+        string Docs => Path.Combine(home, "Documents");
+        string Share => Path.Combine(home, ".local", "share");
+        string Logo(string id) => $"image http://127.0.0.1:{server.Port}/api/v1/models/{id}/download/logo";
+
+        public void Dispose() => server.Stop();
+
+        Device LogIn(string username = "demo", string password = "demo123", string shown = "Colour Detector")
+        {
+            var phone = new Device(home, server.Port);
+            phone.WaitFor("page: LoginPage");
+            phone.Do($"type {phone.Number("\"Username\"")} {username}");
+            phone.Do($"type {phone.Number("\"Password\"")} {password}");
+            phone.Do($"tap {phone.Number("button Log In")}");
+            phone.WaitFor(shown);
+            return phone;
+        }
+
+        static string Open(Device phone, string model)
+        {
+            phone.Do($"tap {phone.Number(model)}");
+            return phone.WaitFor("page: ModelDetailPage");
+        }
+
+        // A white picture of the canvas's size (one pixel per view unit) with the squares given as (colour, left, top, size).
+        string Picture(params (SKColor colour, int x, int y, int size)[] squares)
+        {
+            using var bitmap = new SKBitmap(360, 267);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                foreach (var s in squares)
+                    canvas.DrawRect(SKRect.Create(s.x, s.y, s.size, s.size), new SKPaint { Color = s.colour });
+            }
+            var path = Path.Combine(home, Guid.NewGuid() + ".png");
+            using (var file = File.Create(path))
+                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+            return path;
+        }
+
+        static string Gallery(Device phone, string picture, string prediction)
+        {
+            phone.Do("photo " + picture);
+            phone.Do($"tap {phone.Number("button Gallery")}");
+            return phone.WaitFor("Prediction:  " + prediction);
+        }
+
+        JObject Prefs => JObject.Parse(File.ReadAllText(Path.Combine(Share, "preferences.json")));
+
+        [Fact]
+        public void ListsShowTheServersModelsPerTabRefreshAddsNewOnesAndOfflineKeepsThem()
+        {
+            using (var phone = LogIn())
+            {
+                var screen = phone.Screen;
+                Assert.Contains($"{Logo("m1")} | Colour Classifier | Tells whether a picture is mostly red, green or blue.", screen);
+                Assert.Contains($"{Logo("m2")} | Colour Detector |", screen);
+                Assert.Contains("image garvorio_placeholder.png | Online Colour Classifier |", screen);
+                Assert.DoesNotContain("Demo Private Classifier", screen);
+                Assert.DoesNotContain("Shared Detector", screen);
+                phone.Do("tab 2");
+                Assert.Contains("Demo Private Classifier", phone.WaitFor("Online Colour Classifier"));
+                Assert.Equal(2, phone.Screen.Split('\n').Count(l => l.Contains("] item: ")));
+                phone.Do("tab 3");
+                Assert.Contains($"{Logo("m4")} | Alice's Shared Detector | Alice's colour detector, shared with demo.", phone.WaitFor("Shared Detector"));
+                Assert.Equal(1, phone.Screen.Split('\n').Count(l => l.Contains("] item: ")));
+
+                phone.Do("tab 1");
+                lock (server.Data)
+                {
+                    var m1 = server.Data.Models.Single(m => m.Id == "m1");
+                    server.Data.Models.Add(new GarvorioServer.Model { Id = "m9", Name = "Fresh Model", Description = "New on the server.", Public = true, UserId = "u2", ActiveVersionId = "mv91", Kind = "classification", Labels = m1.Labels });
+                }
+                phone.Do("refresh");
+                Assert.Contains("image garvorio_placeholder.png | Fresh Model | New on the server.", phone.WaitFor("Fresh Model"));
+
+                lock (server.Data)
+                    server.Data.Models.RemoveAll(m => m.Id == "m1" || m.Id == "m9");
+                phone.Do("network none");
+                screen = phone.Do("refresh");
+                Assert.Contains("Colour Classifier", screen);
+                Assert.Contains("Fresh Model", screen);
+            }
+            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
+            Assert.Equal(new[] { "m1", "m2", "m3", "m4", "m5", "m9" }, db.Table<Models.Model>().ToList().Select(m => m.Id).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void AUserWithoutModelsSeesEachListsEmptySentence()
+        {
+            lock (server.Data)
+            {
+                server.Data.Users.Add(new User { Id = "u7", Username = "eve", Password = "eve123", Apikey = "eve-apikey", Name = "Eve", Firstname = "Eve" });
+                server.Data.Models.ForEach(m => m.Public = false);
+            }
+            using var phone = LogIn("eve", "eve123", "There are no public models at the moment.");
+            phone.Do("tab 2");
+            phone.WaitFor("You don't seem to have any models of your own yet.");
+            phone.Do("tab 3");
+            Assert.DoesNotContain("] item: ", phone.WaitFor("Unfortunately, no one has shared a model with you so far..."));
+        }
+
+        [Fact]
+        public void MigrationMovesModelFilesNamedByIdToTheActiveVersionOnceAndInstallsThem()
+        {
+            // First run: the models reach the database after the first appearance, so nothing is migrated yet.
+            using (LogIn()) { }
+            Assert.Null(Prefs["models_migrated"]);
+            foreach (var (name, text) in new[] { ("m1.tflite", "{\"input\":[1,3,224,224],\"outputs\":1}"), ("m1.txt", "red\ngreen\nblue\n"),
+                ("m2.tflite", "{\"input\":[1,320,320,3],\"outputs\":3}"), ("m2.txt", "red\ngreen\nblue\n") })
+                File.WriteAllText(Path.Combine(Docs, name), text);
+            using (var phone = new Device(home, server.Port))
+            {
+                phone.WaitFor("Colour Detector");
+                Assert.Equal(new[] { "mv11.tflite", "mv11.txt", "mv21.names", "mv21.tflite" }, Directory.GetFiles(Docs).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Equal("red\ngreen\nblue\n", File.ReadAllText(Path.Combine(Docs, "mv21.names")));
+                Assert.Equal(("True", "mv11", "mv21"), ((string)Prefs["models_migrated"], (string)Prefs["m1-installed"], (string)Prefs["m2-installed"]));
+                // Installed: the page offers the phone and the server, not installing.
+                var page = Open(phone, "Colour Classifier");
+                Assert.Contains("toolbar: [1] Use local", page);
+                Assert.Contains("button U+F0C2", page);
+                Assert.DoesNotContain("U+F019", page);
+            }
+            // Once migrated, files named by id stay as they are.
+            File.WriteAllText(Path.Combine(Docs, "m1.txt"), "old");
+            using (var phone = new Device(home, server.Port))
+                phone.WaitFor("Colour Detector");
+            Assert.True(File.Exists(Path.Combine(Docs, "m1.txt")));
+        }
+
+        [Fact]
+        public void ModelPageShowsNameDescriptionAndTheButtonsForItsState()
+        {
+            using var phone = LogIn();
+            var page = Open(phone, "Colour Classifier");
+            foreach (var line in new[] { "toolbar: [1] Install", Logo("m1"), "Colour Classifier", "Tells whether a picture is mostly red, green or blue.", "] button Camera", "] button Gallery", "] button U+F019" })
+                Assert.Contains(line, page);
+            Assert.DoesNotContain("U+F0C2", page);
+            phone.Do("back");
+            page = Open(phone, "Online Colour Classifier");
+            Assert.Contains("toolbar: [1] Online only", page);
+            Assert.Contains("] button U+F0C2", page);
+            Assert.DoesNotContain("U+F019", page);
+            Assert.DoesNotContain("(disabled)", page);
+            Assert.Contains("alert: Online only - You cannot install this model to use it offline.", phone.Do("tap 1"));
+        }
+
+        [Fact]
+        public void OfflineTheModelPageDisablesPredictionsOfModelsNotInstalled()
+        {
+            using var phone = LogIn();
+            phone.Do("network none");
+            var page = Open(phone, "Colour Classifier");
+            Assert.Contains("toolbar: [1] Offline", page);
+            Assert.Contains("button Gallery (disabled)", page);
+            Assert.Contains("alert: No connection - Go online to use and/or install the model", phone.Do("tap 1"));
+            phone.Do("answer OK");
+            phone.Do("back");
+            page = Open(phone, "Online Colour Classifier");
+            Assert.Contains("toolbar: [1] Connection needed", page);
+            Assert.Contains("button Gallery (disabled)", page);
+        }
+
+        [Fact]
+        public void GalleryClassifiesOnTheServer()
+        {
+            using var phone = LogIn();
+            Open(phone, "Colour Classifier");
+            var screen = Gallery(phone, Picture((SKColors.Red, 40, 30, 280)), "red");
+            var inf = ServerInference();
+            Assert.Equal(("m1", "u1", "red"), (inf.ModelId, inf.UserId, inf.Prediction));
+            Assert.Contains($"Confidence:  {inf.Confidence}", screen);
+            Assert.Contains("] button Action", screen);
+        }
+
+        [Theory]
+        [InlineData(true, 0, 255, 0)]
+        // A label without a colour in the Config gets its box drawn in blue.
+        [InlineData(false, 0, 0, 255)]
+        public void GalleryDetectsOnTheServerAndDrawsEachBoxInItsLabelsColour(bool greenInConfig, byte r, byte g, byte b)
+        {
+            if (!greenInConfig)
+                lock (server.Data)
+                    server.Data.Models.Single(m => m.Id == "m2").Config = "{\"Colors\":{\"red\":\"#FF0000\"}}";
+            using var phone = LogIn();
+            Open(phone, "Colour Detector");
+            var screen = Gallery(phone, Picture((SKColors.Red, 40, 60, 80), (new SKColor(0, 255, 0), 220, 120, 80)), "red: 1");
+            Assert.Contains("green: 1", screen);
+            Assert.Contains("] button Action", screen);
+            var png = screen.Split('\n').Single(l => l.StartsWith("canvas ")).Substring(7).Trim();
+            using var canvas = SKBitmap.Decode(png);
+            Assert.Equal((SKColors.White, SKColors.Red, new SKColor(0, 255, 0)), (canvas.GetPixel(180, 20), canvas.GetPixel(80, 100), canvas.GetPixel(260, 160)));
+            // The strokes just outside each square: red from the Config, green from the Config or the blue default.
+            Assert.Equal(SKColors.Red, canvas.GetPixel(80, 58));
+            Assert.Equal(new SKColor(r, g, b), canvas.GetPixel(260, 118));
+            Assert.Equal(new SKColor(r, g, b), canvas.GetPixel(301, 160));
+        }
+
+        [Fact]
+        public void ActionsOpenGoogleAndWikipediaShowTheCustomAlertAndReportAWrongPrediction()
+        {
+            using var phone = LogIn();
+            Open(phone, "Colour Classifier");
+            Gallery(phone, Picture((SKColors.Red, 40, 30, 280)), "red");
+            string Act(string answer)
+            {
+                Assert.Contains("action sheet: GarvoRio Action", phone.Do($"tap {phone.Number("button Action")}"));
+                return phone.Do("answer " + answer);
+            }
+            Act("Google: red");
+            Act("Wikipedia: red");
+            Assert.Contains("Launcher: https://www.google.com/search?q=red\n", phone.Printed);
+            Assert.Contains("Launcher: https://en.wikipedia.org/wiki/red\n", phone.Printed);
+            Assert.Contains("alert: GarvoRio Alert - In the future, you can add custom follow-up actions", Act("My custom action"));
+            phone.Do("answer OK");
+            var inf = ServerInference();
+            Assert.False(inf.ErrorReported);
+            Act("Report wrong prediction");
+            var watch = Stopwatch.StartNew();
+            while (!Reported() && watch.Elapsed.TotalSeconds < 10)
+                Thread.Sleep(100);
+            Assert.True(Reported());
+            bool Reported() { lock (server.Data) return inf.ErrorReported; }
+        }
+
+        GarvorioServer.Inference ServerInference() { lock (server.Data) return server.Data.Inferences.Single(); }
+    }
+}

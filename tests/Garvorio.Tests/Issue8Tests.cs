@@ -1,0 +1,234 @@
+// Issue 8: the datasets list, a new dataset, a dataset's items, the item carousel, adding a picture to a dataset.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using GarvorioServer;
+using SkiaSharp;
+using SQLite;
+using Xunit;
+using AppItem = Garvorio.Models.DatasetItem;
+
+namespace Garvorio.Tests
+{
+    public sealed class Issue8Tests : IDisposable
+    {
+        readonly Server server = Server.Start(Device.FreePort());
+        readonly string home = Device.NewHome();
+
+        public void Dispose() => server.Stop();
+
+        Device Datasets(string user = "demo", string password = "demo123")
+        {
+            var phone = new Device(home, server.Port);
+            phone.WaitFor("page: LoginPage");
+            phone.Do($"type {phone.Number("\"Username\"")} {user}");
+            phone.Do($"type {phone.Number("\"Password\"")} {password}");
+            phone.Do($"tap {phone.Number("button Log In")}");
+            phone.WaitFor("tabs:");
+            phone.Do("tab 4");
+            return phone;
+        }
+
+        static string Open(Device phone, string dataset, string shows)
+        {
+            phone.Do($"select {phone.Number(dataset)}");
+            return phone.WaitFor(shows);
+        }
+
+        static string Pick(Device phone, string picker, string choice, string shows)
+        {
+            phone.Do($"pick {phone.Number(picker)} {choice}");
+            return phone.WaitFor(shows);
+        }
+
+        // The item ids whose pictures the screen shows.
+        static string[] Ids(string screen) => Regex.Matches(screen, @"items/(\w+)/download").Select(m => m.Groups[1].Value).ToArray();
+
+        static void Until(Func<bool> done)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(100))
+                Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+
+        void Add(Dataset d, params Split[] splits)
+        {
+            d.ContentType ??= "images";
+            d.Versions.Add(new DatasetVersion { Id = "v" + d.Id, Name = "Version A", Splits = splits.ToList(), DefaultSplit = splits.FirstOrDefault()?.Name });
+            lock (server.Data)
+                server.Data.Datasets.Add(d);
+        }
+
+        [Fact]
+        public void DatasetsTabListsTheServersDatasetsRefreshesAndSaysWhenThereAreNone()
+        {
+            using (var phone = Datasets())
+            {
+                var screen = phone.WaitFor("Review Sentiment");
+                Assert.Contains($"image http://127.0.0.1:{server.Port}/api/v1/datasets/d1/logo | Colour Swatches", screen);
+                Add(new Dataset { Id = "d9", Name = "Leaves", UserId = "u1" });
+                phone.Do("refresh");
+                phone.WaitFor("Leaves");
+            }
+            lock (server.Data)
+                server.Data.Datasets.ForEach(d => d.Public = false);
+            using (var phone = new Device(Device.NewHome(), server.Port))
+            {
+                phone.WaitFor("page: LoginPage");
+                phone.Do($"tap {phone.Number("button Register")}");
+                phone.WaitFor("page: RegistrationPage");
+                phone.Do($"type {phone.Number("\"Username\"")} erin");
+                phone.Do($"type {phone.Number("\"Password\"")} erin123");
+                phone.Do($"type {phone.Number("\"Email\"")} erin@example.org");
+                phone.Do($"tap {phone.Number("button Register")}");
+                phone.WaitFor("tabs:");
+                phone.Do("tab 4");
+                phone.WaitFor("You don't seem to have any datasets yet.");
+            }
+        }
+
+        [Fact]
+        public void NewDatasetNeedsANameThenIsCreatedOnTheServer()
+        {
+            using (var phone = Datasets())
+            {
+                phone.WaitFor("Review Sentiment");
+                phone.Do($"tap {phone.Number("Add")}");
+                phone.WaitFor("page: NewDatasetPage");
+                phone.Do($"type {phone.Number("Clouds from above")} Thrown away");
+                phone.Do($"tap {phone.Number("Cancel")}");
+                phone.WaitFor("page: DatasetsPage");
+                phone.Do($"tap {phone.Number("Add")}");
+                phone.WaitFor("page: NewDatasetPage");
+                var screen = phone.Do($"tap {phone.Number("Save")}");
+                Assert.Contains("page: NewDatasetPage", screen);
+                Assert.Contains("Your dataset will need a name...", screen);
+                phone.Do($"type {phone.Number("Clouds from above")} Sky Pictures");
+                phone.Do($"type {phone.Number("entry \"\"")} Clouds");
+                phone.Do($"tap {phone.Number("Save")}");
+                phone.WaitFor("page: DatasetsPage");
+            }
+            lock (server.Data)
+            {
+                Assert.Equal(3, server.Data.Datasets.Count);
+                Assert.Single(server.Data.Datasets, d => d.Name == "Sky Pictures" && d.Description == "Clouds" && d.UserId == "u1");
+            }
+        }
+
+        [Fact]
+        public void DatasetPageFiltersBySplitAndLabelLoadsMoreAndSwitchesVersion()
+        {
+            lock (server.Data)
+                for (int k = 0; k < 35; k++)
+                    server.Data.Items.Add(new Item { Id = "x" + k, Extension = "png", DatasetId = "d1", VersionId = "v1", SplitIds = { "s1" } });
+            using var phone = Datasets();
+            phone.WaitFor("Colour Swatches");
+            var screen = Open(phone, "Colour Swatches", "/items/x");
+            Assert.Contains($"toolbar: [1] Version 1  [2] Add\n[3] item: image http://127.0.0.1:{server.Port}/api/v1/datasets/d1/versions/v1/items/i1/download?thumbnail=true", screen);
+            Assert.Contains("picker \"\": train\n  choices: 1 train | 2 test", screen);
+            Assert.Contains("picker \"All\": All\n  choices: 1 All | 2 Unlabelled | 3 red | 4 green | 5 blue", screen);
+            Assert.Equal(30, Ids(screen).Length);
+            phone.Do("more");
+            Assert.Equal(new[] { "i1", "i2", "i4", "i5" }.Concat(Enumerable.Range(0, 35).Select(k => "x" + k)), Ids(phone.WaitFor("items/x34/")));
+            Assert.Equal(new[] { "i1", "i5" }, Ids(Pick(phone, "picker \"All\"", "red", "items/i5/")));
+            Assert.Equal("i4", Ids(Pick(phone, "picker \"All\"", "Unlabelled", "items/x28/"))[0]);
+            Pick(phone, "picker \"All\"", "All", "items/i1/");
+            Assert.Equal(new[] { "i3" }, Ids(Pick(phone, "picker \"\"", "test", "items/i3/")));
+            phone.Do($"tap {phone.Number("Version 1")}");
+            phone.WaitFor("action sheet: Select Version");
+            phone.Do("answer Version 2");
+            screen = phone.WaitFor("items/i8/");
+            Assert.Contains("toolbar: [1] Version 2", screen);
+            Assert.Contains("picker \"\": validation\n  choices: 1 train | 2 validation", screen);
+            Assert.Equal(new[] { "i7", "i8" }, Ids(screen));
+        }
+
+        [Fact]
+        public void OnlyImageDatasetsOfTheUserOrSharedWithThemTakePictures()
+        {
+            Add(new Dataset { Id = "d9", Name = "Alice Public Pictures", UserId = "u2", Public = true }, new Split { Id = "s9", Name = "train" });
+            Add(new Dataset { Id = "d10", Name = "Alice Shared Pictures", UserId = "u2", SharedWith = { "u1" } });
+            using var phone = Datasets();
+            phone.WaitFor("Alice Shared Pictures");
+            var screen = Open(phone, "Review Sentiment", "This dataset type is not supported on mobile");
+            Assert.DoesNotContain("picker", screen);
+            Assert.Contains("[2] Add (disabled)", screen);
+            Assert.Contains("button U+F067 (disabled)", screen);
+            phone.Do("back");
+            screen = Open(phone, "Alice Public Pictures", "picker \"\": train");
+            Assert.Contains("[2] Add (disabled)", screen);
+            Assert.Contains("button U+F067 (disabled)", screen);
+            phone.Do("back");
+            screen = Open(phone, "Alice Shared Pictures", "Start by adding some dataset splits online");
+            Assert.Contains("toolbar: [1] Version A  [2] Add\n", screen);
+            phone.Do($"tap {phone.Number("button U+F067")}");
+            phone.WaitFor("alert: No dataset splits");
+        }
+
+        [Fact]
+        public void ItemPageShowsTheAnnotationsOfTheItemMovedTo()
+        {
+            using var phone = Datasets();
+            phone.WaitFor("Colour Swatches");
+            Open(phone, "Colour Swatches", "items/i5/");
+            phone.Do($"select {phone.Number("items/i1/")}");
+            var screen = phone.WaitFor("page: DatasetItemDetailPage");
+            Assert.Contains("items/i1/download?thumbnail=true\n", screen.Split("(current)")[1]);
+            Assert.EndsWith("] item: red\n", screen);
+            phone.Do($"select {phone.Number("items/i2/")}");
+            Assert.EndsWith("] item: green\n", phone.WaitFor("(current): image http://127.0.0.1:" + server.Port + "/api/v1/datasets/d1/versions/v1/items/i2/"));
+            phone.Do($"select {phone.Number("items/i4/")}");
+            Assert.EndsWith("items/i5/download?thumbnail=true\n", phone.WaitFor("(current): image http://127.0.0.1:" + server.Port + "/api/v1/datasets/d1/versions/v1/items/i4/"));
+        }
+
+        [Fact]
+        public void AddingAPictureStoresItsItemAnnotationAndPictureOnTheServer()
+        {
+            var share = Path.Combine(home, ".local", "share");
+            var picture = Path.Combine(home, "red.png");
+            using (var bitmap = new SKBitmap(300, 200))
+            {
+                using (var canvas = new SKCanvas(bitmap))
+                {
+                    canvas.Clear(SKColors.White);
+                    canvas.DrawRect(SKRect.Create(100, 50, 100, 100), new SKPaint { Color = SKColors.Red });
+                }
+                using var file = File.Create(picture);
+                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+            }
+            var seed = server.Data.Items.Select(i => i.Id).ToList();
+            Item[] Added() { lock (server.Data) return server.Data.Items.Where(i => !seed.Contains(i.Id) && server.Data.Files.ContainsKey("items/" + i.Id)).ToArray(); }
+            using (var phone = Datasets())
+            {
+                phone.WaitFor("Colour Swatches");
+                Open(phone, "Colour Swatches", "items/i5/");
+                Pick(phone, "picker \"All\"", "red", "items/i5/");
+                phone.Do($"tap {phone.Number("button U+F067")}");
+                var screen = phone.WaitFor("page: AddDatasetItemPage");
+                Assert.Contains("picker \"\": red\n  choices: 1 Unlabelled | 2 red | 3 green | 4 blue", screen);
+                Assert.Contains("picker \"\": train\n  choices: 1 train | 2 test", screen);
+                phone.Do($"pick {phone.Number("picker \"\": train")} test");
+                phone.Do("photo " + picture);
+                phone.WaitFor("button U+F030\n");
+                phone.Do($"tap {phone.Number("button U+F030")}");
+                Until(() => Added().Length == 1 && !Directory.EnumerateFiles(share, "*.jpg").Any());
+                phone.Do($"pick {phone.Number("picker \"\": red")} Unlabelled");
+                phone.Do("photo " + picture);
+                phone.Do($"tap {phone.Number("button U+F030")}");
+                Until(() => Added().Length == 2 && !Directory.EnumerateFiles(share, "*.jpg").Any());
+            }
+            var added = Added();
+            lock (server.Data)
+            {
+                Assert.All(added, i => Assert.Equal(new[] { "s2" }, i.SplitIds));
+                var annotation = Assert.Single(server.Data.Annotations, a => added.Any(i => i.Id == a.ItemId));
+                Assert.Equal((added[0].Id, "l1", "s2"), (annotation.ItemId, annotation.LabelId, annotation.SplitId));
+                using var uploaded = SKBitmap.Decode(server.Data.Files["items/" + added[0].Id]);
+                Assert.Equal((768, 1024), (uploaded.Width, uploaded.Height));
+            }
+            using var db = new SQLiteConnection(Path.Combine(share, "garvorio.db3"));
+            Assert.Equal(added.Select(i => i.Id), db.Table<AppItem>().ToList().Where(i => i.ItemCreated && i.DependentsCreated && i.AssetUploaded && i.SplitId == "s2").Select(i => i.Id).OrderBy(i => i));
+        }
+    }
+}

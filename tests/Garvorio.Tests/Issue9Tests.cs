@@ -1,0 +1,166 @@
+// Issue 9: sync of the phone's inferences and dataset items, WiFi only, training requests.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GarvorioServer;
+using SkiaSharp;
+using SQLite;
+using Xunit;
+using DatasetItem = Garvorio.Models.DatasetItem;
+using Inference = Garvorio.Models.Inference;
+
+namespace Garvorio.Tests
+{
+    public sealed class Issue9Tests : IDisposable
+    {
+        readonly Server server = Server.Start(Device.FreePort());
+        readonly string home = Device.NewHome();
+        string Share => Path.Combine(home, ".local", "share");
+
+        public void Dispose() => server.Stop();
+
+        Device LogIn()
+        {
+            var phone = new Device(home, server.Port);
+            phone.WaitFor("page: LoginPage");
+            phone.Do($"type {phone.Number("\"Username\"")} demo");
+            phone.Do($"type {phone.Number("\"Password\"")} demo123");
+            phone.Do($"tap {phone.Number("button Log In")}");
+            phone.WaitFor("Colour Detector");
+            return phone;
+        }
+
+        // A white picture with a square of the colour given in the middle.
+        string Picture(SKColor colour)
+        {
+            using var bitmap = new SKBitmap(100, 100);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                canvas.DrawRect(SKRect.Create(20, 20, 60, 60), new SKPaint { Color = colour });
+            }
+            var path = Path.Combine(home, Guid.NewGuid() + ".png");
+            using (var file = File.Create(path))
+                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+            return path;
+        }
+
+        // Datasets tab, Colour Swatches, Add, label choice K, shutter: the item is stored on the phone.
+        void AddItem(Device phone, int label)
+        {
+            phone.Do("tab 4");
+            phone.Do($"tap {phone.Number("Colour Swatches")}");
+            phone.WaitFor("page: DatasetDetailPage");
+            phone.Do($"tap {phone.Number("Add")}");
+            phone.WaitFor("page: AddDatasetItemPage");
+            phone.Do($"pick {phone.Number("picker")} {label}"); // the first picker: the label
+            phone.Do("photo " + Picture(SKColors.Red));
+            phone.Do($"tap {phone.Number("U+F030")}");
+            Until(() => Rows<DatasetItem>().Length == 1);
+        }
+
+        T[] Rows<T>() where T : new()
+        {
+            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
+            return db.Table<T>().ToArray();
+        }
+
+        string[] Pictures => Directory.GetFiles(Share).Where(f => f.EndsWith(".png") || f.EndsWith(".jpg")).ToArray();
+
+        T Held<T>(Func<Store, T> read) { lock (server.Data) return read(server.Data); }
+
+        static void Until(Func<bool> done)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(100))
+                Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+
+        [Fact]
+        public void StartSyncSendsTheInferenceAndItemThenTheirPicturesOnlyOnWifi()
+        {
+            var inferences = Held(d => d.Inferences.Count);
+            var items = Held(d => d.Items.Count);
+            using (var phone = LogIn())
+            {
+                phone.Do($"tap {phone.Number("Colour Classifier")}");
+                phone.WaitFor("toolbar: [1] Install");
+                phone.Do($"tap {phone.Number("Install")}");
+                phone.WaitFor("Use remote");
+                phone.Do("network cellular");
+                phone.Do("photo " + Picture(SKColors.Red));
+                phone.Do($"tap {phone.Number("button Gallery")}");
+                phone.WaitFor("Prediction:  red");
+                AddItem(phone, 2);
+                var about = phone.Do("tab 5");
+                Assert.Contains("switch on", about); // a fresh install requires WiFi, as SyncService does
+                phone.Do($"tap {phone.Number("Start sync")}");
+                Assert.Equal(2, Pictures.Length); // cellular with the switch on: nothing is sent
+                Assert.Equal(inferences, Held(d => d.Inferences.Count));
+                Assert.Equal(items, Held(d => d.Items.Count));
+
+                phone.Do("network wifi");
+                lock (server.Data) // holds the server's answers while the screen is read
+                    Assert.Contains("button Sync in progress... (disabled)", phone.Do($"tap {phone.Number("Start sync")}"));
+                phone.WaitFor("button Start sync");
+                Until(() => Pictures.Length == 0);
+                phone.Do($"tap {phone.Number("Start sync")}"); // nothing left to send
+            }
+            var inf = Assert.Single(Rows<Inference>());
+            Assert.True(inf.ItemCreated && inf.AssetUploaded && inf.StorageId != inf.Id);
+            var item = Assert.Single(Rows<DatasetItem>());
+            Assert.True(item.ItemCreated && item.DependentsCreated && item.AssetUploaded);
+            lock (server.Data)
+            {
+                var sent = Assert.Single(server.Data.Inferences.Skip(inferences));
+                Assert.Equal((inf.Id, "m1", "red", "u1"), (sent.Id, sent.ModelId, sent.Prediction, sent.UserId));
+                Assert.True(server.Data.Files.ContainsKey("inferences/" + inf.Id));
+                var added = Assert.Single(server.Data.Items.Skip(items));
+                Assert.Equal((item.Id, "d1", "v1", "s1"), (added.Id, added.DatasetId, added.VersionId, added.SplitIds.Single()));
+                Assert.Equal("l1", server.Data.Annotations.Single(a => a.ItemId == item.Id).LabelId);
+                Assert.True(server.Data.Files.ContainsKey("items/" + item.Id));
+            }
+        }
+
+        [Fact]
+        public void WithTheSwitchOffPagesSyncAsTheyAppearOnCellular()
+        {
+            using (var phone = LogIn())
+            {
+                phone.Do("network cellular");
+                AddItem(phone, 1); // unlabelled, kept on the phone: WiFi is required
+                phone.Do("tab 5");
+                Assert.Contains("switch off", phone.Do($"toggle {phone.Number("switch on")}"));
+                Assert.Single(Pictures);
+                phone.Do("tab 4"); // the page appears and syncs
+                Until(() => Pictures.Length == 0);
+            }
+            var item = Assert.Single(Rows<DatasetItem>());
+            Assert.True(item.ItemCreated && item.DependentsCreated && item.AssetUploaded);
+            Assert.Contains("\"wifi_only\": \"False\"", File.ReadAllText(Path.Combine(Share, "preferences.json")));
+            lock (server.Data)
+            {
+                Assert.Contains(server.Data.Items, i => i.Id == item.Id);
+                Assert.DoesNotContain(server.Data.Annotations, a => a.ItemId == item.Id); // no label, no annotation
+                Assert.True(server.Data.Files.ContainsKey("items/" + item.Id));
+            }
+        }
+
+        [Fact]
+        public async Task AddTrainingRequestPostsItAndReturnsItWithItsId()
+        {
+            Environment.SetEnvironmentVariable("GARVORIO_API_URL", $"http://127.0.0.1:{server.Port}/api/v1");
+            var rest = new Garvorio.Services.RestService();
+            rest.UpdateAuthentication("demo", "wrong-key");
+            Assert.Null(await rest.AddTrainingRequest(new Garvorio.Models.TrainingRequest { Classes = "red" }));
+            rest.UpdateAuthentication("demo", "demo-apikey");
+            var req = await rest.AddTrainingRequest(new Garvorio.Models.TrainingRequest { Classes = "red,green", Strong = true });
+            lock (server.Data)
+            {
+                var held = Assert.Single(server.Data.TrainingRequests);
+                Assert.Equal((req.Id, "u1", "red,green", true, false), (held.Id, held.UserId, held.Classes, held.Strong, held.All));
+            }
+        }
+    }
+}
