@@ -27,6 +27,9 @@ namespace SkiaSharp.Views.Forms
 
         public event EventHandler<SKPaintSurfaceEventArgs> PaintSurface;
 
+        // As the platform's canvas does, a view laid out at a new size paints again.
+        public SKCanvasView() => SizeChanged += (sender, e) => InvalidateSurface();
+
         public SKSize CanvasSize { get; private set; }
 
         /// <summary>Full path of the last PNG written; null before the first paint.</summary>
