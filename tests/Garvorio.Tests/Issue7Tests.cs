@@ -227,5 +227,26 @@ namespace Garvorio.Tests
             var items = db.Table<InferenceItem>().Where(i => i.InferenceId == inference.Id).ToList();
             Assert.Equal(new[] { "blue", "red" }, items.Select(i => i.Prediction).OrderBy(p => p));
         }
+
+        [Fact]
+        public void OfflineAnInstalledModelStillPredictsOnThePhoneEvenWhenSetToTheServer()
+        {
+            using (var phone = LogIn())
+            {
+                Install(phone, "Colour Classifier");
+                Assert.Contains("toolbar: [1] Use local", phone.Do($"tap {phone.Number("Use remote")}"));
+                phone.Do("back");
+                phone.Do("network none");
+                var screen = Open(phone, "Colour Classifier");
+                Assert.Contains("toolbar: [1] Offline", screen);
+                Assert.DoesNotContain("(disabled)", screen);
+                Gallery(phone, Picture((SKColors.Red, 20, 20, 180, 180)), "red");
+            }
+            Assert.Equal(0, ServerInferences);
+            Assert.Equal("False", (string)Prefs["m1"]);
+            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
+            var inference = db.Table<Inference>().Single(i => i.ModelId == "m1");
+            Assert.Equal(("red", "mv11"), (inference.Prediction, inference.ModelVersionId));
+        }
     }
 }

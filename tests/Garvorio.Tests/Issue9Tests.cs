@@ -13,6 +13,7 @@ using Inference = Garvorio.Models.Inference;
 
 namespace Garvorio.Tests
 {
+    [Collection("in-process app")] // its in-process test sets GARVORIO_API_URL and the shared auth header, as PredictionFrameTests do
     public sealed class Issue9Tests : IDisposable
     {
         readonly Server server = Server.Start(Device.FreePort());

@@ -130,6 +130,7 @@ namespace Garvorio.Controls
 
         private async void ReportWrongPredictionBtn_OnClicked(object sender, EventArgs e)
         {
+            await ViewModel.ReportWrongPrediction();
         }
     }
 }

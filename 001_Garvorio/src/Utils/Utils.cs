@@ -248,7 +248,8 @@ namespace Garvorio.Utils
                 for (var j = i + 1; j < boxCount; j++)
                 {
                     var otherBox = sortedBoxes.ElementAt(j);
-                    if (IntersectionOverUnion(box.Rectangle, otherBox.Rectangle) > threshold)
+                    // A box already cleared is not counted again.
+                    if (boxIndices[j] && IntersectionOverUnion(box.Rectangle, otherBox.Rectangle) > threshold)
                     {
                         boxIndices[j] = false;
                         remainingBoxes--;

@@ -1,0 +1,126 @@
+// Issue 6, job 7: PredictionFrame (no page uses it) on a page as a caller would place it, the app run in this process.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Garvorio.Controls;
+using Garvorio.Services;
+using Garvorio.ViewModels;
+using GarvorioServer;
+using Plugin.Media.Abstractions;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using static System.Environment;
+using Model = Garvorio.Models.Model;
+
+namespace Garvorio.Tests
+{
+    [Collection("in-process app")]
+    public sealed class PredictionFrameTests : IClassFixture<PredictionFrameTests.Phone>
+    {
+        // The platform is process-wide: the app starts once, as the launcher starts it, demo logged in.
+        public sealed class Phone : IDisposable
+        {
+            public readonly Server Server = Server.Start(Device.FreePort());
+            public readonly string Home = Device.NewHome();
+
+            public Phone()
+            {
+                SetEnvironmentVariable("HOME", Home);
+                foreach (var variable in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_DOCUMENTS_DIR", "XDG_PICTURES_DIR" })
+                    SetEnvironmentVariable(variable, null);
+                foreach (var f in new[] { SpecialFolder.LocalApplicationData, SpecialFolder.MyDocuments, SpecialFolder.MyPictures })
+                    GetFolderPath(f, SpecialFolderOption.Create);
+                SetEnvironmentVariable("GARVORIO_API_URL", $"http://127.0.0.1:{Server.Port}/api/v1");
+                Xamarin.Essentials.Preferences.Set("username", "demo");
+                Xamarin.Essentials.Preferences.Set("apikey", "demo-apikey");
+                Xamarin.Essentials.Preferences.Set("userid", "u1");
+                var context = Android.App.Application.Context;
+                UiThread.Current.Invoke(() => { context.StartActivity(new Android.Content.Intent(context, typeof(Garvorio.Droid.SplashActivity))); return 0; });
+                Until(() => TextScreen.Render().Contains("Colour Detector"));
+            }
+
+            public void Dispose() => Server.Stop();
+        }
+
+        readonly Phone phone;
+        public PredictionFrameTests(Phone phone) => this.phone = phone;
+
+        static void Until(Func<bool> done)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(100))
+                Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+
+        // A white 100x100 picture with the rectangles given.
+        string Picture(params (SKColor colour, SKRect rect)[] rects)
+        {
+            using var bitmap = new SKBitmap(100, 100);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                foreach (var (colour, rect) in rects)
+                    canvas.DrawRect(rect, new SKPaint { Color = colour });
+            }
+            var path = Path.Combine(phone.Home, Guid.NewGuid() + ".png");
+            using (var file = File.Create(path))
+                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+            return path;
+        }
+
+        static async Task<ModelDetailViewModel> Open(string id) =>
+            new ModelDetailViewModel((await new RestService().GetAll<Model>("models")).Single(m => m.Id == id));
+
+        // A page holding the frame pushed over the app; the canvas's picture once settled.
+        static SKBitmap Show(ModelDetailViewModel vm)
+        {
+            var frame = UiThread.Current.Invoke(() =>
+            {
+                var made = new PredictionFrame { ViewModel = vm, Detection = vm.Detection, Colors = vm.Colors };
+                Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(new ContentPage { Content = made });
+                return made;
+            });
+            UiThread.Current.WaitSettled();
+            return SKBitmap.Decode(UiThread.Current.Invoke(() => frame.FindByName<SKCanvasView>("canvasView").ImageFile));
+        }
+
+        [Fact]
+        public async Task DrawsEachBoxInItsLabelsColourAndReportsAWrongPrediction()
+        {
+            var vm = await Open("m2");
+            await vm.Detect(new MediaFile(Picture((SKColors.Red, SKRect.Create(10, 10, 30, 30)), (SKColors.Blue, SKRect.Create(60, 55, 30, 30)))), false);
+            var png = Show(vm);
+            var side = Math.Min(png.Width, png.Height);
+            Assert.Equal(2, vm.Detection.Boxes.Count);
+            foreach (var b in vm.Detection.Boxes)
+            {
+                var (r, y) = (b.Rectangle, (int)((b.Rectangle.YMin + b.Rectangle.YMax) / 2 * side));
+                // Left edge in the label's colour, inside white.
+                Assert.Equal(vm.Colors[b.Label].ToSKColor(), png.GetPixel((int)(r.XMin * side), y));
+                Assert.Equal(SKColors.White, png.GetPixel((int)((r.XMin + r.XMax) / 2 * side), y));
+            }
+
+            var wrong = Regex.Match(TextScreen.Render(), @"\[(\d+)\] button This is wrong!").Groups[1].Value;
+            Assert.Null(TextScreen.Execute("tap " + wrong));
+            Until(() => { lock (phone.Server.Data) return phone.Server.Data.Inferences.Single(i => i.Id == vm.Inference.Id).ErrorReported; });
+        }
+
+        [Theory]
+        [InlineData("m1")] // a classifier
+        [InlineData("m2")] // a detector still showing its stored image
+        public async Task OtherwiseShowsTheStoredImage(string model)
+        {
+            var vm = await Open(model);
+            vm.Inference = new Garvorio.Models.Inference { Id = Guid.NewGuid().ToString(), Extension = "png" };
+            var picture = Picture((SKColors.Red, SKRect.Create(0, 0, 50, 100)), (SKColors.Blue, SKRect.Create(50, 0, 50, 100)));
+            await Garvorio.Utils.Utils.SaveFile(vm.Inference.StorageName, File.ReadAllBytes(picture));
+            var png = Show(vm);
+            Assert.Equal((SKColors.Red, SKColors.Blue), (png.GetPixel(png.Width / 4, png.Height / 2), png.GetPixel(png.Width * 3 / 4, png.Height / 2)));
+        }
+    }
+}
