@@ -34,7 +34,7 @@ namespace Xamarin.Forms.Platform.Android
     /// <summary>The phone's main thread: one thread running a queue of work, with its SynchronizationContext.</summary>
     public sealed class UiThread : SynchronizationContext
     {
-        public static UiThread Current { get; } = new UiThread();
+        public static new UiThread Current { get; } = new UiThread();
         readonly BlockingCollection<(Action work, bool quiet)> queue = new BlockingCollection<(Action, bool)>();
         readonly Thread thread;
         long lastBusy = Environment.TickCount64;
