@@ -11,6 +11,9 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using SkiaSharp;
+using SQLite;
+using Xunit;
 
 namespace Garvorio.Tests
 {
@@ -90,6 +93,46 @@ namespace Garvorio.Tests
 
         /// <summary>Waits until a screen printed since the last command (or the last screen waited for) shows text.</summary>
         public string WaitFor(string text, int seconds = 20) => Wait(s => s.StartsWith($"#{sent}\n") && s.Contains(text), $"'{text}'", seconds);
+
+        /// <summary>On the login page: types the user name and password and taps Log In.</summary>
+        public Device LogIn(string username = "demo", string password = "demo123")
+        {
+            WaitFor("page: LoginPage");
+            Do($"type {Number("\"Username\"")} {username}");
+            Do($"type {Number("\"Password\"")} {password}");
+            Do($"tap {Number("button Log In")}");
+            return this;
+        }
+
+        /// <summary>Waits up to 20 s for something the app does outside the screen.</summary>
+        public static void Until(Func<bool> done)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(100))
+                Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+
+        /// <summary>A white PNG picture of the size given with the rectangles drawn on it, saved in folder.</summary>
+        public static string Picture(string folder, int width, int height, params (SKColor colour, SKRect rect)[] rects)
+        {
+            using var bitmap = new SKBitmap(width, height);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                foreach (var (colour, rect) in rects)
+                    canvas.DrawRect(rect, new SKPaint { Color = colour });
+            }
+            var path = Path.Combine(folder, Guid.NewGuid() + ".png");
+            using (var file = File.Create(path))
+                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+            return path;
+        }
+
+        /// <summary>The rows of one table of the app's database in home.</summary>
+        public static List<T> Rows<T>(string home) where T : new()
+        {
+            using var db = new SQLiteConnection(Path.Combine(home, ".local", "share", "garvorio.db3"));
+            return db.Table<T>().ToList();
+        }
 
         /// <summary>The number the screen last printed gives the element whose line shows text.</summary>
         public int Number(string text)

@@ -28,14 +28,6 @@ namespace Garvorio.Tests
 
         bool OnServer(string username) { lock (server.Data) return server.Data.Users.Any(u => u.Username == username); }
 
-        static void LogIn(Device phone, string username, string password)
-        {
-            phone.WaitFor("page: LoginPage");
-            phone.Do($"type {phone.Number("\"Username\"")} {username}");
-            phone.Do($"type {phone.Number("\"Password\"")} {password}");
-            phone.Do($"tap {phone.Number("button Log In")}");
-        }
-
         static void About(Device phone)
         {
             phone.WaitFor("tabs:");
@@ -70,7 +62,7 @@ namespace Garvorio.Tests
         {
             using (var phone = new Device(home, server.Port))
             {
-                LogIn(phone, "Demo", "demo123");
+                phone.LogIn("Demo");
                 Assert.Contains("tabs: 1 Public Models*", phone.WaitFor("tabs:"));
             }
             Assert.Equal(Demo, Stored());
@@ -81,7 +73,7 @@ namespace Garvorio.Tests
         {
             using (var phone = new Device(home, server.Port))
             {
-                LogIn(phone, "demo", "demo123");
+                phone.LogIn();
                 About(phone);
                 phone.Do($"tap {phone.Number("button Log out")}");
                 phone.WaitFor("page: LoginPage");
@@ -96,7 +88,7 @@ namespace Garvorio.Tests
         {
             using (var phone = new Device(home, server.Port))
             {
-                LogIn(phone, "demo", "demo123");
+                phone.LogIn();
                 About(phone);
                 phone.Do($"tap {phone.Number("button Delete Account")}");
                 phone.WaitFor("alert: Delete account");
@@ -104,7 +96,7 @@ namespace Garvorio.Tests
                 phone.WaitFor("page: LoginPage");
                 Assert.False(OnServer("demo"));
                 Assert.Equal(None, Stored());
-                LogIn(phone, "demo", "demo123");
+                phone.LogIn();
                 Assert.Contains("page: LoginPage", phone.WaitFor("Login failed"));
             }
         }
@@ -152,7 +144,7 @@ namespace Garvorio.Tests
         {
             using (var phone = new Device(home, server.Port))
             {
-                LogIn(phone, "demo", "demo123");
+                phone.LogIn();
                 About(phone);
                 phone.Do($"tap {phone.Number("button Delete Account")}");
                 phone.WaitFor("alert: Delete account");

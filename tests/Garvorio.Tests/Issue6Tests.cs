@@ -7,7 +7,6 @@ using System.Threading;
 using GarvorioServer;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
-using SQLite;
 using Xunit;
 
 namespace Garvorio.Tests
@@ -24,11 +23,7 @@ namespace Garvorio.Tests
 
         Device LogIn(string username = "demo", string password = "demo123", string shown = "Colour Detector")
         {
-            var phone = new Device(home, server.Port);
-            phone.WaitFor("page: LoginPage");
-            phone.Do($"type {phone.Number("\"Username\"")} {username}");
-            phone.Do($"type {phone.Number("\"Password\"")} {password}");
-            phone.Do($"tap {phone.Number("button Log In")}");
+            var phone = new Device(home, server.Port).LogIn(username, password);
             phone.WaitFor(shown);
             return phone;
         }
@@ -40,20 +35,8 @@ namespace Garvorio.Tests
         }
 
         // A white picture of the canvas's size (one pixel per view unit) with the squares given as (colour, left, top, size).
-        string Picture(params (SKColor colour, int x, int y, int size)[] squares)
-        {
-            using var bitmap = new SKBitmap(360, 267);
-            using (var canvas = new SKCanvas(bitmap))
-            {
-                canvas.Clear(SKColors.White);
-                foreach (var s in squares)
-                    canvas.DrawRect(SKRect.Create(s.x, s.y, s.size, s.size), new SKPaint { Color = s.colour });
-            }
-            var path = Path.Combine(home, Guid.NewGuid() + ".png");
-            using (var file = File.Create(path))
-                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
-            return path;
-        }
+        string Picture(params (SKColor colour, int x, int y, int size)[] squares) =>
+            Device.Picture(home, 360, 267, squares.Select(s => (s.colour, SKRect.Create(s.x, s.y, s.size, s.size))).ToArray());
 
         static string Gallery(Device phone, string picture, string prediction)
         {
@@ -98,8 +81,7 @@ namespace Garvorio.Tests
                 Assert.Contains("Colour Classifier", screen);
                 Assert.Contains("Fresh Model", screen);
             }
-            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
-            Assert.Equal(new[] { "m1", "m2", "m3", "m4", "m5", "m9" }, db.Table<Models.Model>().ToList().Select(m => m.Id).OrderBy(i => i));
+            Assert.Equal(new[] { "m1", "m2", "m3", "m4", "m5", "m9" }, Device.Rows<Models.Model>(home).Select(m => m.Id).OrderBy(i => i));
         }
 
         [Fact]

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using GarvorioServer;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
-using SQLite;
 using Xunit;
 using Inference = Garvorio.Models.Inference;
 using InferenceItem = Garvorio.Models.InferenceItem;
@@ -24,11 +23,7 @@ namespace Garvorio.Tests
 
         Device LogIn()
         {
-            var phone = new Device(home, server.Port);
-            phone.WaitFor("page: LoginPage");
-            phone.Do($"type {phone.Number("\"Username\"")} demo");
-            phone.Do($"type {phone.Number("\"Password\"")} demo123");
-            phone.Do($"tap {phone.Number("button Log In")}");
+            var phone = new Device(home, server.Port).LogIn();
             phone.WaitFor("Colour Detector");
             return phone;
         }
@@ -54,20 +49,8 @@ namespace Garvorio.Tests
         }
 
         // A 200x200 white picture with the coloured squares given as (colour, left, top, right, bottom).
-        string Picture(params (SKColor colour, int l, int t, int r, int b)[] squares)
-        {
-            using var bitmap = new SKBitmap(200, 200);
-            using (var canvas = new SKCanvas(bitmap))
-            {
-                canvas.Clear(SKColors.White);
-                foreach (var s in squares)
-                    canvas.DrawRect(SKRect.Create(s.l, s.t, s.r - s.l, s.b - s.t), new SKPaint { Color = s.colour });
-            }
-            var path = Path.Combine(home, Guid.NewGuid() + ".png");
-            using (var file = File.Create(path))
-                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
-            return path;
-        }
+        string Picture(params (SKColor colour, int l, int t, int r, int b)[] squares) =>
+            Device.Picture(home, 200, 200, squares.Select(s => (s.colour, new SKRect(s.l, s.t, s.r, s.b))).ToArray());
 
         JObject Prefs => JObject.Parse(File.ReadAllText(Path.Combine(Share, "preferences.json")));
         string[] Files => Directory.GetFiles(Docs).Select(Path.GetFileName).OrderBy(f => f).ToArray();
@@ -178,8 +161,7 @@ namespace Garvorio.Tests
                 Gallery(phone, green, "green");
             }
             Assert.Equal(0, ServerInferences);
-            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
-            var inference = db.Table<Inference>().Single(i => i.ModelId == "m1");
+            var inference = Device.Rows<Inference>(home).Single(i => i.ModelId == "m1");
             Assert.Equal("mv11", inference.ModelVersionId);
             Assert.Equal("u1", inference.UserId);
             Assert.False(string.IsNullOrEmpty(inference.InferenceTime));
@@ -220,11 +202,10 @@ namespace Garvorio.Tests
                 Assert.Equal(SKColors.Red, png.GetPixel((int)(0.4 * png.Width) + 1, (int)(0.225 * png.Height)));
                 Assert.Equal(SKColors.Blue, png.GetPixel((int)(0.95 * png.Width) + 1, (int)(0.75 * png.Height)));
             }
-            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
-            var inference = db.Table<Inference>().Single(i => i.ModelId == "m2");
+            var inference = Device.Rows<Inference>(home).Single(i => i.ModelId == "m2");
             Assert.Equal("red: 1\nblue: 1\n", inference.Prediction);
             Assert.Equal("mv21", inference.ModelVersionId);
-            var items = db.Table<InferenceItem>().Where(i => i.InferenceId == inference.Id).ToList();
+            var items = Device.Rows<InferenceItem>(home).Where(i => i.InferenceId == inference.Id).ToList();
             Assert.Equal(new[] { "blue", "red" }, items.Select(i => i.Prediction).OrderBy(p => p));
         }
 
@@ -244,8 +225,7 @@ namespace Garvorio.Tests
             }
             Assert.Equal(0, ServerInferences);
             Assert.Equal("False", (string)Prefs["m1"]);
-            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
-            var inference = db.Table<Inference>().Single(i => i.ModelId == "m1");
+            var inference = Device.Rows<Inference>(home).Single(i => i.ModelId == "m1");
             Assert.Equal(("red", "mv11"), (inference.Prediction, inference.ModelVersionId));
         }
     }

@@ -3,10 +3,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using GarvorioServer;
 using SkiaSharp;
-using SQLite;
 using Xunit;
 using AppItem = Garvorio.Models.DatasetItem;
 
@@ -21,11 +19,7 @@ namespace Garvorio.Tests
 
         Device Datasets(string user = "demo", string password = "demo123")
         {
-            var phone = new Device(home, server.Port);
-            phone.WaitFor("page: LoginPage");
-            phone.Do($"type {phone.Number("\"Username\"")} {user}");
-            phone.Do($"type {phone.Number("\"Password\"")} {password}");
-            phone.Do($"tap {phone.Number("button Log In")}");
+            var phone = new Device(home, server.Port).LogIn(user, password);
             phone.WaitFor("tabs:");
             phone.Do("tab 4");
             return phone;
@@ -45,12 +39,6 @@ namespace Garvorio.Tests
 
         // The item ids whose pictures the screen shows.
         static string[] Ids(string screen) => Regex.Matches(screen, @"items/(\w+)/download").Select(m => m.Groups[1].Value).ToArray();
-
-        static void Until(Func<bool> done)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(100))
-                Assert.True(DateTime.UtcNow < end, "timed out");
-        }
 
         void Add(Dataset d, params Split[] splits)
         {
@@ -186,17 +174,7 @@ namespace Garvorio.Tests
         public void AddingAPictureStoresItsItemAnnotationAndPictureOnTheServer()
         {
             var share = Path.Combine(home, ".local", "share");
-            var picture = Path.Combine(home, "red.png");
-            using (var bitmap = new SKBitmap(300, 200))
-            {
-                using (var canvas = new SKCanvas(bitmap))
-                {
-                    canvas.Clear(SKColors.White);
-                    canvas.DrawRect(SKRect.Create(100, 50, 100, 100), new SKPaint { Color = SKColors.Red });
-                }
-                using var file = File.Create(picture);
-                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
-            }
+            var picture = Device.Picture(home, 300, 200, (SKColors.Red, SKRect.Create(100, 50, 100, 100)));
             var seed = server.Data.Items.Select(i => i.Id).ToList();
             Item[] Added() { lock (server.Data) return server.Data.Items.Where(i => !seed.Contains(i.Id) && server.Data.Files.ContainsKey("items/" + i.Id)).ToArray(); }
             using (var phone = Datasets())
@@ -212,11 +190,11 @@ namespace Garvorio.Tests
                 phone.Do("photo " + picture);
                 phone.WaitFor("button U+F030\n");
                 phone.Do($"tap {phone.Number("button U+F030")}");
-                Until(() => Added().Length == 1 && !Directory.EnumerateFiles(share, "*.jpg").Any());
+                Device.Until(() => Added().Length == 1 && !Directory.EnumerateFiles(share, "*.jpg").Any());
                 phone.Do($"pick {phone.Number("picker \"\": red")} Unlabelled");
                 phone.Do("photo " + picture);
                 phone.Do($"tap {phone.Number("button U+F030")}");
-                Until(() => Added().Length == 2 && !Directory.EnumerateFiles(share, "*.jpg").Any());
+                Device.Until(() => Added().Length == 2 && !Directory.EnumerateFiles(share, "*.jpg").Any());
             }
             var added = Added();
             lock (server.Data)
@@ -227,8 +205,7 @@ namespace Garvorio.Tests
                 using var uploaded = SKBitmap.Decode(server.Data.Files["items/" + added[0].Id]);
                 Assert.Equal((768, 1024), (uploaded.Width, uploaded.Height));
             }
-            using var db = new SQLiteConnection(Path.Combine(share, "garvorio.db3"));
-            Assert.Equal(added.Select(i => i.Id), db.Table<AppItem>().ToList().Where(i => i.ItemCreated && i.DependentsCreated && i.AssetUploaded && i.SplitId == "s2").Select(i => i.Id).OrderBy(i => i));
+            Assert.Equal(added.Select(i => i.Id), Device.Rows<AppItem>(home).Where(i => i.ItemCreated && i.DependentsCreated && i.AssetUploaded && i.SplitId == "s2").Select(i => i.Id).OrderBy(i => i));
         }
     }
 }

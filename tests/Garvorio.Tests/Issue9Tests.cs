@@ -1,12 +1,11 @@
 // Issue 9: sync of the phone's inferences and dataset items, WiFi only, training requests.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using GarvorioServer;
 using SkiaSharp;
-using SQLite;
 using Xunit;
 using DatasetItem = Garvorio.Models.DatasetItem;
 using Inference = Garvorio.Models.Inference;
@@ -24,29 +23,13 @@ namespace Garvorio.Tests
 
         Device LogIn()
         {
-            var phone = new Device(home, server.Port);
-            phone.WaitFor("page: LoginPage");
-            phone.Do($"type {phone.Number("\"Username\"")} demo");
-            phone.Do($"type {phone.Number("\"Password\"")} demo123");
-            phone.Do($"tap {phone.Number("button Log In")}");
+            var phone = new Device(home, server.Port).LogIn();
             phone.WaitFor("Colour Detector");
             return phone;
         }
 
         // A white picture with a square of the colour given in the middle.
-        string Picture(SKColor colour)
-        {
-            using var bitmap = new SKBitmap(100, 100);
-            using (var canvas = new SKCanvas(bitmap))
-            {
-                canvas.Clear(SKColors.White);
-                canvas.DrawRect(SKRect.Create(20, 20, 60, 60), new SKPaint { Color = colour });
-            }
-            var path = Path.Combine(home, Guid.NewGuid() + ".png");
-            using (var file = File.Create(path))
-                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
-            return path;
-        }
+        string Picture(SKColor colour) => Device.Picture(home, 100, 100, (colour, SKRect.Create(20, 20, 60, 60)));
 
         // Datasets tab, Colour Swatches, Add, label choice K, shutter: the item is stored on the phone.
         void AddItem(Device phone, int label)
@@ -59,24 +42,14 @@ namespace Garvorio.Tests
             phone.Do($"pick {phone.Number("picker")} {label}"); // the first picker: the label
             phone.Do("photo " + Picture(SKColors.Red));
             phone.Do($"tap {phone.Number("U+F030")}");
-            Until(() => Rows<DatasetItem>().Length == 1);
+            Device.Until(() => Rows<DatasetItem>().Count == 1);
         }
 
-        T[] Rows<T>() where T : new()
-        {
-            using var db = new SQLiteConnection(Path.Combine(Share, "garvorio.db3"));
-            return db.Table<T>().ToArray();
-        }
+        List<T> Rows<T>() where T : new() => Device.Rows<T>(home);
 
         string[] Pictures => Directory.GetFiles(Share).Where(f => f.EndsWith(".png") || f.EndsWith(".jpg")).ToArray();
 
         T Held<T>(Func<Store, T> read) { lock (server.Data) return read(server.Data); }
-
-        static void Until(Func<bool> done)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(100))
-                Assert.True(DateTime.UtcNow < end, "timed out");
-        }
 
         [Fact]
         public void StartSyncSendsTheInferenceAndItemThenTheirPicturesOnlyOnWifi()
@@ -105,7 +78,7 @@ namespace Garvorio.Tests
                 lock (server.Data) // holds the server's answers while the screen is read
                     Assert.Contains("button Sync in progress... (disabled)", phone.Do($"tap {phone.Number("Start sync")}"));
                 phone.WaitFor("button Start sync");
-                Until(() => Pictures.Length == 0);
+                Device.Until(() => Pictures.Length == 0);
                 phone.Do($"tap {phone.Number("Start sync")}"); // nothing left to send
             }
             var inf = Assert.Single(Rows<Inference>());
@@ -135,7 +108,7 @@ namespace Garvorio.Tests
                 Assert.Contains("switch off", phone.Do($"toggle {phone.Number("switch on")}"));
                 Assert.Single(Pictures);
                 phone.Do("tab 4"); // the page appears and syncs
-                Until(() => Pictures.Length == 0);
+                Device.Until(() => Pictures.Length == 0);
             }
             var item = Assert.Single(Rows<DatasetItem>());
             Assert.True(item.ItemCreated && item.DependentsCreated && item.AssetUploaded);

@@ -42,7 +42,7 @@ namespace Garvorio.Tests
                 Xamarin.Essentials.Preferences.Set("userid", "u1");
                 var context = Android.App.Application.Context;
                 UiThread.Current.Invoke(() => { context.StartActivity(new Android.Content.Intent(context, typeof(Garvorio.Droid.SplashActivity))); return 0; });
-                Until(() => TextScreen.Render().Contains("Colour Detector"));
+                Device.Until(() => TextScreen.Render().Contains("Colour Detector"));
             }
 
             public void Dispose() => Server.Stop();
@@ -51,27 +51,8 @@ namespace Garvorio.Tests
         readonly Phone phone;
         public PredictionFrameTests(Phone phone) => this.phone = phone;
 
-        static void Until(Func<bool> done)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(100))
-                Assert.True(DateTime.UtcNow < end, "timed out");
-        }
-
         // A white 100x100 picture with the rectangles given.
-        string Picture(params (SKColor colour, SKRect rect)[] rects)
-        {
-            using var bitmap = new SKBitmap(100, 100);
-            using (var canvas = new SKCanvas(bitmap))
-            {
-                canvas.Clear(SKColors.White);
-                foreach (var (colour, rect) in rects)
-                    canvas.DrawRect(rect, new SKPaint { Color = colour });
-            }
-            var path = Path.Combine(phone.Home, Guid.NewGuid() + ".png");
-            using (var file = File.Create(path))
-                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
-            return path;
-        }
+        string Picture(params (SKColor colour, SKRect rect)[] rects) => Device.Picture(phone.Home, 100, 100, rects);
 
         static async Task<ModelDetailViewModel> Open(string id) =>
             new ModelDetailViewModel((await new RestService().GetAll<Model>("models")).Single(m => m.Id == id));
@@ -107,7 +88,7 @@ namespace Garvorio.Tests
 
             var wrong = Regex.Match(TextScreen.Render(), @"\[(\d+)\] button This is wrong!").Groups[1].Value;
             Assert.Null(TextScreen.Execute("tap " + wrong));
-            Until(() => { lock (phone.Server.Data) return phone.Server.Data.Inferences.Single(i => i.Id == vm.Inference.Id).ErrorReported; });
+            Device.Until(() => { lock (phone.Server.Data) return phone.Server.Data.Inferences.Single(i => i.Id == vm.Inference.Id).ErrorReported; });
         }
 
         [Theory]

@@ -14,11 +14,7 @@ namespace Garvorio.Tests
                 var home = Device.NewHome();
                 using (var phone = new Device(home, server.Port))
                 {
-                    phone.WaitFor("page: LoginPage");
-                    phone.Do($"type {phone.Number("\"Username\"")} demo");
-                    phone.Do($"type {phone.Number("\"Password\"")} demo123");
-                    phone.Do($"tap {phone.Number("button Log In")}");
-                    phone.WaitFor("tabs:");
+                    phone.LogIn().WaitFor("tabs:");
                 }
                 using (var phone = new Device(home, server.Port))
                     Assert.Contains("tabs: 1 Public Models* | 2 My Models | 3 Shared with me | 4 Datasets | 5 About", phone.WaitFor("tabs:"));
