@@ -4,7 +4,10 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
+using Garvorio.Models;
 using Garvorio.Services;
+using Garvorio.Views;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Garvorio.Utils;
 
@@ -57,6 +60,24 @@ namespace Garvorio.ViewModels
         }
 
         public Color GarvorioColor => Constants.GARVORIO_COLOR;
+
+        /// <summary>
+        /// Stores the user a login or registration returned and opens the tabs.
+        /// </summary>
+        protected void SignIn(LoginReply loginReply)
+        {
+            //Save user data
+            Preferences.Set(Constants.PREFS_USERNAME, loginReply.Username);
+            // ModelsViewModel reads the username and API key to authenticate requests.
+            Preferences.Set(Constants.PREFS_APIKEY, loginReply.Apikey);
+            Preferences.Set(Constants.PREFS_NAME, loginReply.Name);
+            Preferences.Set(Constants.PREFS_FIRSTNAME, loginReply.Firstname);
+            Preferences.Set(Constants.PREFS_EMAIL, loginReply.Email);
+            // The user id filters "My Models" and tags every local inference.
+            Preferences.Set(Constants.PREFS_USERID, loginReply.Id);
+            // Set new app root
+            Application.Current.MainPage = new GarvoRioTabs();
+        }
         
 
 

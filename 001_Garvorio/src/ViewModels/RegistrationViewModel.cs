@@ -70,17 +70,7 @@ namespace Garvorio.ViewModels
             }
             else
             {
-                //Save user data
-                Preferences.Set(Constants.PREFS_USERNAME, loginReply.Username);
-                // ModelsViewModel reads the username and API key to authenticate requests.
-                Preferences.Set(Constants.PREFS_APIKEY, loginReply.Apikey);
-                Preferences.Set(Constants.PREFS_NAME, loginReply.Name);
-                Preferences.Set(Constants.PREFS_FIRSTNAME, loginReply.Firstname);
-                Preferences.Set(Constants.PREFS_EMAIL, loginReply.Email);
-                // The user id filters "My Models" and tags every local inference.
-                Preferences.Set(Constants.PREFS_USERID, loginReply.Id);
-                // Set new app root
-                Application.Current.MainPage = new GarvoRioTabs();
+                SignIn(loginReply);
             }
 
             ActivityIndicatorVisible = false;
