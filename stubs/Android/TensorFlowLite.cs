@@ -1,8 +1,9 @@
 // Stand-in for Xamarin.TensorFlow.Lite (no served package runs TensorFlow Lite here). Its model file is a JSON
 // text, {"input":[1,3,224,224],"outputs":1} (classifier, NCHW) or {"input":[1,416,416,3],"outputs":3} (detector),
 // and its outputs are computed from the input: label i stands for colour channel i (0 red, 1 green, 2 blue).
-// A classifier scores label i with the mean of channel i; a detector writes one YOLO prediction into output 0
-// (the 13x13 head) for the bounding box of the pixels that each channel clearly dominates.
+// A classifier scores label i with a softmax over the channels' means, as a model ending in a softmax does; a
+// detector writes one YOLO prediction into output 0 (the 13x13 head) for the bounding box of the pixels that
+// each channel clearly dominates.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,13 +70,15 @@ namespace Xamarin.TensorFlow.Lite
 
         static void Classify(float[] rgb, float[] scores)
         {
-            int pixels = rgb.Length / 3;
-            for (int c = 0; c < 3 && c < scores.Length; c++)
+            int pixels = rgb.Length / 3, channels = System.Math.Min(3, scores.Length);
+            var exp = new double[channels];
+            for (int c = 0; c < channels; c++)
             {
                 double sum = 0;
                 for (int i = 0; i < pixels; i++) sum += rgb[i * 3 + c];
-                scores[c] = (float)(sum / pixels);
+                exp[c] = System.Math.Exp(sum / pixels);
             }
+            for (int c = 0; c < channels; c++) scores[c] = (float)(exp[c] / exp.Sum());
         }
 
         // rgb holds the width x height picture row by row (values in [0, 1]); head is [1][rows][columns][3 * (5 + labels)].

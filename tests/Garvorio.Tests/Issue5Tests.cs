@@ -80,7 +80,13 @@ namespace Garvorio.Tests
             }
             Assert.Equal(None, Stored());
             using (var phone = new Device(home, server.Port))
+            {
                 Assert.DoesNotContain("tabs:", phone.WaitFor("page: LoginPage"));
+                // The next user, at once: her own lists, not the ones stored for demo.
+                phone.LogIn("alice", "alice123").WaitFor("tabs:");
+                phone.Do("tab 3");
+                Assert.DoesNotContain("Alice's Shared Detector", phone.WaitFor("no one has shared a model with you"));
+            }
         }
 
         [Fact]

@@ -28,6 +28,19 @@ namespace Garvorio.Tests
             return phone;
         }
 
+        // The app started again on the same phone, still logged in; the installed classifier set to the server.
+        Device Restart()
+        {
+            using (var phone = LogIn())
+            {
+                Install(phone, "Colour Classifier");
+                Assert.Contains("toolbar: [1] Use local", phone.Do($"tap {phone.Number("Use remote")}"));
+            }
+            var again = new Device(home, server.Port);
+            again.WaitFor("Colour Detector");
+            return again;
+        }
+
         static string Open(Device phone, string model)
         {
             phone.Do($"tap {phone.Number(model)}");
@@ -176,6 +189,7 @@ namespace Garvorio.Tests
             else
             {
                 Assert.Equal("green", inference.Prediction);
+                Assert.InRange(inference.Confidence, 0.5, 1); // a share, as the server's
                 var saved = Assert.Single(pictures);
                 Assert.Equal(inference.StorageName, Path.GetFileName(saved));
                 var gallery = Directory.GetFiles(Path.Combine(home, "Pictures")).Single();
@@ -210,13 +224,22 @@ namespace Garvorio.Tests
         }
 
         [Fact]
+        public void AfterARestartTheSwitchToThePhonePredictsWithTheInstalledModel()
+        {
+            using (var phone = Restart())
+            {
+                Open(phone, "Colour Classifier");
+                Assert.Contains("toolbar: [1] Use remote", phone.Do($"tap {phone.Number("U+F0C2")}"));
+                Gallery(phone, Picture((SKColors.Red, 20, 20, 180, 180)), "red");
+            }
+            Assert.Equal(0, ServerInferences);
+        }
+
+        [Fact]
         public void OfflineAnInstalledModelStillPredictsOnThePhoneEvenWhenSetToTheServer()
         {
-            using (var phone = LogIn())
+            using (var phone = Restart())
             {
-                Install(phone, "Colour Classifier");
-                Assert.Contains("toolbar: [1] Use local", phone.Do($"tap {phone.Number("Use remote")}"));
-                phone.Do("back");
                 phone.Do("network none");
                 var screen = Open(phone, "Colour Classifier");
                 Assert.Contains("toolbar: [1] Offline", screen);

@@ -71,7 +71,7 @@ namespace Garvorio.Tests
         }
 
         [Fact]
-        public async Task DrawsEachBoxInItsLabelsColourAndReportsAWrongPrediction()
+        public async Task DrawsEachBoxInItsLabelsColour()
         {
             var vm = await Open("m2");
             await vm.Detect(new MediaFile(Picture((SKColors.Red, SKRect.Create(10, 10, 30, 30)), (SKColors.Blue, SKRect.Create(60, 55, 30, 30)))), false);
@@ -85,8 +85,29 @@ namespace Garvorio.Tests
                 Assert.Equal(vm.Colors[b.Label].ToSKColor(), png.GetPixel((int)(r.XMin * side), y));
                 Assert.Equal(SKColors.White, png.GetPixel((int)((r.XMin + r.XMax) / 2 * side), y));
             }
+        }
 
-            var wrong = Regex.Match(TextScreen.Render(), @"\[(\d+)\] button This is wrong!").Groups[1].Value;
+        [Fact]
+        public async Task ShowsAClassificationAndItsReportButtonOnceThereIsAPrediction()
+        {
+            var vm = await Open("m1");
+            vm.Inference = new Garvorio.Models.Inference { Id = Guid.NewGuid().ToString(), Extension = "png" };
+            var red = Picture((SKColors.Red, SKRect.Create(0, 0, 100, 100)));
+            await Garvorio.Utils.Utils.SaveFile(vm.Inference.StorageName, File.ReadAllBytes(red));
+            Show(vm);
+            Assert.DoesNotContain("This is wrong!", TextScreen.Render());
+
+            await UiThread.Current.Invoke(async () =>
+            {
+                await vm.Infer(new MediaFile(red), false);
+                vm.ActionBtnVisible = true; // as ModelDetailPage does once Infer returns
+            });
+            UiThread.Current.WaitSettled();
+            var screen = TextScreen.Render();
+            Assert.Matches(@"(?m)^\s*red$", screen);
+            Assert.Matches($@"(?m)^\s*{Regex.Escape(vm.Confidence)}$", screen);
+
+            var wrong = Regex.Match(screen, @"\[(\d+)\] button This is wrong!").Groups[1].Value;
             Assert.Null(TextScreen.Execute("tap " + wrong));
             Device.Until(() => { lock (phone.Server.Data) return phone.Server.Data.Inferences.Single(i => i.Id == vm.Inference.Id).ErrorReported; });
         }

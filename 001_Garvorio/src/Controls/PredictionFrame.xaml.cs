@@ -15,7 +15,16 @@ namespace Garvorio.Controls
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PredictionFrame : Xamarin.Forms.PancakeView.PancakeView
     {
-        public ModelDetailViewModel ViewModel { get; set; }
+        ModelDetailViewModel viewModel;
+        public ModelDetailViewModel ViewModel
+        {
+            get { return viewModel; }
+            set
+            {
+                viewModel = value;
+                OnPropertyChanged();
+            }
+        }
         public Detection Detection { get; set; }
         public Dictionary<string, Color> Colors { get; set; }
 

@@ -142,7 +142,7 @@ namespace Garvorio.ViewModels
         }
 
         /// <summary>
-        /// Clears the stored credentials and profile keys, then replaces the whole main page so no
+        /// Clears the stored credentials, profile keys and last list refresh, then replaces the whole main page so no
         /// tab keeps a back stack into signed-in pages.
         /// </summary>
         void Logout()
@@ -154,6 +154,7 @@ namespace Garvorio.ViewModels
             Preferences.Remove("email");
             Preferences.Remove("firstname");
             Preferences.Remove("name");
+            Preferences.Remove(Constants.PREFS_LAST_SYNC_TIME);
 
             Application.Current.MainPage = new LoginPage();
         }

@@ -261,9 +261,9 @@ namespace Garvorio.ViewModels
 
             if (IsClassification || IsDetection)
             {
-                // With local inference selected, the downloaded model is loaded into the
-                // prediction service before any photo is taken.
-                if (UseLocal)
+                // An installed model is loaded into the prediction service before any photo is
+                // taken, so a switch to local or an offline prediction finds it.
+                if (Model.IsInstalled(Model.InstalledVersionId))
                     _predictionService.InitDownloadedModel(Model);
             }
             // The page starts by showing the stored image; Detect switches to drawn boxes.
