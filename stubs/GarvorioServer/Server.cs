@@ -1,6 +1,5 @@
 // Stand-in for the GarvoRio API server (not reachable here): an HttpListener on 127.0.0.1 serving, under /api/v1,
 // the calls the app makes (RestService, ModelsDataStore, SyncService, the image URLs), on the data in Store.
-using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -23,9 +22,9 @@ namespace GarvorioServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static Server Start(int port, string seedFile = null)
+        public static Server Start(int port)
         {
-            seedFile ??= Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "seed.json");
+            var seedFile = Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "seed.json");
             var server = new Server { Port = port, Data = JsonConvert.DeserializeObject<Store>(File.ReadAllText(seedFile)) };
             server.DrawPictures();
             server._listener = new HttpListener();
@@ -162,8 +161,6 @@ namespace GarvorioServer
 
             if (Is("DELETE", "users/*"))
             {
-                if (a[0] != me.Id)
-                    return Err(403, "only your own account");
                 Data.Users.Remove(me);
                 return Json(new JObject { ["id"] = me.Id });
             }
@@ -200,23 +197,17 @@ namespace GarvorioServer
                 var m = FindModel(a[0]);
                 if (m == null)
                     return Err(404, "no such model");
-                if (!m.CanInference)
-                    return Err(400, "the model does not run online");
                 var (file, fileName) = Multipart(req, body);
                 if (file == null)
                     return Err(400, "multipart file needed");
-                var timer = Stopwatch.StartNew();
                 using var bmp = SKBitmap.Decode(file);
-                if (bmp == null)
-                    return Err(400, "not a picture");
                 var inf = new Inference
                 {
                     Id = Data.NewId("inf"), Name = Path.GetFileNameWithoutExtension(fileName), Extension = Path.GetExtension(fileName).TrimStart('.'),
                     UserId = me.Id, ModelId = m.Id, ModelVersionId = m.ActiveVersionId, ApplicationId = m.ApplicationId,
-                    PrivacyEnabled = m.PrivacyEnabled, InferenceHost = "garvorio-server-stand-in"
+                    PrivacyEnabled = m.PrivacyEnabled
                 };
                 if (m.Kind == "object_detection") Detect(m, bmp, inf); else Classify(m, bmp, inf);
-                inf.InferenceTime = timer.Elapsed.ToString();
                 Data.Inferences.Add(inf);
                 if (!m.PrivacyEnabled)
                     Data.Files[$"inferences/{inf.Id}"] = file;
@@ -270,14 +261,12 @@ namespace GarvorioServer
             if (Is("POST", "datasets"))
             {
                 var d = In().ToObject<Dataset>();
-                if (string.IsNullOrWhiteSpace(d.Name))
-                    return Err(400, "a dataset needs a name");
                 d.Id = Data.NewId("d");
                 d.UserId = me.Id;
                 d.SharedWith = new();
                 d.ContentType ??= "images";
                 d.HasLogo = false;
-                d.Versions = new() { new DatasetVersion { Id = Data.NewId("v"), Name = "Version 1", UserId = me.Id, DatasetId = d.Id } };
+                d.Versions = new() { new DatasetVersion { Id = Data.NewId("v"), Name = "Version 1" } };
                 Data.Datasets.Add(d);
                 return Json(DatasetOut(d, me));
             }
@@ -292,13 +281,12 @@ namespace GarvorioServer
                 var v = d?.Versions.FirstOrDefault(x => x.Id == s[3]);
                 if (v == null)
                     return Err(404, "no such dataset version");
-                var canWrite = d.UserId == me.Id || d.SharedWith.Contains(me.Id);
                 Item FindItem(string id) => Data.Items.FirstOrDefault(i => i.Id == id && i.VersionId == v.Id);
                 if (Is("GET", "datasets/*/versions/*/items"))
                 {
                     var q = req.QueryString;
-                    int pageSize = int.TryParse(q["pageSize"], out var ps) && ps > 0 ? ps : 20;
-                    int page = int.TryParse(q["pageCount"], out var pc) ? pc : FirstPage;
+                    int pageSize = int.Parse(q["pageSize"]);
+                    int page = int.Parse(q["pageCount"]);
                     string splitId = q["splitId"], labelId = q["labelId"];
                     bool Annotated(Annotation x, Item i) => x.ItemId == i.Id && (string.IsNullOrEmpty(splitId) || x.SplitId == splitId);
                     var items = Data.Items.Where(i => i.VersionId == v.Id && (string.IsNullOrEmpty(splitId) || i.SplitIds.Contains(splitId)));
@@ -306,16 +294,13 @@ namespace GarvorioServer
                         items = items.Where(i => !Data.Annotations.Any(x => Annotated(x, i)));
                     else if (!string.IsNullOrEmpty(labelId))
                         items = items.Where(i => Data.Annotations.Any(x => Annotated(x, i) && x.LabelId == labelId));
-                    return Json(new JArray(items.Skip(Math.Max(0, page - FirstPage) * pageSize).Take(pageSize).Select(i => ItemOut(i, v))));
+                    return Json(new JArray(items.Skip(page * pageSize).Take(pageSize).Select(i => ItemOut(i, v))));
                 }
-                if (!canWrite && req.HttpMethod == "POST")
-                    return Err(403, "the dataset is not yours");
                 if (Is("POST", "datasets/*/versions/*/items"))
                 {
                     var j = In();
                     var item = j.ToObject<Item>();
                     item.Id = Data.NewId("i");
-                    item.UserId = me.Id;
                     item.DatasetId = d.Id;
                     item.VersionId = v.Id;
                     item.SplitIds = (j["splits"] as JArray ?? new JArray()).Select(x => (string)x["id"]).Where(id => v.Splits.Any(x => x.Id == id)).Distinct().ToList();
@@ -325,8 +310,6 @@ namespace GarvorioServer
                 if (Is("POST", "datasets/*/versions/*/annotations"))
                 {
                     var ann = In().ToObject<Annotation>();
-                    if (FindItem(ann.ItemId) == null || !v.Labels.Any(l => l.Id == ann.LabelId))
-                        return Err(400, "unknown item or label");
                     ann.Id = Data.NewId("a");
                     Data.Annotations.Add(ann);
                     return Json(ann);
@@ -362,9 +345,6 @@ namespace GarvorioServer
             }
             return Err(404, "not found");
         }
-
-        /// <summary>Number of the first page of items (pageCount).</summary>
-        public const int FirstPage = 0;
 
         static JObject LoginReply(User u)
         {
@@ -446,8 +426,6 @@ namespace GarvorioServer
             return -1;
         }
 
-        static string LabelOf(Model m, int channel) => channel < m.Labels.Count ? m.Labels[channel] : new[] { "red", "green", "blue" }[channel];
-
         /// <summary>Label of the colour channel with the highest mean; confidence is its share of the sum of the means.</summary>
         static void Classify(Model m, SKBitmap bmp, Inference inf)
         {
@@ -457,9 +435,8 @@ namespace GarvorioServer
                 sums[0] += p.Red; sums[1] += p.Green; sums[2] += p.Blue;
             }
             int best = Array.IndexOf(sums, sums.Max());
-            inf.Prediction = LabelOf(m, best);
+            inf.Prediction = m.Labels[best];
             inf.Confidence = sums.Sum() > 0 ? (float)(sums[best] / sums.Sum()) : 1f / 3;
-            inf.Result = new JObject(Enumerable.Range(0, 3).Select(c => new JProperty(LabelOf(m, c), sums.Sum() > 0 ? sums[c] / sums.Sum() : 1.0 / 3))).ToString(Formatting.None);
         }
 
         /// <summary>One box per colour channel that clearly dominates some pixels (that channel over 128, the other two
@@ -486,28 +463,23 @@ namespace GarvorioServer
                 }
             var boxes = new JArray();
             var counts = new JArray();
-            var prediction = "";
             for (int c = 0; c < 3; c++)
             {
                 var found = count[c] > 0 && count[c] >= w * h / 1000;
-                var label = LabelOf(m, c);
+                var label = m.Labels[c];
                 counts.Add(new JObject { ["Label"] = label, ["Total"] = found ? 1 : 0 });
                 if (!found)
                     continue;
-                prediction += $"{label}: 1\n";
                 double x0 = (double)box[c][0] / w, y0 = (double)box[c][1] / h, x1 = (double)(box[c][2] + 1) / w, y1 = (double)(box[c][3] + 1) / h;
                 boxes.Add(new JObject
                 {
                     ["ClassIndex"] = c, ["Label"] = label, ["Score"] = 1.0,
                     ["coordinates"] = new JObject
                     {
-                        ["x_min"] = x0, ["y_min"] = y0, ["x_max"] = x1, ["y_max"] = y1,
-                        ["CenterX"] = (x0 + x1) / 2, ["CenterY"] = (y0 + y1) / 2, ["Width"] = x1 - x0, ["Height"] = y1 - y0
+                        ["x_min"] = x0, ["y_min"] = y0, ["x_max"] = x1, ["y_max"] = y1
                     }
                 });
-                inf.InferenceItems.Add(new InferenceItem { Id = inf.Id + "-" + c, Prediction = label, Confidence = 1.0, InferenceId = inf.Id, Coordinates = $"{x0} {y0} {x1} {y1}" });
             }
-            inf.Prediction = prediction;
             inf.Confidence = boxes.Count > 0 ? 1f : 0f;
             inf.Result = new JObject { ["Kind"] = m.Kind, ["Count"] = counts, ["Boxes"] = boxes }.ToString(Formatting.None);
         }

@@ -15,7 +15,7 @@ namespace GarvorioServer
         [JsonProperty("training_requests")] public List<TrainingRequest> TrainingRequests { get; set; } = new();
         /// <summary>Pictures and logos by key: models/{id}/logo, datasets/{id}/logo, items/{id}, inferences/{id}.</summary>
         [JsonIgnore] public Dictionary<string, byte[]> Files { get; set; } = new();
-        [JsonProperty("next_id")] public int NextId { get; set; } = 1000;
+        int NextId = 1000;
 
         public string NewId(string prefix) => prefix + (++NextId);
     }
@@ -59,7 +59,6 @@ namespace GarvorioServer
     {
         [JsonProperty("id")] public string Id { get; set; }
         [JsonProperty("name")] public string Name { get; set; }
-        [JsonProperty("description")] public string Description { get; set; }
         public string Extension { get; set; }
         [JsonProperty("user_id")] public string UserId { get; set; }
         [JsonProperty("privacy_enabled")] public bool PrivacyEnabled { get; set; }
@@ -68,8 +67,6 @@ namespace GarvorioServer
         [JsonProperty("model_id")] public string ModelId { get; set; }
         [JsonProperty("model_version_id")] public string ModelVersionId { get; set; }
         [JsonProperty("error_reported")] public bool ErrorReported { get; set; }
-        [JsonProperty("inference_host")] public string InferenceHost { get; set; }
-        [JsonProperty("inference_time")] public string InferenceTime { get; set; }
         [JsonProperty("application_id")] public string ApplicationId { get; set; }
         [JsonProperty("result")] public string Result { get; set; }
         [JsonProperty("inference_items")] public List<InferenceItem> InferenceItems { get; set; } = new();
@@ -101,9 +98,6 @@ namespace GarvorioServer
     {
         [JsonProperty("id")] public string Id { get; set; }
         [JsonProperty("name")] public string Name { get; set; }
-        [JsonProperty("description")] public string Description { get; set; }
-        public string UserId { get; set; }
-        public string DatasetId { get; set; }
         public List<Label> Labels { get; set; } = new();
         public List<Split> Splits { get; set; } = new();
         [JsonProperty("default_split")] public string DefaultSplit { get; set; }
@@ -113,9 +107,6 @@ namespace GarvorioServer
     {
         [JsonProperty("id")] public string Id { get; set; }
         [JsonProperty("name")] public string Name { get; set; }
-        [JsonProperty("description")] public string Description { get; set; }
-        public string UserID { get; set; }
-        public string VersionId { get; set; }
         public string Color { get; set; }
     }
 
@@ -123,20 +114,13 @@ namespace GarvorioServer
     {
         [JsonProperty("id")] public string Id { get; set; }
         [JsonProperty("name")] public string Name { get; set; }
-        [JsonProperty("description")] public string Description { get; set; }
-        [JsonProperty("user_id")] public string UserId { get; set; }
-        [JsonProperty("version_id")] public string VersionId { get; set; }
     }
 
     public class Item
     {
         [JsonProperty("id")] public string Id { get; set; }
         [JsonProperty("name")] public string Name { get; set; }
-        [JsonProperty("description")] public string Description { get; set; }
         public string Extension { get; set; }
-        [JsonProperty("text")] public string Text { get; set; }
-        [JsonProperty("user_id")] public string UserId { get; set; }
-        [JsonProperty("privacy_enabled")] public bool PrivacyEnabled { get; set; }
         [JsonProperty("dataset_id")] public string DatasetId { get; set; }
         [JsonProperty("version_id")] public string VersionId { get; set; }
         /// <summary>Sent as "splits" (the split objects).</summary>
