@@ -1,12 +1,8 @@
-using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 using Garvorio.Services;
 using Garvorio.Models;
-using Garvorio.Utils;
-using Garvorio.Views;
 
 namespace Garvorio.ViewModels
 {

@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Garvorio.Services;
 using Garvorio.Models;
 using Garvorio.Views;
-using Garvorio.Utils;
 
 namespace Garvorio.ViewModels
 {
