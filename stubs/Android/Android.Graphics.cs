@@ -8,7 +8,7 @@ namespace Android.Graphics
 {
     public sealed class Bitmap : IDisposable
     {
-        public enum CompressFormat { Jpeg, Png }
+        public enum CompressFormat { Png }
 
         SKBitmap _bitmap;
         internal Bitmap(SKBitmap bitmap) => _bitmap = bitmap;
@@ -38,7 +38,7 @@ namespace Android.Graphics
             new Bitmap(src._bitmap.Resize(new SKImageInfo(dstWidth, dstHeight), filter ? SKFilterQuality.Medium : SKFilterQuality.None));
 
         public bool Compress(CompressFormat format, int quality, Stream stream) =>
-            _bitmap.Encode(stream, format == CompressFormat.Png ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, quality);
+            _bitmap.Encode(stream, SKEncodedImageFormat.Png, quality);
 
         // Colours as ARGB ints (not premultiplied), row by row: pixel (x + c, y + r) goes to pixels[offset + r * stride + c].
         public void GetPixels(int[] pixels, int offset, int stride, int x, int y, int width, int height)

@@ -53,8 +53,6 @@ namespace Xamarin.TensorFlow.Lite
         public void RunForMultipleInputsOutputs(Java.Lang.Object[] inputs, IDictionary<Integer, Java.Lang.Object> outputs)
         {
             var floats = ((ByteBuffer)inputs[0]).ReadFloats();
-            if (floats.Length != _input.Aggregate(1, (a, b) => a * b))
-                throw new ArgumentException($"Cannot copy to a TensorFlowLite tensor with {_input.Aggregate(4, (a, b) => a * b)} bytes from a Java Buffer with {floats.Length * 4} bytes.");
             foreach (var output in outputs.Values) Clear(output.Array);
             var first = outputs.First(o => o.Key.Value == 0).Value.Array;
             if (first is float[][] scores) Classify(floats, scores[0]);

@@ -93,11 +93,6 @@ namespace Xamarin.Forms.Platform.Android
                         return "button is disabled";
                     ((IButtonController)button).SendClicked();
                     return null;
-                case "tap" when target is ImageButton imageButton:
-                    if (!imageButton.IsEnabled)
-                        return "button is disabled";
-                    ((IButtonController)imageButton).SendClicked();
-                    return null;
                 case "tap" when target is ToolbarItem item:
                     if (!item.IsEnabled)
                         return "toolbar item is disabled";
@@ -190,7 +185,6 @@ namespace Xamarin.Forms.Platform.Android
         {
             public View List;
             public object Value;
-            public int Index;
         }
 
         static string Select(Item item)
@@ -201,13 +195,7 @@ namespace Xamarin.Forms.Platform.Android
                     carousel.CurrentItem = item.Value;
                     return null;
                 case SelectableItemsView selectable when selectable.SelectionMode != SelectionMode.None:
-                    if (selectable.SelectionMode == SelectionMode.Multiple)
-                        selectable.SelectedItems.Add(item.Value);
-                    else
-                        selectable.SelectedItem = item.Value;
-                    return null;
-                case ListView listView:
-                    listView.NotifyRowTapped(item.Index, null);
+                    selectable.SelectedItem = item.Value;
                     return null;
             }
             return "this list cannot be selected";
@@ -230,8 +218,6 @@ namespace Xamarin.Forms.Platform.Android
             var items = chain.SelectMany(p => p.ToolbarItems).ToList();
             if (items.Count > 0)
                 text.AppendLine("toolbar: " + string.Join("  ", items.Select(i => $"{Number(i)} {i.Text ?? Source(i.IconImageSource)}{(i.IsEnabled ? "" : " (disabled)")}")));
-            if (page.IsBusy)
-                text.AppendLine("busy");
             Print(page, text, "");
             switch (Window.Dialogs.LastOrDefault())
             {
@@ -294,9 +280,6 @@ namespace Xamarin.Forms.Platform.Android
                 case Button button:
                     text.AppendLine(Line($"{Number(button)} button {string.Join(" ", new[] { button.Text, Source(button.ImageSource) }.Where(t => !string.IsNullOrEmpty(t)))}"));
                     return;
-                case ImageButton imageButton:
-                    text.AppendLine(Line($"{Number(imageButton)} image button {Source(imageButton.Source)}"));
-                    return;
                 case Switch toggle:
                     text.AppendLine(Line($"{Number(toggle)} switch {(toggle.IsToggled ? "on" : "off")}"));
                     return;
@@ -349,13 +332,8 @@ namespace Xamarin.Forms.Platform.Android
             var values = source?.Cast<object>().ToList() ?? new List<object>();
             if (values.Count == 0)
             {
-                if (list is ItemsView itemsView)
-                {
-                    if (itemsView.EmptyView is View empty)
-                        Print(empty, text, indent);
-                    else if (itemsView.EmptyView != null)
-                        text.AppendLine(indent + itemsView.EmptyView);
-                }
+                if (list is ItemsView itemsView && itemsView.EmptyView is View empty)
+                    Print(empty, text, indent);
                 return;
             }
             var template = list is ItemsView v ? v.ItemTemplate : ((ListView)list).ItemTemplate;
@@ -364,27 +342,17 @@ namespace Xamarin.Forms.Platform.Android
             {
                 var content = new StringBuilder();
                 var start = numbered.Count;
-                if (template == null)
-                    content.AppendLine(values[i]?.ToString());
-                else
+                var made = template.CreateContent();
+                var view = made is ViewCell cell ? cell.View : made as Element;
+                if (view != null)
                 {
-                    var made = (template is DataTemplateSelector selector ? selector.SelectTemplate(values[i], list) : template).CreateContent();
-                    var view = made is ViewCell cell ? cell.View : made as Element;
-                    if (made is TextCell textCell)
-                    {
-                        textCell.BindingContext = values[i];
-                        content.AppendLine(textCell.Text).AppendLine(textCell.Detail);
-                    }
-                    else if (view != null)
-                    {
-                        view.BindingContext = values[i];
-                        Print(view, content, "");
-                    }
+                    view.BindingContext = values[i];
+                    Print(view, content, "");
                 }
                 numbered.RemoveRange(start, numbered.Count - start);
                 var parts = content.ToString().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0);
                 var mark = values[i] != null && values[i] == current ? " (current)" : "";
-                text.AppendLine($"{indent}{Number(new Item { List = list, Value = values[i], Index = i })} item{mark}: {string.Join(" | ", parts)}");
+                text.AppendLine($"{indent}{Number(new Item { List = list, Value = values[i] })} item{mark}: {string.Join(" | ", parts)}");
             }
         }
 

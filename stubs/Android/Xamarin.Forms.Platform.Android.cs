@@ -301,8 +301,7 @@ namespace Xamarin.Forms.Platform.Android
         // Android's text sizes in dp.
         public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
         {
-            NamedSize.Micro => 10, NamedSize.Small => 14, NamedSize.Medium => 17, NamedSize.Large => 22,
-            NamedSize.Body => 16, NamedSize.Caption => 12, NamedSize.Header => 96, NamedSize.Title => 24, NamedSize.Subtitle => 16,
+            NamedSize.Small => 14, NamedSize.Medium => 17, NamedSize.Large => 22,
             _ => 14,
         };
 
@@ -401,20 +400,9 @@ namespace Xamarin.Forms.Platform.Android
         public override double ScalingFactor => 3;
     }
 
-    /// <summary>The system styles that Device.Styles names, as Android's text appearances.</summary>
+    /// <summary>The system resources: none, as the app uses none of the system styles that Device.Styles names.</summary>
     sealed class SystemResources : ISystemResourcesProvider
     {
-        public IResourceDictionary GetSystemResources()
-        {
-            var resources = new ResourceDictionary();
-            void Add(string key, double size) => resources[key] = new Style(typeof(Label)) { Setters = { new Setter { Property = Label.FontSizeProperty, Value = size } } };
-            Add(Device.Styles.TitleStyleKey, 24);
-            Add(Device.Styles.SubtitleStyleKey, 16);
-            Add(Device.Styles.BodyStyleKey, 14);
-            Add(Device.Styles.CaptionStyleKey, 12);
-            Add(Device.Styles.ListItemTextStyleKey, 16);
-            Add(Device.Styles.ListItemDetailTextStyleKey, 14);
-            return resources;
-        }
+        public IResourceDictionary GetSystemResources() => new ResourceDictionary();
     }
 }

@@ -6,8 +6,6 @@ namespace Xamarin.Essentials
 {
     public static class Launcher
     {
-        public static Task OpenAsync(string uri) => OpenAsync(new Uri(uri));
-
         public static Task OpenAsync(Uri uri)
         {
             Console.WriteLine($"Launcher: {uri.AbsoluteUri}");
