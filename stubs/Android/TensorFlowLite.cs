@@ -24,12 +24,7 @@ namespace Xamarin.TensorFlow.Lite
     {
         public sealed class Options : Java.Lang.Object
         {
-            internal int Threads = -1;
-            public Options SetNumThreads(int numThreads)
-            {
-                Threads = numThreads;
-                return this;
-            }
+            public Options SetNumThreads(int numThreads) => this;
         }
 
         // The anchor that the app's YOLO decoder pairs with head 0, slot 0 (nine-anchor table, row 0).

@@ -342,13 +342,12 @@ namespace Xamarin.Forms.Platform.Android
                 case Button button:
                     size = new Size(Math.Min(maxWidth, Math.Max(88, TextWidth(button.Text) + 32)), Math.Max(48, lineHeight + 16));
                     break;
-                case Entry _: case Editor _: case Picker _: case SearchBar _: case DatePicker _: case TimePicker _:
+                case Entry _: case Picker _:
                     size = new Size(Math.Min(maxWidth, 200), Math.Max(48, lineHeight + 16));
                     break;
                 case Switch _: size = new Size(51, 31); break;
                 case Slider _: size = new Size(maxWidth, 32); break;
-                case ActivityIndicator _: case ImageButton _: size = new Size(48, 48); break;
-                case ProgressBar _: size = new Size(maxWidth, 4); break;
+                case ActivityIndicator _: size = new Size(48, 48); break;
                 default: size = new Size(Math.Min(maxWidth, 100), 100); break;
             }
             return new SizeRequest(size, new Size(Math.Min(size.Width, 40), Math.Min(size.Height, 40)));
