@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using SkiaSharp;
@@ -104,6 +105,61 @@ namespace Garvorio.Tests
             return this;
         }
 
+        /// <summary>Starts the app on a device whose storage is home, logs in and waits until the screen shows text.</summary>
+        public static Device LoggedIn(string home, int serverPort, string shows = "Colour Detector", string username = "demo", string password = "demo123")
+        {
+            var phone = new Device(home, serverPort).LogIn(username, password);
+            phone.WaitFor(shows);
+            return phone;
+        }
+
+        /// <summary>Taps the model on the list shown and returns its page.</summary>
+        public string OpenModel(string model)
+        {
+            Do($"tap {Number(model)}");
+            return WaitFor("page: ModelDetailPage");
+        }
+
+        /// <summary>Opens the model's page, taps Install and waits until the model is on the phone.</summary>
+        public void Install(string model)
+        {
+            OpenModel(model);
+            Do($"tap {Number("Install")}");
+            WaitFor("Use remote");
+        }
+
+        /// <summary>Selects the dataset on the list shown and returns its page once it shows text.</summary>
+        public string OpenDataset(string dataset, string shows)
+        {
+            Do($"select {Number(dataset)}");
+            return WaitFor(shows);
+        }
+
+        /// <summary>On a model's page: takes the picture from the gallery and returns the screen once it shows the prediction.</summary>
+        public string Gallery(string picture, string prediction)
+        {
+            Do("photo " + picture);
+            Do($"tap {Number("button Gallery")}");
+            return WaitFor("Prediction:  " + prediction);
+        }
+
+        /// <summary>The app's data folder in home (database, preferences, pictures kept for sync).</summary>
+        public static string Share(string home) => Path.Combine(home, ".local", "share");
+
+        /// <summary>The app's Documents folder in home (installed models).</summary>
+        public static string Documents(string home) => Path.Combine(home, "Documents");
+
+        /// <summary>The app's preferences stored in home; none before the app stores one.</summary>
+        public static Dictionary<string, string> Preferences(string home)
+        {
+            var file = Path.Combine(Share(home), "preferences.json");
+            return File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new Dictionary<string, string>();
+        }
+
+        /// <summary>The six login preferences stored in home, comma-separated (empty where absent).</summary>
+        public static string StoredLogin(string home) =>
+            string.Join(",", new[] { "username", "apikey", "name", "firstname", "email", "userid" }.Select(k => Preferences(home).GetValueOrDefault(k)));
+
         /// <summary>Waits up to 20 s for something the app does outside the screen.</summary>
         public static void Until(Func<bool> done)
         {
@@ -130,7 +186,7 @@ namespace Garvorio.Tests
         /// <summary>The rows of one table of the app's database in home.</summary>
         public static List<T> Rows<T>(string home) where T : new()
         {
-            using var db = new SQLiteConnection(Path.Combine(home, ".local", "share", "garvorio.db3"));
+            using var db = new SQLiteConnection(Path.Combine(Share(home), "garvorio.db3"));
             return db.Table<T>().ToList();
         }
 

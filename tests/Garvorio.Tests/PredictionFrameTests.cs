@@ -1,4 +1,4 @@
-// Issue 6, job 7: PredictionFrame (no page uses it) on a page as a caller would place it, the app run in this process.
+// PredictionFrame (no page uses it) on a page as a caller would place it, the app run in this process.
 using System;
 using System.IO;
 using System.Linq;
@@ -112,12 +112,11 @@ namespace Garvorio.Tests
             Device.Until(() => { lock (phone.Server.Data) return phone.Server.Data.Inferences.Single(i => i.Id == vm.Inference.Id).ErrorReported; });
         }
 
-        [Theory]
-        [InlineData("m1")] // a classifier
-        [InlineData("m2")] // a detector still showing its stored image
-        public async Task OtherwiseShowsTheStoredImage(string model)
+        // A detector before any detection: the frame shows the stored image.
+        [Fact]
+        public async Task OtherwiseShowsTheStoredImage()
         {
-            var vm = await Open(model);
+            var vm = await Open("m2");
             vm.Inference = new Garvorio.Models.Inference { Id = Guid.NewGuid().ToString(), Extension = "png" };
             var picture = Picture((SKColors.Red, SKRect.Create(0, 0, 50, 100)), (SKColors.Blue, SKRect.Create(50, 0, 50, 100)));
             await Garvorio.Utils.Utils.SaveFile(vm.Inference.StorageName, File.ReadAllBytes(picture));

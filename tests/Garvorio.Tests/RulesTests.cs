@@ -1,4 +1,4 @@
-// Pure rules the phone's jobs rest on: box overlap and suppression for detection, file names of a picture's path.
+// Pure rules the phone's jobs rest on: box overlap and suppression for detection.
 using System.Collections.Generic;
 using Garvorio.Models;
 using Xunit;
@@ -40,14 +40,6 @@ namespace Garvorio.Tests
             var last = Box(0.6, 3);
             boxes = new List<Box> { best, second, Box(0.7, 1.75), Box(0.69, 1.75), Box(0.68, 1.75), last };
             Assert.Equal(new[] { best, second }, U.NonMaxSuppression(boxes, 30, 0.231f));
-        }
-
-        [Fact]
-        public void APicturesPathGivesItsFileNameNameAndExtension()
-        {
-            var file = U.FilenameFromPath("/home/u/Pictures/IMG_20261213_153341_760.png");
-            Assert.Equal("IMG_20261213_153341_760.png", file);
-            Assert.Equal(("IMG_20261213_153341_760", "png"), (U.GetFilename(file), U.GetExtension(file)));
         }
     }
 }

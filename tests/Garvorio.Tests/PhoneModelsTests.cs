@@ -1,10 +1,10 @@
-// Issue 7: install a model on the phone, update it, switch phone/server, classify and detect on the phone.
+// Install a model on the phone, update it, switch phone/server, classify and detect on the phone.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using GarvorioServer;
-using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using Xunit;
 using Inference = Garvorio.Models.Inference;
@@ -12,28 +12,19 @@ using InferenceItem = Garvorio.Models.InferenceItem;
 
 namespace Garvorio.Tests
 {
-    public sealed class Issue7Tests : IDisposable
+    public sealed class PhoneModelsTests : IDisposable
     {
         readonly Server server = Server.Start(Device.FreePort());
         readonly string home = Device.NewHome();
-        string Docs => Path.Combine(home, "Documents");
-        string Share => Path.Combine(home, ".local", "share");
 
         public void Dispose() => server.Stop();
-
-        Device LogIn()
-        {
-            var phone = new Device(home, server.Port).LogIn();
-            phone.WaitFor("Colour Detector");
-            return phone;
-        }
 
         // The app started again on the same phone, still logged in; the installed classifier set to the server.
         Device Restart()
         {
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
-                Install(phone, "Colour Classifier");
+                phone.Install("Colour Classifier");
                 Assert.Contains("toolbar: [1] Use local", phone.Do($"tap {phone.Number("Use remote")}"));
             }
             var again = new Device(home, server.Port);
@@ -41,87 +32,67 @@ namespace Garvorio.Tests
             return again;
         }
 
-        static string Open(Device phone, string model)
-        {
-            phone.Do($"tap {phone.Number(model)}");
-            return phone.WaitFor("page: ModelDetailPage");
-        }
-
-        static string Install(Device phone, string model)
-        {
-            Open(phone, model);
-            phone.Do($"tap {phone.Number("Install")}");
-            return phone.WaitFor("Use remote");
-        }
-
-        static string Gallery(Device phone, string picture, string prediction)
-        {
-            phone.Do("photo " + picture);
-            phone.Do($"tap {phone.Number("button Gallery")}");
-            return phone.WaitFor("Prediction:  " + prediction);
-        }
-
         // A 200x200 white picture with the coloured squares given as (colour, left, top, right, bottom).
         string Picture(params (SKColor colour, int l, int t, int r, int b)[] squares) =>
             Device.Picture(home, 200, 200, squares.Select(s => (s.colour, new SKRect(s.l, s.t, s.r, s.b))).ToArray());
 
-        JObject Prefs => JObject.Parse(File.ReadAllText(Path.Combine(Share, "preferences.json")));
-        string[] Files => Directory.GetFiles(Docs).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+        Dictionary<string, string> Prefs => Device.Preferences(home);
+        string[] Files => Directory.GetFiles(Device.Documents(home)).Select(Path.GetFileName).OrderBy(f => f).ToArray();
         int ServerInferences { get { lock (server.Data) return server.Data.Inferences.Count; } }
 
         [Fact]
         public void InstallDownloadsTheActiveVersionAndSwitchesToThePhone()
         {
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
-                Assert.Contains("toolbar: [1] Install", Open(phone, "Colour Classifier"));
+                Assert.Contains("toolbar: [1] Install", phone.OpenModel("Colour Classifier"));
                 phone.Do($"tap {phone.Number("Install")}");
                 var screen = phone.WaitFor("toolbar: [1] Use remote");
                 Assert.Contains("button U+F3CD", screen); // MobileAlt
             }
             Assert.Equal(new[] { "mv11.tflite", "mv11.txt" }, Files);
-            Assert.Equal("mv11", (string)Prefs["m1-installed"]);
-            Assert.Equal("True", (string)Prefs["m1"]);
+            Assert.Equal("mv11", Prefs["m1-installed"]);
+            Assert.Equal("True", Prefs["m1"]);
         }
 
         [Fact]
         public void InstallOnMobileDataAsksFirstAndNoLeavesItUninstalled()
         {
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
                 phone.Do("network cellular");
-                Open(phone, "Colour Detector");
+                phone.OpenModel("Colour Detector");
                 phone.Do($"tap {phone.Number("Install")}");
                 phone.WaitFor("alert: No wifi");
                 Assert.Contains("toolbar: [1] Install", phone.Do("answer No"));
                 Assert.Empty(Files);
-                Assert.Null(Prefs["m2-installed"]);
+                Assert.DoesNotContain("m2-installed", Prefs.Keys);
                 phone.Do($"tap {phone.Number("U+F019")}"); // the download button
                 phone.WaitFor("alert: No wifi");
                 phone.Do("answer Yes");
                 phone.WaitFor("toolbar: [1] Use remote");
             }
             Assert.Equal(new[] { "mv21.names", "mv21.tflite" }, Files);
-            Assert.Equal("mv21", (string)Prefs["m2-installed"]);
+            Assert.Equal("mv21", Prefs["m2-installed"]);
         }
 
         [Fact]
         public void UpdateDownloadsTheNewActiveVersionAndRemovesTheOldOne()
         {
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
-                Install(phone, "Colour Classifier");
+                phone.Install("Colour Classifier");
                 lock (server.Data)
                     server.Data.Models.Single(m => m.Id == "m1").ActiveVersionId = "mv12";
                 phone.Do("back");
                 phone.Do("refresh");
-                Assert.Contains("toolbar: [1] Update  [2] Use remote", Open(phone, "Colour Classifier"));
+                Assert.Contains("toolbar: [1] Update  [2] Use remote", phone.OpenModel("Colour Classifier"));
                 phone.Do($"tap {phone.Number("Update")}");
                 phone.WaitFor("toolbar: [1] Use remote");
-                Gallery(phone, Picture((SKColors.Blue, 20, 20, 180, 180)), "blue");
+                phone.Gallery(Picture((SKColors.Blue, 20, 20, 180, 180)), "blue");
             }
             Assert.Equal(new[] { "mv12.tflite", "mv12.txt" }, Files);
-            Assert.Equal("mv12", (string)Prefs["m1-installed"]);
+            Assert.Equal("mv12", Prefs["m1-installed"]);
             Assert.Equal(0, ServerInferences);
         }
 
@@ -129,19 +100,19 @@ namespace Garvorio.Tests
         public void SwitchTogglesPhoneAndServerClearsTheResultAndIsRememberedPerModel()
         {
             var red = Picture((SKColors.Red, 20, 20, 180, 180));
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
-                Install(phone, "Colour Detector");
+                phone.Install("Colour Detector");
                 phone.Do("back");
-                Install(phone, "Colour Classifier");
-                Gallery(phone, red, "red");
+                phone.Install("Colour Classifier");
+                phone.Gallery(red, "red");
                 Assert.Equal(0, ServerInferences);
 
                 var screen = phone.Do($"tap {phone.Number("Use remote")}");
                 Assert.Contains("toolbar: [1] Use local", screen);
                 Assert.Contains("button U+F0C2", screen); // Cloud
                 Assert.DoesNotContain("Prediction:  red", screen);
-                Gallery(phone, red, "red");
+                phone.Gallery(red, "red");
                 Assert.Equal(1, ServerInferences);
 
                 screen = phone.Do($"tap {phone.Number("U+F0C2")}");
@@ -150,11 +121,11 @@ namespace Garvorio.Tests
                 Assert.Contains("toolbar: [1] Use local", phone.Do($"tap {phone.Number("U+F3CD")}"));
 
                 phone.Do("back");
-                screen = Open(phone, "Colour Detector");
+                screen = phone.OpenModel("Colour Detector");
                 Assert.Contains("toolbar: [1] Use remote", screen);
                 Assert.Contains("button U+F3CD", screen);
                 phone.Do("back");
-                screen = Open(phone, "Colour Classifier");
+                screen = phone.OpenModel("Colour Classifier");
                 Assert.Contains("toolbar: [1] Use local", screen);
                 Assert.Contains("button U+F0C2", screen);
             }
@@ -168,17 +139,17 @@ namespace Garvorio.Tests
             lock (server.Data)
                 server.Data.Models.Single(m => m.Id == "m1").PrivacyEnabled = privacy;
             var green = Picture((SKColors.Lime, 20, 20, 180, 180));
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
-                Install(phone, "Colour Classifier");
-                Gallery(phone, green, "green");
+                phone.Install("Colour Classifier");
+                phone.Gallery(green, "green");
             }
             Assert.Equal(0, ServerInferences);
             var inference = Device.Rows<Inference>(home).Single(i => i.ModelId == "m1");
             Assert.Equal("mv11", inference.ModelVersionId);
             Assert.Equal("u1", inference.UserId);
             Assert.False(string.IsNullOrEmpty(inference.InferenceTime));
-            var pictures = Directory.GetFiles(Share, "*.png");
+            var pictures = Directory.GetFiles(Device.Share(home), "*.png");
             if (privacy)
             {
                 Assert.True(inference.PrivacyEnabled);
@@ -203,10 +174,10 @@ namespace Garvorio.Tests
         {
             var picture = Picture((SKColors.Red, 10, 10, 80, 80), (SKColors.Blue, 120, 110, 190, 190));
             string canvas;
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
-                Install(phone, "Colour Detector");
-                var screen = Gallery(phone, picture, "red: 1 / blue: 1 /");
+                phone.Install("Colour Detector");
+                var screen = phone.Gallery(picture, "red: 1 / blue: 1 /");
                 canvas = Regex.Match(screen, @"canvas (\S+\.png)").Groups[1].Value;
             }
             Assert.Equal(0, ServerInferences);
@@ -228,9 +199,9 @@ namespace Garvorio.Tests
         {
             using (var phone = Restart())
             {
-                Open(phone, "Colour Classifier");
+                phone.OpenModel("Colour Classifier");
                 Assert.Contains("toolbar: [1] Use remote", phone.Do($"tap {phone.Number("U+F0C2")}"));
-                Gallery(phone, Picture((SKColors.Red, 20, 20, 180, 180)), "red");
+                phone.Gallery(Picture((SKColors.Red, 20, 20, 180, 180)), "red");
             }
             Assert.Equal(0, ServerInferences);
         }
@@ -241,13 +212,13 @@ namespace Garvorio.Tests
             using (var phone = Restart())
             {
                 phone.Do("network none");
-                var screen = Open(phone, "Colour Classifier");
+                var screen = phone.OpenModel("Colour Classifier");
                 Assert.Contains("toolbar: [1] Offline", screen);
                 Assert.DoesNotContain("(disabled)", screen);
-                Gallery(phone, Picture((SKColors.Red, 20, 20, 180, 180)), "red");
+                phone.Gallery(Picture((SKColors.Red, 20, 20, 180, 180)), "red");
             }
             Assert.Equal(0, ServerInferences);
-            Assert.Equal("False", (string)Prefs["m1"]);
+            Assert.Equal("False", Prefs["m1"]);
             var inference = Device.Rows<Inference>(home).Single(i => i.ModelId == "m1");
             Assert.Equal(("red", "mv11"), (inference.Prediction, inference.ModelVersionId));
         }

@@ -1,4 +1,4 @@
-// Issue 9: sync of the phone's inferences and dataset items, WiFi only, training requests.
+// Sync of the phone's inferences and dataset items, WiFi only, training requests.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,20 +13,12 @@ using Inference = Garvorio.Models.Inference;
 namespace Garvorio.Tests
 {
     [Collection("in-process app")] // its in-process test sets GARVORIO_API_URL and the shared auth header, as PredictionFrameTests do
-    public sealed class Issue9Tests : IDisposable
+    public sealed class SyncTests : IDisposable
     {
         readonly Server server = Server.Start(Device.FreePort());
         readonly string home = Device.NewHome();
-        string Share => Path.Combine(home, ".local", "share");
 
         public void Dispose() => server.Stop();
-
-        Device LogIn()
-        {
-            var phone = new Device(home, server.Port).LogIn();
-            phone.WaitFor("Colour Detector");
-            return phone;
-        }
 
         // A white picture with a square of the colour given in the middle.
         string Picture(SKColor colour) => Device.Picture(home, 100, 100, (colour, SKRect.Create(20, 20, 60, 60)));
@@ -35,8 +27,7 @@ namespace Garvorio.Tests
         void AddItem(Device phone, int label)
         {
             phone.Do("tab 4");
-            phone.Do($"tap {phone.Number("Colour Swatches")}");
-            phone.WaitFor("page: DatasetDetailPage");
+            phone.OpenDataset("Colour Swatches", "page: DatasetDetailPage");
             phone.Do($"tap {phone.Number("Add")}");
             phone.WaitFor("page: AddDatasetItemPage");
             phone.Do($"pick {phone.Number("picker")} {label}"); // the first picker: the label
@@ -47,7 +38,7 @@ namespace Garvorio.Tests
 
         List<T> Rows<T>() where T : new() => Device.Rows<T>(home);
 
-        string[] Pictures => Directory.GetFiles(Share).Where(f => f.EndsWith(".png") || f.EndsWith(".jpg")).ToArray();
+        string[] Pictures => Directory.GetFiles(Device.Share(home)).Where(f => f.EndsWith(".png") || f.EndsWith(".jpg")).ToArray();
 
         T Held<T>(Func<Store, T> read) { lock (server.Data) return read(server.Data); }
 
@@ -56,16 +47,11 @@ namespace Garvorio.Tests
         {
             var inferences = Held(d => d.Inferences.Count);
             var items = Held(d => d.Items.Count);
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
-                phone.Do($"tap {phone.Number("Colour Classifier")}");
-                phone.WaitFor("toolbar: [1] Install");
-                phone.Do($"tap {phone.Number("Install")}");
-                phone.WaitFor("Use remote");
+                phone.Install("Colour Classifier");
                 phone.Do("network cellular");
-                phone.Do("photo " + Picture(SKColors.Red));
-                phone.Do($"tap {phone.Number("button Gallery")}");
-                phone.WaitFor("Prediction:  red");
+                phone.Gallery(Picture(SKColors.Red), "red");
                 AddItem(phone, 2);
                 var about = phone.Do("tab 5");
                 Assert.Contains("switch on", about); // a fresh install requires WiFi, as SyncService does
@@ -100,7 +86,7 @@ namespace Garvorio.Tests
         [Fact]
         public void WithTheSwitchOffPagesSyncAsTheyAppearOnCellular()
         {
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
                 phone.Do("network cellular");
                 AddItem(phone, 1); // unlabelled, kept on the phone: WiFi is required
@@ -112,7 +98,7 @@ namespace Garvorio.Tests
             }
             var item = Assert.Single(Rows<DatasetItem>());
             Assert.True(item.ItemCreated && item.DependentsCreated && item.AssetUploaded);
-            Assert.Contains("\"wifi_only\": \"False\"", File.ReadAllText(Path.Combine(Share, "preferences.json")));
+            Assert.Equal("False", Device.Preferences(home)["wifi_only"]);
             lock (server.Data)
             {
                 Assert.Contains(server.Data.Items, i => i.Id == item.Id);

@@ -1,30 +1,19 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text.Json;
 using GarvorioServer;
 using Xunit;
 
 namespace Garvorio.Tests
 {
-    /// <summary>Issue 5: register, log in, log out, delete account, theme (start is StartTest).</summary>
-    public sealed class Issue5Tests : IDisposable
+    /// <summary>Register, login errors, log out, delete account, theme (start and login are StartTest).</summary>
+    public sealed class AccountTests : IDisposable
     {
         readonly Server server = Server.Start(Device.FreePort());
         readonly string home = Device.NewHome();
 
         public void Dispose() => server.Stop();
 
-        string PrefsFile => Path.Combine(home, ".local/share/preferences.json");
-
-        Dictionary<string, string> Prefs() =>
-            File.Exists(PrefsFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(PrefsFile)) : new Dictionary<string, string>();
-
         const string Demo = "demo,demo-apikey,Demo User,Demo,demo@example.com,u1", None = ",,,,,";
-
-        /// <summary>The six login preferences, comma-separated (empty where absent).</summary>
-        string Stored() => string.Join(",", new[] { "username", "apikey", "name", "firstname", "email", "userid" }.Select(k => Prefs().GetValueOrDefault(k)));
 
         bool OnServer(string username) { lock (server.Data) return server.Data.Users.Any(u => u.Username == username); }
 
@@ -52,20 +41,9 @@ namespace Garvorio.Tests
             lock (server.Data)
             {
                 var bob = server.Data.Users.Single(u => u.Username == "bob");
-                var prefs = Prefs();
+                var prefs = Device.Preferences(home);
                 Assert.Equal(("bob", "bob@example.com", bob.Id, bob.Apikey), (prefs["username"], prefs["email"], prefs["userid"], prefs["apikey"]));
             }
-        }
-
-        [Fact]
-        public void LogInStoresTheSixPreferences()
-        {
-            using (var phone = new Device(home, server.Port))
-            {
-                phone.LogIn("Demo");
-                Assert.Contains("tabs: 1 Public Models*", phone.WaitFor("tabs:"));
-            }
-            Assert.Equal(Demo, Stored());
         }
 
         [Fact]
@@ -78,7 +56,7 @@ namespace Garvorio.Tests
                 phone.Do($"tap {phone.Number("button Log out")}");
                 phone.WaitFor("page: LoginPage");
             }
-            Assert.Equal(None, Stored());
+            Assert.Equal(None, Device.StoredLogin(home));
             using (var phone = new Device(home, server.Port))
             {
                 Assert.DoesNotContain("tabs:", phone.WaitFor("page: LoginPage"));
@@ -101,7 +79,7 @@ namespace Garvorio.Tests
                 phone.Do("answer Yes");
                 phone.WaitFor("page: LoginPage");
                 Assert.False(OnServer("demo"));
-                Assert.Equal(None, Stored());
+                Assert.Equal(None, Device.StoredLogin(home));
                 phone.LogIn();
                 Assert.Contains("page: LoginPage", phone.WaitFor("Login failed"));
             }
@@ -142,7 +120,7 @@ namespace Garvorio.Tests
             }
             lock (server.Data)
                 Assert.Equal(new[] { "demo", "alice" }, server.Data.Users.Select(u => u.Username));
-            Assert.Equal(None, Stored());
+            Assert.Equal(None, Device.StoredLogin(home));
         }
 
         [Fact]
@@ -156,7 +134,7 @@ namespace Garvorio.Tests
                 phone.WaitFor("alert: Delete account");
                 Assert.Contains("page: AboutPage", phone.Do("answer No"));
                 Assert.True(OnServer("demo"));
-                Assert.Equal(Demo, Stored());
+                Assert.Equal(Demo, Device.StoredLogin(home));
 
                 // The server refuses (the key was revoked): the app stays logged in.
                 lock (server.Data)
@@ -165,7 +143,7 @@ namespace Garvorio.Tests
                 phone.WaitFor("alert: Delete account");
                 Assert.Contains("page: AboutPage", phone.Do("answer Yes"));
                 Assert.True(OnServer("demo"));
-                Assert.Equal(Demo, Stored());
+                Assert.Equal(Demo, Device.StoredLogin(home));
             }
             using (var phone = new Device(home, server.Port))
                 phone.WaitFor("tabs:");

@@ -1,56 +1,29 @@
-// Issue 6: model lists, model migration, the model page, classification and detection on the server, actions on a prediction.
+// Model lists, model migration, the model page, classification and detection on the server, actions on a prediction.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using GarvorioServer;
-using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using Xunit;
 
 namespace Garvorio.Tests
 {
-    public sealed class Issue6Tests : IDisposable
+    public sealed class ModelsTests : IDisposable
     {
         readonly Server server = Server.Start(Device.FreePort());
         readonly string home = Device.NewHome();
-        string Docs => Path.Combine(home, "Documents");
-        string Share => Path.Combine(home, ".local", "share");
         string Logo(string id) => $"image http://127.0.0.1:{server.Port}/api/v1/models/{id}/download/logo";
 
         public void Dispose() => server.Stop();
-
-        Device LogIn(string username = "demo", string password = "demo123", string shown = "Colour Detector")
-        {
-            var phone = new Device(home, server.Port).LogIn(username, password);
-            phone.WaitFor(shown);
-            return phone;
-        }
-
-        static string Open(Device phone, string model)
-        {
-            phone.Do($"tap {phone.Number(model)}");
-            return phone.WaitFor("page: ModelDetailPage");
-        }
 
         // A white picture of the canvas's size (one pixel per view unit) with the squares given as (colour, left, top, size).
         string Picture(params (SKColor colour, int x, int y, int size)[] squares) =>
             Device.Picture(home, 360, 267, squares.Select(s => (s.colour, SKRect.Create(s.x, s.y, s.size, s.size))).ToArray());
 
-        static string Gallery(Device phone, string picture, string prediction)
-        {
-            phone.Do("photo " + picture);
-            phone.Do($"tap {phone.Number("button Gallery")}");
-            return phone.WaitFor("Prediction:  " + prediction);
-        }
-
-        JObject Prefs => JObject.Parse(File.ReadAllText(Path.Combine(Share, "preferences.json")));
-
         [Fact]
         public void ListsShowTheServersModelsPerTabRefreshAddsNewOnesAndOfflineKeepsThem()
         {
-            using (var phone = LogIn())
+            using (var phone = Device.LoggedIn(home, server.Port))
             {
                 var screen = phone.Screen;
                 Assert.Contains($"{Logo("m1")} | Colour Classifier | Tells whether a picture is mostly red, green or blue.", screen);
@@ -92,7 +65,7 @@ namespace Garvorio.Tests
                 server.Data.Users.Add(new User { Id = "u7", Username = "eve", Password = "eve123", Apikey = "eve-apikey", Name = "Eve", Firstname = "Eve" });
                 server.Data.Models.ForEach(m => m.Public = false);
             }
-            using var phone = LogIn("eve", "eve123", "There are no public models at the moment.");
+            using var phone = Device.LoggedIn(home, server.Port, "There are no public models at the moment.", "eve", "eve123");
             phone.Do("tab 2");
             phone.WaitFor("You don't seem to have any models of your own yet.");
             phone.Do("tab 3");
@@ -102,41 +75,43 @@ namespace Garvorio.Tests
         [Fact]
         public void MigrationMovesModelFilesNamedByIdToTheActiveVersionOnceAndInstallsThem()
         {
+            var docs = Device.Documents(home);
             // First run: the models reach the database after the first appearance, so nothing is migrated yet.
-            using (LogIn()) { }
-            Assert.Null(Prefs["models_migrated"]);
+            using (Device.LoggedIn(home, server.Port)) { }
+            Assert.DoesNotContain("models_migrated", Device.Preferences(home).Keys);
             foreach (var (name, text) in new[] { ("m1.tflite", "{\"input\":[1,3,224,224],\"outputs\":1}"), ("m1.txt", "red\ngreen\nblue\n"),
                 ("m2.tflite", "{\"input\":[1,320,320,3],\"outputs\":3}"), ("m2.txt", "red\ngreen\nblue\n") })
-                File.WriteAllText(Path.Combine(Docs, name), text);
+                File.WriteAllText(Path.Combine(docs, name), text);
             using (var phone = new Device(home, server.Port))
             {
                 phone.WaitFor("Colour Detector");
-                Assert.Equal(new[] { "mv11.tflite", "mv11.txt", "mv21.names", "mv21.tflite" }, Directory.GetFiles(Docs).Select(Path.GetFileName).OrderBy(f => f));
-                Assert.Equal("red\ngreen\nblue\n", File.ReadAllText(Path.Combine(Docs, "mv21.names")));
-                Assert.Equal(("True", "mv11", "mv21"), ((string)Prefs["models_migrated"], (string)Prefs["m1-installed"], (string)Prefs["m2-installed"]));
+                Assert.Equal(new[] { "mv11.tflite", "mv11.txt", "mv21.names", "mv21.tflite" }, Directory.GetFiles(docs).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Equal("red\ngreen\nblue\n", File.ReadAllText(Path.Combine(docs, "mv21.names")));
+                var prefs = Device.Preferences(home);
+                Assert.Equal(("True", "mv11", "mv21"), (prefs["models_migrated"], prefs["m1-installed"], prefs["m2-installed"]));
                 // Installed: the page offers the phone and the server, not installing.
-                var page = Open(phone, "Colour Classifier");
+                var page = phone.OpenModel("Colour Classifier");
                 Assert.Contains("toolbar: [1] Use local", page);
                 Assert.Contains("button U+F0C2", page);
                 Assert.DoesNotContain("U+F019", page);
             }
             // Once migrated, files named by id stay as they are.
-            File.WriteAllText(Path.Combine(Docs, "m1.txt"), "old");
+            File.WriteAllText(Path.Combine(docs, "m1.txt"), "old");
             using (var phone = new Device(home, server.Port))
                 phone.WaitFor("Colour Detector");
-            Assert.True(File.Exists(Path.Combine(Docs, "m1.txt")));
+            Assert.True(File.Exists(Path.Combine(docs, "m1.txt")));
         }
 
         [Fact]
         public void ModelPageShowsNameDescriptionAndTheButtonsForItsState()
         {
-            using var phone = LogIn();
-            var page = Open(phone, "Colour Classifier");
+            using var phone = Device.LoggedIn(home, server.Port);
+            var page = phone.OpenModel("Colour Classifier");
             foreach (var line in new[] { "toolbar: [1] Install", Logo("m1"), "Colour Classifier", "Tells whether a picture is mostly red, green or blue.", "] button Camera", "] button Gallery", "] button U+F019" })
                 Assert.Contains(line, page);
             Assert.DoesNotContain("U+F0C2", page);
             phone.Do("back");
-            page = Open(phone, "Online Colour Classifier");
+            page = phone.OpenModel("Online Colour Classifier");
             Assert.Contains("toolbar: [1] Online only", page);
             Assert.Contains("] button U+F0C2", page);
             Assert.DoesNotContain("U+F019", page);
@@ -147,15 +122,15 @@ namespace Garvorio.Tests
         [Fact]
         public void OfflineTheModelPageDisablesPredictionsOfModelsNotInstalled()
         {
-            using var phone = LogIn();
+            using var phone = Device.LoggedIn(home, server.Port);
             phone.Do("network none");
-            var page = Open(phone, "Colour Classifier");
+            var page = phone.OpenModel("Colour Classifier");
             Assert.Contains("toolbar: [1] Offline", page);
             Assert.Contains("button Gallery (disabled)", page);
             Assert.Contains("alert: No connection - Go online to use and/or install the model", phone.Do("tap 1"));
             phone.Do("answer OK");
             phone.Do("back");
-            page = Open(phone, "Online Colour Classifier");
+            page = phone.OpenModel("Online Colour Classifier");
             Assert.Contains("toolbar: [1] Connection needed", page);
             Assert.Contains("button Gallery (disabled)", page);
         }
@@ -163,9 +138,9 @@ namespace Garvorio.Tests
         [Fact]
         public void GalleryClassifiesOnTheServer()
         {
-            using var phone = LogIn();
-            Open(phone, "Colour Classifier");
-            var screen = Gallery(phone, Picture((SKColors.Red, 40, 30, 280)), "red");
+            using var phone = Device.LoggedIn(home, server.Port);
+            phone.OpenModel("Colour Classifier");
+            var screen = phone.Gallery(Picture((SKColors.Red, 40, 30, 280)), "red");
             var inf = ServerInference();
             Assert.Equal(("m1", "u1", "red"), (inf.ModelId, inf.UserId, inf.Prediction));
             Assert.Contains($"Confidence:  {inf.Confidence}", screen);
@@ -181,9 +156,9 @@ namespace Garvorio.Tests
             if (!greenInConfig)
                 lock (server.Data)
                     server.Data.Models.Single(m => m.Id == "m2").Config = "{\"Colors\":{\"red\":\"#FF0000\"}}";
-            using var phone = LogIn();
-            Open(phone, "Colour Detector");
-            var screen = Gallery(phone, Picture((SKColors.Red, 40, 60, 80), (new SKColor(0, 255, 0), 220, 120, 80)), "red: 1");
+            using var phone = Device.LoggedIn(home, server.Port);
+            phone.OpenModel("Colour Detector");
+            var screen = phone.Gallery(Picture((SKColors.Red, 40, 60, 80), (new SKColor(0, 255, 0), 220, 120, 80)), "red: 1");
             Assert.Contains("green: 1", screen);
             Assert.Contains("] button Action", screen);
             var png = screen.Split('\n').Single(l => l.StartsWith("canvas ")).Substring(7).Trim();
@@ -198,9 +173,9 @@ namespace Garvorio.Tests
         [Fact]
         public void ActionsOpenGoogleAndWikipediaShowTheCustomAlertAndReportAWrongPrediction()
         {
-            using var phone = LogIn();
-            Open(phone, "Colour Classifier");
-            Gallery(phone, Picture((SKColors.Red, 40, 30, 280)), "red");
+            using var phone = Device.LoggedIn(home, server.Port);
+            phone.OpenModel("Colour Classifier");
+            phone.Gallery(Picture((SKColors.Red, 40, 30, 280)), "red");
             string Act(string answer)
             {
                 Assert.Contains("action sheet: GarvoRio Action", phone.Do($"tap {phone.Number("button Action")}"));
@@ -215,11 +190,7 @@ namespace Garvorio.Tests
             var inf = ServerInference();
             Assert.False(inf.ErrorReported);
             Act("Report wrong prediction");
-            var watch = Stopwatch.StartNew();
-            while (!Reported() && watch.Elapsed.TotalSeconds < 10)
-                Thread.Sleep(100);
-            Assert.True(Reported());
-            bool Reported() { lock (server.Data) return inf.ErrorReported; }
+            Device.Until(() => { lock (server.Data) return inf.ErrorReported; });
         }
 
         GarvorioServer.Inference ServerInference() { lock (server.Data) return server.Data.Inferences.Single(); }

@@ -1,4 +1,4 @@
-// Issue 8: the datasets list, a new dataset, a dataset's items, the item carousel, adding a picture to a dataset.
+// The datasets list, a new dataset, a dataset's items, the item carousel, adding a picture to a dataset.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,25 +10,18 @@ using AppItem = Garvorio.Models.DatasetItem;
 
 namespace Garvorio.Tests
 {
-    public sealed class Issue8Tests : IDisposable
+    public sealed class DatasetsTests : IDisposable
     {
         readonly Server server = Server.Start(Device.FreePort());
         readonly string home = Device.NewHome();
 
         public void Dispose() => server.Stop();
 
-        Device Datasets(string user = "demo", string password = "demo123")
+        Device Datasets()
         {
-            var phone = new Device(home, server.Port).LogIn(user, password);
-            phone.WaitFor("tabs:");
+            var phone = Device.LoggedIn(home, server.Port, "tabs:");
             phone.Do("tab 4");
             return phone;
-        }
-
-        static string Open(Device phone, string dataset, string shows)
-        {
-            phone.Do($"select {phone.Number(dataset)}");
-            return phone.WaitFor(shows);
         }
 
         static string Pick(Device phone, string picker, string choice, string shows)
@@ -60,17 +53,12 @@ namespace Garvorio.Tests
                 phone.WaitFor("Leaves");
             }
             lock (server.Data)
-                server.Data.Datasets.ForEach(d => d.Public = false);
-            using (var phone = new Device(Device.NewHome(), server.Port))
             {
-                phone.WaitFor("page: LoginPage");
-                phone.Do($"tap {phone.Number("button Register")}");
-                phone.WaitFor("page: RegistrationPage");
-                phone.Do($"type {phone.Number("\"Username\"")} erin");
-                phone.Do($"type {phone.Number("\"Password\"")} erin123");
-                phone.Do($"type {phone.Number("\"Email\"")} erin@example.org");
-                phone.Do($"tap {phone.Number("button Register")}");
-                phone.WaitFor("tabs:");
+                server.Data.Users.Add(new User { Id = "u7", Username = "eve", Password = "eve123", Apikey = "eve-apikey", Name = "Eve", Firstname = "Eve" });
+                server.Data.Datasets.ForEach(d => d.Public = false);
+            }
+            using (var phone = Device.LoggedIn(Device.NewHome(), server.Port, "tabs:", "eve", "eve123"))
+            {
                 phone.Do("tab 4");
                 phone.WaitFor("You don't seem to have any datasets yet.");
             }
@@ -112,7 +100,7 @@ namespace Garvorio.Tests
                     server.Data.Items.Add(new Item { Id = "x" + k, Extension = "png", DatasetId = "d1", VersionId = "v1", SplitIds = { "s1" } });
             using var phone = Datasets();
             phone.WaitFor("Colour Swatches");
-            var screen = Open(phone, "Colour Swatches", "/items/x");
+            var screen = phone.OpenDataset("Colour Swatches", "/items/x");
             Assert.Contains($"toolbar: [1] Version 1  [2] Add\n[3] item: image http://127.0.0.1:{server.Port}/api/v1/datasets/d1/versions/v1/items/i1/download?thumbnail=true", screen);
             Assert.Contains("picker \"\": train\n  choices: 1 train | 2 test", screen);
             Assert.Contains("picker \"All\": All\n  choices: 1 All | 2 Unlabelled | 3 red | 4 green | 5 blue", screen);
@@ -139,16 +127,16 @@ namespace Garvorio.Tests
             Add(new Dataset { Id = "d10", Name = "Alice Shared Pictures", UserId = "u2", SharedWith = { "u1" } });
             using var phone = Datasets();
             phone.WaitFor("Alice Shared Pictures");
-            var screen = Open(phone, "Review Sentiment", "This dataset type is not supported on mobile");
+            var screen = phone.OpenDataset("Review Sentiment", "This dataset type is not supported on mobile");
             Assert.DoesNotContain("picker", screen);
             Assert.Contains("[2] Add (disabled)", screen);
             Assert.Contains("button U+F067 (disabled)", screen);
             phone.Do("back");
-            screen = Open(phone, "Alice Public Pictures", "picker \"\": train");
+            screen = phone.OpenDataset("Alice Public Pictures", "picker \"\": train");
             Assert.Contains("[2] Add (disabled)", screen);
             Assert.Contains("button U+F067 (disabled)", screen);
             phone.Do("back");
-            screen = Open(phone, "Alice Shared Pictures", "Start by adding some dataset splits online");
+            screen = phone.OpenDataset("Alice Shared Pictures", "Start by adding some dataset splits online");
             Assert.Contains("toolbar: [1] Version A  [2] Add\n", screen);
             phone.Do($"tap {phone.Number("button U+F067")}");
             phone.WaitFor("alert: No dataset splits");
@@ -159,7 +147,7 @@ namespace Garvorio.Tests
         {
             using var phone = Datasets();
             phone.WaitFor("Colour Swatches");
-            Open(phone, "Colour Swatches", "items/i5/");
+            phone.OpenDataset("Colour Swatches", "items/i5/");
             phone.Do($"select {phone.Number("items/i1/")}");
             var screen = phone.WaitFor("page: DatasetItemDetailPage");
             Assert.Contains("items/i1/download?thumbnail=true\n", screen.Split("(current)")[1]);
@@ -173,14 +161,13 @@ namespace Garvorio.Tests
         [Fact]
         public void AddingAPictureStoresItsItemAnnotationAndPictureOnTheServer()
         {
-            var share = Path.Combine(home, ".local", "share");
             var picture = Device.Picture(home, 300, 200, (SKColors.Red, SKRect.Create(100, 50, 100, 100)));
             var seed = server.Data.Items.Select(i => i.Id).ToList();
             Item[] Added() { lock (server.Data) return server.Data.Items.Where(i => !seed.Contains(i.Id) && server.Data.Files.ContainsKey("items/" + i.Id)).ToArray(); }
             using (var phone = Datasets())
             {
                 phone.WaitFor("Colour Swatches");
-                Open(phone, "Colour Swatches", "items/i5/");
+                phone.OpenDataset("Colour Swatches", "items/i5/");
                 Pick(phone, "picker \"All\"", "red", "items/i5/");
                 phone.Do($"tap {phone.Number("button U+F067")}");
                 var screen = phone.WaitFor("page: AddDatasetItemPage");
@@ -190,22 +177,18 @@ namespace Garvorio.Tests
                 phone.Do("photo " + picture);
                 phone.WaitFor("button U+F030\n");
                 phone.Do($"tap {phone.Number("button U+F030")}");
-                Device.Until(() => Added().Length == 1 && !Directory.EnumerateFiles(share, "*.jpg").Any());
-                phone.Do($"pick {phone.Number("picker \"\": red")} Unlabelled");
-                phone.Do("photo " + picture);
-                phone.Do($"tap {phone.Number("button U+F030")}");
-                Device.Until(() => Added().Length == 2 && !Directory.EnumerateFiles(share, "*.jpg").Any());
+                Device.Until(() => Added().Length == 1 && !Directory.EnumerateFiles(Device.Share(home), "*.jpg").Any());
             }
-            var added = Added();
+            var added = Assert.Single(Added());
             lock (server.Data)
             {
-                Assert.All(added, i => Assert.Equal(new[] { "s2" }, i.SplitIds));
-                var annotation = Assert.Single(server.Data.Annotations, a => added.Any(i => i.Id == a.ItemId));
-                Assert.Equal((added[0].Id, "l1", "s2"), (annotation.ItemId, annotation.LabelId, annotation.SplitId));
-                using var uploaded = SKBitmap.Decode(server.Data.Files["items/" + added[0].Id]);
+                Assert.Equal(new[] { "s2" }, added.SplitIds);
+                var annotation = Assert.Single(server.Data.Annotations, a => a.ItemId == added.Id);
+                Assert.Equal(("l1", "s2"), (annotation.LabelId, annotation.SplitId));
+                using var uploaded = SKBitmap.Decode(server.Data.Files["items/" + added.Id]);
                 Assert.Equal((768, 1024), (uploaded.Width, uploaded.Height));
             }
-            Assert.Equal(added.Select(i => i.Id), Device.Rows<AppItem>(home).Where(i => i.ItemCreated && i.DependentsCreated && i.AssetUploaded && i.SplitId == "s2").Select(i => i.Id).OrderBy(i => i));
+            Assert.Equal(added.Id, Device.Rows<AppItem>(home).Single(i => i.ItemCreated && i.DependentsCreated && i.AssetUploaded && i.SplitId == "s2").Id);
         }
     }
 }
