@@ -71,7 +71,8 @@ namespace Xamarin.TensorFlow.Lite
                 for (int i = 0; i < pixels; i++) sum += rgb[i * 3 + c];
                 exp[c] = System.Math.Exp(sum / pixels);
             }
-            for (int c = 0; c < channels; c++) scores[c] = (float)(exp[c] / exp.Sum());
+            double total = exp.Sum();
+            for (int c = 0; c < channels; c++) scores[c] = (float)(exp[c] / total);
         }
 
         // rgb holds the width x height picture row by row (values in [0, 1]); head is [1][rows][columns][3 * (5 + labels)].
