@@ -6,13 +6,8 @@ using Xunit;
 namespace Garvorio.Tests
 {
     /// <summary>Register, login errors, log out, delete account, theme (start and login are StartTest).</summary>
-    public sealed class AccountTests : IDisposable
+    public sealed class AccountTests : ServerTests
     {
-        readonly Server server = Server.Start(Device.FreePort());
-        readonly string home = Device.NewHome();
-
-        public void Dispose() => server.Stop();
-
         const string Demo = "demo,demo-apikey,Demo User,Demo,demo@example.com,u1", None = ",,,,,";
 
         bool OnServer(string username) { lock (server.Data) return server.Data.Users.Any(u => u.Username == username); }
@@ -24,18 +19,24 @@ namespace Garvorio.Tests
             phone.WaitFor("button Delete Account");
         }
 
+        // From the login page: Register, the three fields typed, Register.
+        static void Register(Device phone, string username, string password, string email)
+        {
+            phone.Do($"tap {phone.Number("button Register")}");
+            phone.WaitFor("page: RegistrationPage");
+            phone.Do($"type {phone.Number("\"Username\"")} {username}");
+            phone.Do($"type {phone.Number("\"Password\"")} {password}");
+            phone.Do($"type {phone.Number("\"Email\"")} {email}");
+            phone.Do($"tap {phone.Number("button Register")}");
+        }
+
         [Fact]
         public void RegisterLeadsToTheTabsWithTheUserOnTheServerAndStored()
         {
             using (var phone = new Device(home, server.Port))
             {
                 phone.WaitFor("page: LoginPage");
-                phone.Do($"tap {phone.Number("button Register")}");
-                phone.WaitFor("page: RegistrationPage");
-                phone.Do($"type {phone.Number("\"Username\"")} Bob");
-                phone.Do($"type {phone.Number("\"Password\"")} bobpass");
-                phone.Do($"type {phone.Number("\"Email\"")} Bob@Example.COM");
-                phone.Do($"tap {phone.Number("button Register")}");
+                Register(phone, "Bob", "bobpass", "Bob@Example.COM");
                 Assert.Contains("tabs: 1 Public Models*", phone.WaitFor("tabs:"));
             }
             lock (server.Data)
@@ -110,12 +111,7 @@ namespace Garvorio.Tests
                 phone.Do($"tap {logIn}");
                 Assert.Contains("page: LoginPage", phone.WaitFor("Login failed. / Please check your username and password."));
 
-                phone.Do($"tap {phone.Number("button Register")}");
-                phone.WaitFor("page: RegistrationPage");
-                phone.Do($"type {phone.Number("\"Username\"")} demo");
-                phone.Do($"type {phone.Number("\"Password\"")} other");
-                phone.Do($"type {phone.Number("\"Email\"")} other@example.com");
-                phone.Do($"tap {phone.Number("button Register")}");
+                Register(phone, "demo", "other", "other@example.com");
                 Assert.Contains("page: RegistrationPage", phone.WaitFor("Registration failed. / Please try again."));
             }
             lock (server.Data)

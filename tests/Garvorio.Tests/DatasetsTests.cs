@@ -10,13 +10,8 @@ using AppItem = Garvorio.Models.DatasetItem;
 
 namespace Garvorio.Tests
 {
-    public sealed class DatasetsTests : IDisposable
+    public sealed class DatasetsTests : ServerTests
     {
-        readonly Server server = Server.Start(Device.FreePort());
-        readonly string home = Device.NewHome();
-
-        public void Dispose() => server.Stop();
-
         Device Datasets()
         {
             var phone = Device.LoggedIn(home, server.Port, "tabs:");

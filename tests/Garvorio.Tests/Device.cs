@@ -12,6 +12,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
+using GarvorioServer;
 using SkiaSharp;
 using SQLite;
 using Xunit;
@@ -226,5 +227,14 @@ namespace Garvorio.Tests
             }
             process.Dispose();
         }
+    }
+
+    /// <summary>A test class whose tests each get their own API server stand-in and a fresh phone storage (HOME).</summary>
+    public abstract class ServerTests : IDisposable
+    {
+        protected readonly Server server = Server.Start(Device.FreePort());
+        protected readonly string home = Device.NewHome();
+
+        public void Dispose() => server.Stop();
     }
 }

@@ -8,13 +8,9 @@ using Xunit;
 
 namespace Garvorio.Tests
 {
-    public sealed class ModelsTests : IDisposable
+    public sealed class ModelsTests : ServerTests
     {
-        readonly Server server = Server.Start(Device.FreePort());
-        readonly string home = Device.NewHome();
         string Logo(string id) => $"image http://127.0.0.1:{server.Port}/api/v1/models/{id}/download/logo";
-
-        public void Dispose() => server.Stop();
 
         // A white picture of the canvas's size (one pixel per view unit) with the squares given as (colour, left, top, size).
         string Picture(params (SKColor colour, int x, int y, int size)[] squares) =>

@@ -12,13 +12,8 @@ using InferenceItem = Garvorio.Models.InferenceItem;
 
 namespace Garvorio.Tests
 {
-    public sealed class PhoneModelsTests : IDisposable
+    public sealed class PhoneModelsTests : ServerTests
     {
-        readonly Server server = Server.Start(Device.FreePort());
-        readonly string home = Device.NewHome();
-
-        public void Dispose() => server.Stop();
-
         // The app started again on the same phone, still logged in; the installed classifier set to the server.
         Device Restart()
         {

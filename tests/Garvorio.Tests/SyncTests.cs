@@ -13,13 +13,8 @@ using Inference = Garvorio.Models.Inference;
 namespace Garvorio.Tests
 {
     [Collection("in-process app")] // its in-process test sets GARVORIO_API_URL and the shared auth header, as PredictionFrameTests do
-    public sealed class SyncTests : IDisposable
+    public sealed class SyncTests : ServerTests
     {
-        readonly Server server = Server.Start(Device.FreePort());
-        readonly string home = Device.NewHome();
-
-        public void Dispose() => server.Stop();
-
         // A white picture with a square of the colour given in the middle.
         string Picture(SKColor colour) => Device.Picture(home, 100, 100, (colour, SKRect.Create(20, 20, 60, 60)));
 
