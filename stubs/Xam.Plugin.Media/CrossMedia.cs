@@ -43,7 +43,7 @@ namespace Plugin.Media.Abstractions
         public bool SaveToAlbum { get; set; }
     }
 
-    public class MediaFile
+    public class MediaFile : IDisposable
     {
         public MediaFile(string path) { Path = path; }
 
@@ -53,5 +53,8 @@ namespace Plugin.Media.Abstractions
 
         // The gallery's pictures are stored upright (rotation 0).
         public Stream GetStreamWithImageRotatedForExternalStorage() => GetStream();
+
+        // Each stream is opened by its caller, so the file holds nothing open itself.
+        public void Dispose() { }
     }
 }

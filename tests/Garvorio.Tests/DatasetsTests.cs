@@ -140,6 +140,8 @@ namespace Garvorio.Tests
         [Fact]
         public void ItemPageShowsTheAnnotationsOfTheItemMovedTo()
         {
+            lock (server.Data) // a label the version no longer has
+                server.Data.Annotations.Add(new Annotation { Id = "a9", LabelId = "l9", ItemId = "i4", SplitId = "s1" });
             using var phone = Datasets();
             phone.WaitFor("Colour Swatches");
             phone.OpenDataset("Colour Swatches", "items/i5/");
@@ -150,7 +152,7 @@ namespace Garvorio.Tests
             phone.Do($"select {phone.Number("items/i2/")}");
             Assert.EndsWith("] item: green\n", phone.WaitFor("(current): image http://127.0.0.1:" + server.Port + "/api/v1/datasets/d1/versions/v1/items/i2/"));
             phone.Do($"select {phone.Number("items/i4/")}");
-            Assert.EndsWith("items/i5/download?thumbnail=true\n", phone.WaitFor("(current): image http://127.0.0.1:" + server.Port + "/api/v1/datasets/d1/versions/v1/items/i4/"));
+            Assert.EndsWith("items/i5/download?thumbnail=true\n[5] item: \n", phone.WaitFor("(current): image http://127.0.0.1:" + server.Port + "/api/v1/datasets/d1/versions/v1/items/i4/"));
         }
 
         [Fact]

@@ -101,6 +101,8 @@ namespace Garvorio.Tests
         [Fact]
         public void ModelPageShowsNameDescriptionAndTheButtonsForItsState()
         {
+            lock (server.Data)
+                server.Data.Models.Single(m => m.Id == "m2").Config = null; // a detector without label colours
             using var phone = Device.LoggedIn(home, server.Port);
             var page = phone.OpenModel("Colour Classifier");
             foreach (var line in new[] { "toolbar: [1] Install", Logo("m1"), "Colour Classifier", "Tells whether a picture is mostly red, green or blue.", "] button Camera", "] button Gallery", "] button U+F019" })
@@ -113,6 +115,9 @@ namespace Garvorio.Tests
             Assert.DoesNotContain("U+F019", page);
             Assert.DoesNotContain("(disabled)", page);
             Assert.Contains("alert: Online only - You cannot install this model to use it offline.", phone.Do("tap 1"));
+            phone.Do("answer OK");
+            phone.Do("back");
+            Assert.Contains("toolbar: [1] Install", phone.OpenModel("Colour Detector"));
         }
 
         [Fact]
@@ -164,6 +169,18 @@ namespace Garvorio.Tests
             Assert.Equal(SKColors.Red, canvas.GetPixel(80, 58));
             Assert.Equal(new SKColor(r, g, b), canvas.GetPixel(260, 118));
             Assert.Equal(new SKColor(r, g, b), canvas.GetPixel(301, 160));
+        }
+
+        [Fact]
+        public void AFailedPredictionStopsTheIndicatorAndSaysSo()
+        {
+            using var phone = Device.LoggedIn(home, server.Port);
+            phone.OpenModel("Colour Detector");
+            lock (server.Data)
+                server.Data.Models.RemoveAll(m => m.Id == "m2"); // the server no longer has it
+            phone.Do("photo " + Picture((SKColors.Red, 40, 60, 80)));
+            phone.Do($"tap {phone.Number("button Gallery")}");
+            Assert.DoesNotContain("activity indicator running", phone.WaitFor("alert: Prediction failed - Please try again."));
         }
 
         [Fact]

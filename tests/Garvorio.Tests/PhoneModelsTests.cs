@@ -66,6 +66,7 @@ namespace Garvorio.Tests
                 phone.WaitFor("alert: No wifi");
                 phone.Do("answer Yes");
                 phone.WaitFor("toolbar: [1] Use remote");
+                Assert.Contains("toolbar: [1] Use local", phone.Do($"tap {phone.Number("Use remote")}")); // installed: a switch, no question
             }
             Assert.Equal(new[] { "mv21.names", "mv21.tflite" }, Files);
             Assert.Equal("mv21", Prefs["m2-installed"]);

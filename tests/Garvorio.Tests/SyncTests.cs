@@ -18,17 +18,24 @@ namespace Garvorio.Tests
         // A white picture with a square of the colour given in the middle.
         string Picture(SKColor colour) => Device.Picture(home, 100, 100, (colour, SKRect.Create(20, 20, 60, 60)));
 
-        // Datasets tab, Colour Swatches, Add, label choice K, shutter: the item is stored on the phone.
-        void AddItem(Device phone, int label)
+        // Datasets tab, Colour Swatches (in the version given), Add, label choice K, shutter: the item is stored on the phone.
+        void AddItem(Device phone, int label, string version = "Version 1")
         {
+            var stored = Rows<DatasetItem>().Count;
             phone.Do("tab 4");
             phone.OpenDataset("Colour Swatches", "page: DatasetDetailPage");
+            if (version != "Version 1")
+            {
+                phone.Do($"tap {phone.Number("Version 1")}");
+                phone.Do("answer " + version);
+                phone.WaitFor("toolbar: [1] " + version);
+            }
             phone.Do($"tap {phone.Number("Add")}");
             phone.WaitFor("page: AddDatasetItemPage");
             phone.Do($"pick {phone.Number("picker")} {label}"); // the first picker: the label
             phone.Do("photo " + Picture(SKColors.Red));
             phone.Do($"tap {phone.Number("U+F030")}");
-            Device.Until(() => Rows<DatasetItem>().Count == 1);
+            Device.Until(() => Rows<DatasetItem>().Count == stored + 1);
         }
 
         List<T> Rows<T>() where T : new() => Device.Rows<T>(home);
@@ -75,6 +82,47 @@ namespace Garvorio.Tests
                 Assert.Equal((item.Id, "d1", "v1", "s1"), (added.Id, added.DatasetId, added.VersionId, added.SplitIds.Single()));
                 Assert.Equal("l1", server.Data.Annotations.Single(a => a.ItemId == item.Id).LabelId);
                 Assert.True(server.Data.Files.ContainsKey("items/" + item.Id));
+            }
+        }
+
+        [Fact]
+        public void AnItemTheServerRefusesStaysOnThePhoneAndTheNextOnesAreStillSent()
+        {
+            var inferences = Held(d => d.Inferences.Count);
+            var items = Held(d => d.Items.Count);
+            using (var phone = Device.LoggedIn(home, server.Port))
+            {
+                phone.Install("Colour Classifier");
+                phone.Do("back");
+                phone.Do("tab 2");
+                phone.Install("Demo Private Classifier");
+                phone.Do("network cellular"); // kept on the phone: WiFi is required
+                phone.Gallery(Picture(SKColors.Red), "red");
+                phone.Do("back");
+                phone.Do("tab 1");
+                phone.OpenModel("Colour Classifier");
+                phone.Gallery(Picture(SKColors.Red), "red");
+                AddItem(phone, 2, "Version 2");
+                phone.Do("back");
+                phone.Do("back");
+                AddItem(phone, 2);
+                lock (server.Data) // the first inference's model and the first item's version are gone
+                {
+                    server.Data.Models.RemoveAll(m => m.Id == "m3");
+                    server.Data.Datasets.Single(d => d.Id == "d1").Versions.RemoveAll(v => v.Id == "v2");
+                }
+                phone.Do("network wifi");
+                phone.Do("tab 5");
+                Device.Until(() => Held(d => d.Inferences.Count == inferences + 1 && d.Items.Count == items + 1));
+                phone.WaitFor("button Start sync");
+            }
+            Assert.Equal(2, Pictures.Length);
+            Assert.Equal("m3", Assert.Single(Rows<Inference>(), i => !i.ItemCreated).ModelId);
+            Assert.Equal("v2", Assert.Single(Rows<DatasetItem>(), i => !i.ItemCreated).VersionId);
+            lock (server.Data)
+            {
+                Assert.Equal("m1", server.Data.Inferences.Last().ModelId);
+                Assert.Equal("v1", server.Data.Items.Last().VersionId);
             }
         }
 

@@ -56,7 +56,7 @@ namespace Garvorio.Controls
             paintImage(info, canvas);
         }
 
-        async void paintImage(SKImageInfo info, SKCanvas canvas)
+        void paintImage(SKImageInfo info, SKCanvas canvas)
         {
             if (ViewModel.IsDetection && ViewModel.ShowDetectionView)
             {
@@ -117,20 +117,24 @@ namespace Garvorio.Controls
                     SKPoint point = new SKPoint(x + 7, y - 7);
                     canvas.DrawRect(rectangle, strokePaint);
                     canvas.DrawText(prediction.Label, point, brush);
+                    strokePaint.Dispose();
+                    brush.Dispose();
 
                 }
                 }
             else
             {
-                var stream = await ViewModel.Inference.StorageImage();
+                // Read before the paint callback returns, while the canvas is still valid.
+                var stream = ViewModel.Inference.StorageImage().Result;
                 if (stream != null)
                 {
                     // The stream is rewound before decoding because it may already have been read.
                     stream.Position = 0;
-                    SKBitmap bitmap = SKBitmap.Decode(stream);
-                    // The stored image is stretched over the whole canvas, not fitted into the
-                    // square used for boxes.
-                    canvas.DrawBitmap(bitmap, new SKRect(0, 0, info.Width, info.Height));
+                    using (stream)
+                    using (SKBitmap bitmap = SKBitmap.Decode(stream))
+                        // The stored image is stretched over the whole canvas, not fitted into the
+                        // square used for boxes.
+                        canvas.DrawBitmap(bitmap, new SKRect(0, 0, info.Width, info.Height));
                 }
 
             }

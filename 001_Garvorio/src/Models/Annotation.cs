@@ -18,6 +18,6 @@ namespace Garvorio.Models
 
         // Not defined in API
         [JsonIgnore]
-        public string AnnotationLabel => Globals.Labels.Where(l => l.Id == LabelId).First()?.Name;
+        public string AnnotationLabel => Globals.Labels.Where(l => l.Id == LabelId).FirstOrDefault()?.Name;
     }
 }

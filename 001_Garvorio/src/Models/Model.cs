@@ -191,8 +191,8 @@ namespace Garvorio.Models
         {
             Dictionary<string, Xamarin.Forms.Color> colors = new Dictionary<string, Xamarin.Forms.Color>();
             // The config holds hex strings per label, e.g. {"cat": "#FF0000"}; a duplicate key
-            // would make Add throw.
-            Config config = JsonConvert.DeserializeObject<Config>(Config);
+            // would make Add throw. A model without a config gets no colours.
+            Config config = string.IsNullOrEmpty(Config) ? null : JsonConvert.DeserializeObject<Config>(Config);
             if (config != null)
             {
                 foreach (KeyValuePair<string, string> entry in config.Colors)

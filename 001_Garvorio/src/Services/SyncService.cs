@@ -99,6 +99,10 @@ namespace Garvorio.Services
                             tempItem.Id = null;
                             var i = await _restService.Post(tempItem.Endpoint, tempItem);
                             result = i as T;
+                            // A failed post keeps the local row for the next sync and goes on with
+                            // the other items.
+                            if (result == null)
+                                continue;
                             item.Id = result.Id;
 
                             // Avoid duplicate items uploaded for datasets, because temp Ids break the sorting code.
@@ -111,6 +115,8 @@ namespace Garvorio.Services
                             var modelPath = inf.Endpoint + "/" + inf.ModelId + "/add";
                             var i = await _restService.Post(modelPath, inf);
                             result = i as T;
+                            if (result == null)
+                                continue;
 
                             item.Id = result.Id;
 
@@ -123,7 +129,7 @@ namespace Garvorio.Services
                         }
                         // Local state advances only when the server returned an Id, so failed
                         // items are retried next sync.
-                        if (result.Id != null)
+                        if (result?.Id != null)
                         {
                             item.ItemCreated = true;
                             await Db.Save<T>(item);
@@ -146,7 +152,7 @@ namespace Garvorio.Services
                                 // Needs the server Id set during creation as ItemId.
                                 var annotation = new Annotation() {  LabelId = tempItem.LabelId, SplitId = tempItem.SplitId, ItemId = item.Id};
                                 var res = await _restService.Post(tempItem.AnnotationsEndpoint, annotation);
-                                if (res.Id != null)
+                                if (res?.Id != null)
                                 {
                                     item.DependentsCreated = true;
                                 }

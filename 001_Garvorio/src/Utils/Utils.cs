@@ -54,10 +54,9 @@ namespace Garvorio.Utils
     public static async Task SaveFile(string filename, byte[] data)
     {
       var path = StoragePathFromFile(filename);
-      // OpenOrCreate plus seeking to the end appends to an existing file rather than replacing it.
-      using (var SourceStream = File.Open(path, FileMode.OpenOrCreate))
+      // Create replaces an existing file rather than appending to it.
+      using (var SourceStream = File.Open(path, FileMode.Create))
       {
-          SourceStream.Seek(0, SeekOrigin.End);
           await SourceStream.WriteAsync(data, 0, data.Length);
       }
     }

@@ -130,11 +130,10 @@ namespace Garvorio.ViewModels
             SyncBtnEnabled = true;
 
             // Anyone sending "Busy" with a bool, sender typed as object, toggles the sync button:
-            // true disables it and false re-enables it. The subscription is keyed on
-            // Application.Current and is never removed, so every instance created stays
-            // subscribed.
+            // true disables it and false re-enables it. The subscription is keyed on this view
+            // model, so it ends when the view model is collected.
             MessagingCenter.Subscribe<object, Boolean>(
-                Application.Current, "Busy",
+                this, "Busy",
                  (sender, arg) =>
                  {
                      SyncBtnEnabled = (!arg);

@@ -208,7 +208,7 @@ namespace Garvorio.ViewModels
         {
             get
             {
-                return Model.Kind == Constants.OBJECT_DETECTION;
+                return Model?.Kind == Constants.OBJECT_DETECTION;
             }
         }
 
@@ -259,7 +259,7 @@ namespace Garvorio.ViewModels
             if (IsDetection)
                 Colors = model?.GetColors();
 
-            if (IsClassification || IsDetection)
+            if (Model != null && (IsClassification || IsDetection))
             {
                 // An installed model is loaded into the prediction service before any photo is
                 // taken, so a switch to local or an offline prediction finds it.
@@ -376,6 +376,7 @@ namespace Garvorio.ViewModels
 
                 // Compile it into the final format.
                 _predictionService.CompileStream(downloadResult, Model.DownloadFileName(Model.ActiveVersionId), Model.ActiveVersionId);
+                downloadResult.Dispose();
 
                 // Download the labels, if any.
                 if (Model.Kind == Constants.OBJECT_DETECTION)
@@ -385,6 +386,7 @@ namespace Garvorio.ViewModels
                     {
                         downloadResult.CopyTo(fileStream);
                     }
+                    downloadResult.Dispose();
                 }
 
                 // Remove the files we don't need anymore.
@@ -394,8 +396,8 @@ namespace Garvorio.ViewModels
                 }
 
                 // InstalledVersionId still names the previous version here. It is set to
-                // ActiveVersionId only after both platform branches.
-                if (Directory.Exists(Model.CompiledFileName(Model.InstalledVersionId)))
+                // ActiveVersionId only after both platform branches; the same version is kept.
+                if (Model.InstalledVersionId != Model.ActiveVersionId && Directory.Exists(Model.CompiledFileName(Model.InstalledVersionId)))
                 {
                     Directory.Delete(Model.CompiledFileName(Model.InstalledVersionId), true);
                 }
@@ -408,6 +410,7 @@ namespace Garvorio.ViewModels
                 {
                     downloadResult.CopyTo(fileStream);
                 }
+                downloadResult.Dispose();
 
                 // Download the labels, if any.
                 if (Model.Kind == Constants.OBJECT_DETECTION)
@@ -426,16 +429,17 @@ namespace Garvorio.ViewModels
                         downloadResult.CopyTo(fileStream);
                     }
                 }
+                downloadResult.Dispose();
 
                 // Remove the files we don't need anymore.
-                if (File.Exists(Model.DownloadFileName(Model.InstalledVersionId)))
+                if (Model.InstalledVersionId != Model.ActiveVersionId && File.Exists(Model.DownloadFileName(Model.InstalledVersionId)))
                 {
                     // This removes the previous version's model and labels; the new files are
-                    // saved under ActiveVersionId.
+                    // saved under ActiveVersionId, so the same version is kept.
                     File.Delete(Model.DownloadFileName(Model.InstalledVersionId));
                 }
 
-                if (File.Exists(Model.LabelsFileName(Model.InstalledVersionId)))
+                if (Model.InstalledVersionId != Model.ActiveVersionId && File.Exists(Model.LabelsFileName(Model.InstalledVersionId)))
                 {
                     File.Delete(Model.LabelsFileName(Model.InstalledVersionId));
                 }

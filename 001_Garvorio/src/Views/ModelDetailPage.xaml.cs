@@ -130,7 +130,7 @@ namespace Garvorio.Views
             }
             // toolbarItem is assigned in every branch here, since it is readonly and the actions
             // above use it later.
-            toolbarItem = new ToolbarItem(viewModel.ToolbarLbl, null, toolbarAction);
+            toolbarItem = new ToolbarItem(viewModel.ToolbarLbl, null, () => toolbarAction());
             toolbarItem.Text = toolbarItemText;
 
             this.ToolbarItems.Add(toolbarItem);
@@ -171,6 +171,8 @@ namespace Garvorio.Views
             // After installing, the mode is toggled, which switches to local use when the page
             // started in remote mode.
             SwitchRemoteLocal();
+            // Installed: the toolbar item and the remote button switch from now on.
+            toolbarAction = () => SwitchRemoteLocal();
             FloatingAddButton.IsVisible = Utils.Utils.PlatformBool(false, false);
             FloatingRemoteButton.IsVisible = Utils.Utils.PlatformBool(false, true);
         }
@@ -189,12 +191,12 @@ namespace Garvorio.Views
         }
         else if (action == googleAction)
         {
-            // The prediction is appended to the URL without encoding.
-            await Xamarin.Essentials.Launcher.OpenAsync(new Uri("https://www.google.com/search?q=" + viewModel.Prediction));
+            // The prediction is URL-encoded, so characters such as & or # stay in the query.
+            await Xamarin.Essentials.Launcher.OpenAsync(new Uri("https://www.google.com/search?q=" + Uri.EscapeDataString(viewModel.Prediction)));
         }
         else if (action == wikipediaAction)
         {
-            await Xamarin.Essentials.Launcher.OpenAsync(new Uri("https://en.wikipedia.org/wiki/" + viewModel.Prediction));
+            await Xamarin.Essentials.Launcher.OpenAsync(new Uri("https://en.wikipedia.org/wiki/" + Uri.EscapeDataString(viewModel.Prediction)));
         }
         else if (action == reportAction)
         {
@@ -219,8 +221,8 @@ namespace Garvorio.Views
         {
             try
             {
-                // Permission is requested only when it is not already granted; any exception from
-                // the flow is swallowed.
+                // Permission is requested only when it is not already granted; an exception from
+                // the flow stops the busy indicator and is reported.
                 var cameraStatus = await Permissions.CheckStatusAsync<Permissions.Camera>();
                 if (cameraStatus != PermissionStatus.Granted)
                     cameraStatus = await Permissions.RequestAsync<Permissions.Camera>();
@@ -232,7 +234,8 @@ namespace Garvorio.Views
             }
             catch (Exception)
             {
-
+                ToggleIndicator(false);
+                await DisplayAlert("Prediction failed", "Please try again.", "OK");
             }
         }
 
@@ -250,7 +253,8 @@ namespace Garvorio.Views
             }
             catch (Exception)
             {
-
+                ToggleIndicator(false);
+                await DisplayAlert("Prediction failed", "Please try again.", "OK");
             }
         }
 
@@ -295,9 +299,12 @@ namespace Garvorio.Views
                     // Detection draws on the SkiaSharp canvas, so the photo is decoded into a
                     // bitmap and painted before detection runs, then painted again once boxes are
                     // available.
-                    bitmap = SKBitmap.Decode(file.GetStreamWithImageRotatedForExternalStorage());
+                    bitmap?.Dispose();
+                    using (var photo = file.GetStreamWithImageRotatedForExternalStorage())
+                        bitmap = SKBitmap.Decode(photo);
                     PhotoCanvas.InvalidateSurface();
                     await viewModel.Detect(file, forceOffline: forceOffline);
+                    file.Dispose();
                     PhotoCanvas.InvalidateSurface();
                 } else
                 {
@@ -367,8 +374,8 @@ namespace Garvorio.Views
                 var aSpectRat = bVirtualHeight / canvasVirtualHeight;
                 PhotoCanvas.HeightRequest = PhotoCanvas.Height * aSpectRat;
 
-                var scaledImage = bitmap.Resize(bmInfo, SKFilterQuality.High);
-                canvas.DrawBitmap(scaledImage, 0, 0);
+                using (var scaledImage = bitmap.Resize(bmInfo, SKFilterQuality.High))
+                    canvas.DrawBitmap(scaledImage, 0, 0);
                 // Cached so boxes can still be scaled when the surface is repainted after
                 // detection.
                 cvWidth = PhotoCanvas.CanvasSize.Width;
@@ -403,6 +410,7 @@ namespace Garvorio.Views
                     // pixel size cached during the last bitmap paint. Example: XMin 0.25, XMax
                     // 0.75 on a 800px-wide canvas gives x = 200 and width = 400.
                     canvas.DrawRect((float)r.XMin * wid, (float)r.YMin * hgt, (float)(r.XMax - r.XMin) * wid, (float)(r.YMax - r.YMin) * hgt, paint2);
+                    paint2.Dispose();
 
                 }
             }
