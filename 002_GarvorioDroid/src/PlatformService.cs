@@ -22,9 +22,10 @@ namespace Garvorio.Droid
                 var width = rawBitmap.Width;
 
                 var rotatedImage = this.RotateImage((int)rotation, rawBitmap);
-                // The source can be recycled here because RotateImage has already produced a new
-                // bitmap from it.
-                rawBitmap.Recycle();
+                // The source can be recycled here unless RotateImage returned the source itself,
+                // as it does for a zero rotation.
+                if (rotatedImage != rawBitmap)
+                    rawBitmap.Recycle();
 
                 var reHeight = 1024;
 
@@ -40,6 +41,7 @@ namespace Garvorio.Droid
 
                     var byteArrayRe = memoryStreamReSampled.ToArray();
                     reSampleBitmap.Recycle();
+                    rotatedImage.Recycle();
 
                     return byteArrayRe;
                 }

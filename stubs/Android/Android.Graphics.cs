@@ -19,9 +19,12 @@ namespace Android.Graphics
         public void Recycle() { _bitmap?.Dispose(); _bitmap = null; }
         public void Dispose() => Recycle();
 
-        // The part (x, y, width, height) of source transformed by m, moved so that its bounds start at 0, 0.
+        // The part (x, y, width, height) of source transformed by m, moved so that its bounds start at 0, 0. As on
+        // Android, the whole (immutable) source with an identity m is source itself, not a copy.
         public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height, Matrix m, bool filter)
         {
+            if (x == 0 && y == 0 && width == source.Width && height == source.Height && m.Value.IsIdentity)
+                return source;
             var bounds = m.Value.MapRect(SKRect.Create(width, height));
             var result = new SKBitmap(new SKImageInfo((int)Math.Round(bounds.Width), (int)Math.Round(bounds.Height)));
             using (var canvas = new SKCanvas(result))
