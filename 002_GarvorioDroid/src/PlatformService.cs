@@ -18,9 +18,6 @@ namespace Garvorio.Droid
             
             using (var rawBitmap = await BitmapFactory.DecodeByteArrayAsync(adjustedImage, 0, adjustedImage.Length))
             {
-                var height = rawBitmap.Height;
-                var width = rawBitmap.Width;
-
                 var rotatedImage = this.RotateImage((int)rotation, rawBitmap);
                 // The source can be recycled here unless RotateImage returned the source itself,
                 // as it does for a zero rotation.
@@ -29,10 +26,10 @@ namespace Garvorio.Droid
 
                 var reHeight = 1024;
 
-                // The width is computed as 512 × width / height while the height is fixed at 1024.
-                // For example, a 3000 × 4000 source gives 384 × 1024. The width comes from the
-                // dimensions before rotation.
-                var reWidth = (512 * width) / height;
+                // The width is computed as 1024 × width / height of the rotated bitmap while the
+                // height is fixed at 1024, so the aspect ratio is kept. For example, a 3000 × 4000
+                // source gives 768 × 1024, or 1365 × 1024 when rotated by 90 degrees.
+                var reWidth = (reHeight * rotatedImage.Width) / rotatedImage.Height;
                 using (var reSampleBitmap = Bitmap.CreateScaledBitmap(rotatedImage, reWidth, reHeight, true))
                 {
                     MemoryStream memoryStreamReSampled = new MemoryStream();

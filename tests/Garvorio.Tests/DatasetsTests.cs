@@ -181,7 +181,7 @@ namespace Garvorio.Tests
                 var annotation = Assert.Single(server.Data.Annotations, a => a.ItemId == added.Id);
                 Assert.Equal(("l1", "s2"), (annotation.LabelId, annotation.SplitId));
                 using var uploaded = SKBitmap.Decode(server.Data.Files["items/" + added.Id]);
-                Assert.Equal((768, 1024), (uploaded.Width, uploaded.Height));
+                Assert.Equal((1536, 1024), (uploaded.Width, uploaded.Height));
             }
             Assert.Equal(added.Id, Device.Rows<AppItem>(home).Single(i => i.ItemCreated && i.DependentsCreated && i.AssetUploaded && i.SplitId == "s2").Id);
         }
