@@ -69,7 +69,7 @@ namespace Garvorio.Droid
             }
             else
             {
-                maskYolo = new int[,] { { 0, 1, 2 }, { 3, 4, 5 }, { 6, 7, 8 } };
+                maskYolo = new int[,] { { 6, 7, 8 }, { 3, 4, 5 }, { 0, 1, 2 } };
                 anchorsYolo = new double[,] {
                 { 0.01973684, 0.02631579 }, // Anchor #1
                 { 0.03125000, 0.05921053 }, // Anchor #2

@@ -27,8 +27,8 @@ namespace Xamarin.TensorFlow.Lite
             public Options SetNumThreads(int numThreads) => this;
         }
 
-        // The anchor that the app's YOLO decoder pairs with head 0, slot 0 (nine-anchor table, row 0).
-        const double AnchorW = 0.01973684, AnchorH = 0.02631579;
+        // The anchor that the app's YOLO decoder pairs with head 0, slot 0 (nine-anchor table, anchor #7).
+        const double AnchorW = 0.23355263, AnchorH = 0.18092105;
 
         readonly int[] _input;
 
