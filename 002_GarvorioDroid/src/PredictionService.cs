@@ -219,7 +219,7 @@ namespace Garvorio.Droid
                 // Classification input is normalised with these per-channel means and standard
                 // deviations; detection uses the defaults of 0 and 1, which give plain values in
                 // [0, 1].
-                var input = await GetPhotoAsByteBuffer(bytesArray, inputWidth, inputHeight, new float[] {0.485f, 0.456f, 0.406f},  new float[] {0.229f, 0.224f, 0.225f});
+                var input = await GetPhotoAsByteBuffer(bytesArray, inputWidth, inputHeight, new float[] {0.485f, 0.456f, 0.406f},  new float[] {0.229f, 0.224f, 0.225f}, channelsFirst: true);
 
                 _interpreter.Run(input, _outputs);
 
@@ -368,7 +368,7 @@ namespace Garvorio.Droid
         private int inputHeight = 224;
 
         async Task<ByteBuffer> GetPhotoAsByteBuffer(byte[] bytes, int width, int height, float[] means = null,
-            float[] stds = null)
+            float[] stds = null, bool channelsFirst = false)
         {
             // Preparing vectors for normalization Means and Standard Deviations
             if (means == null)
@@ -423,11 +423,14 @@ namespace Garvorio.Droid
                         float g = ((((pixelValue >> 8) & shift) / divider) - means[1]) / stds[1];
                         float b = (((pixelValue & shift) / divider) - means[2]) / stds[2];
 
-                        var idx = i * PixelSize;
+                        // Channel-first (NCHW) input holds all red values, then all green, then all
+                        // blue; otherwise (NHWC) each pixel's three values sit together.
+                        var idx = channelsFirst ? i : i * PixelSize;
+                        var step = channelsFirst ? picturePixels : 1;
 
                         floats[idx] = r;
-                        floats[idx + 1] = g;
-                        floats[idx + 2] = b;
+                        floats[idx + step] = g;
+                        floats[idx + 2 * step] = b;
                     }); // Full performance
 
                     // Converting the array of floating points into bytes array as float is 4 bytes (32 bits), will use ByteBuffer for help

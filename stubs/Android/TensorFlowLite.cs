@@ -68,7 +68,7 @@ namespace Xamarin.TensorFlow.Lite
             for (int c = 0; c < channels; c++)
             {
                 double sum = 0;
-                for (int i = 0; i < pixels; i++) sum += rgb[i * 3 + c];
+                for (int i = 0; i < pixels; i++) sum += rgb[c * pixels + i];
                 exp[c] = System.Math.Exp(sum / pixels);
             }
             double total = exp.Sum();
