@@ -293,6 +293,7 @@ namespace Garvorio.Droid
             
             // Create the interpreter and load the model.
             var model_file = new Java.IO.File(model.DownloadFileName(model.InstalledVersionId));
+            _interpreter?.Close();
             _interpreter = new Interpreter(model_file,options);
 
             // Get the only input from the model
@@ -300,7 +301,7 @@ namespace Garvorio.Droid
             var shape = input.Shape();
 
             // Loading the version of the labels downloaded.
-            TextReader reader = new StreamReader(model.LabelsFileName(model.InstalledVersionId));
+            using TextReader reader = new StreamReader(model.LabelsFileName(model.InstalledVersionId));
             // Labels are read one per line. Blank lines are dropped and \r is trimmed, so a
             // label's index equals its position among the non-empty lines.
             _labels = reader

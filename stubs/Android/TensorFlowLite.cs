@@ -31,6 +31,7 @@ namespace Xamarin.TensorFlow.Lite
         const double AnchorW = 0.23355263, AnchorH = 0.18092105;
 
         readonly int[] _input;
+        bool _closed;
 
         public Interpreter(Java.IO.File modelFile, Options options)
         {
@@ -43,11 +44,15 @@ namespace Xamarin.TensorFlow.Lite
 
         public Tensor GetInputTensor(int inputIndex) => new Tensor(_input);
 
+        // Releases the model; as on Android, the interpreter cannot run after that.
+        public void Close() => _closed = true;
+
         public void Run(Java.Lang.Object input, Java.Lang.Object output) =>
             RunForMultipleInputsOutputs(new[] { input }, new Dictionary<Integer, Java.Lang.Object> { { new Integer(0), output } });
 
         public void RunForMultipleInputsOutputs(Java.Lang.Object[] inputs, IDictionary<Integer, Java.Lang.Object> outputs)
         {
+            if (_closed) throw new InvalidOperationException("Internal error: The Interpreter has already been closed.");
             var floats = ((ByteBuffer)inputs[0]).ReadFloats();
             foreach (var output in outputs.Values) Clear(output.Array);
             var first = outputs.First(o => o.Key.Value == 0).Value.Array;
