@@ -27,10 +27,11 @@ namespace Xamarin.TensorFlow.Lite
             public Options SetNumThreads(int numThreads) => this;
         }
 
-        // The anchor that the app's YOLO decoder pairs with head 0, slot 0 (nine-anchor table, row 0).
-        const double AnchorW = 0.01973684, AnchorH = 0.02631579;
+        // The anchor that the app's YOLO decoder pairs with head 0, slot 0 (nine-anchor table, anchor #7).
+        const double AnchorW = 0.23355263, AnchorH = 0.18092105;
 
         readonly int[] _input;
+        bool _closed;
 
         public Interpreter(Java.IO.File modelFile, Options options)
         {
@@ -43,11 +44,15 @@ namespace Xamarin.TensorFlow.Lite
 
         public Tensor GetInputTensor(int inputIndex) => new Tensor(_input);
 
+        // Releases the model; as on Android, the interpreter cannot run after that.
+        public void Close() => _closed = true;
+
         public void Run(Java.Lang.Object input, Java.Lang.Object output) =>
             RunForMultipleInputsOutputs(new[] { input }, new Dictionary<Integer, Java.Lang.Object> { { new Integer(0), output } });
 
         public void RunForMultipleInputsOutputs(Java.Lang.Object[] inputs, IDictionary<Integer, Java.Lang.Object> outputs)
         {
+            if (_closed) throw new InvalidOperationException("Internal error: The Interpreter has already been closed.");
             var floats = ((ByteBuffer)inputs[0]).ReadFloats();
             foreach (var output in outputs.Values) Clear(output.Array);
             var first = outputs.First(o => o.Key.Value == 0).Value.Array;
@@ -68,7 +73,7 @@ namespace Xamarin.TensorFlow.Lite
             for (int c = 0; c < channels; c++)
             {
                 double sum = 0;
-                for (int i = 0; i < pixels; i++) sum += rgb[i * 3 + c];
+                for (int i = 0; i < pixels; i++) sum += rgb[c * pixels + i];
                 exp[c] = System.Math.Exp(sum / pixels);
             }
             double total = exp.Sum();
