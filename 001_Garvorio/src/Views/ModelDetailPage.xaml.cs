@@ -342,10 +342,9 @@ namespace Garvorio.Views
 
             if (bitmap != null)
             {
-                var cHeight = PhotoCanvas.Height;
                 // Height per unit of width, so photo and canvas shapes can be compared regardless
                 // of pixel density.
-                double bVirtualHeight = (double)bitmap.Height / bitmap.Width;
+                double bitmapVirtualHeight = (double)bitmap.Height / bitmap.Width;
                 double canvasVirtualHeight = PhotoCanvas.Height / PhotoCanvas.Width;
 
                 canvas.Clear();
@@ -371,8 +370,8 @@ namespace Garvorio.Views
                 // current height by it requests a canvas height that matches the photo's
                 // proportions. Example: photo 4:3 tall (1.333) on a square canvas (1.0) asks for
                 // 1.333 times the height.
-                var aSpectRat = bVirtualHeight / canvasVirtualHeight;
-                PhotoCanvas.HeightRequest = PhotoCanvas.Height * aSpectRat;
+                var aspectRatio = bitmapVirtualHeight / canvasVirtualHeight;
+                PhotoCanvas.HeightRequest = PhotoCanvas.Height * aspectRatio;
 
                 using (var scaledImage = bitmap.Resize(bmInfo, SKFilterQuality.High))
                     canvas.DrawBitmap(scaledImage, 0, 0);
@@ -384,9 +383,6 @@ namespace Garvorio.Views
 
             if (viewModel?.Detection?.Boxes != null)
             {
-                var wid = cvWidth;
-                var hgt = cvHeight;
-
                 // Each box is drawn with its label's colour from the view model; a label with no
                 // entry leaves col at its default value, which is replaced by blue.
                 foreach (var prediction in viewModel?.Detection?.Boxes)
@@ -397,7 +393,7 @@ namespace Garvorio.Views
                     {
                         col = Color.Blue;
                     }
-                    SKPaint paint2 = new SKPaint
+                    SKPaint paint = new SKPaint
                     {
                         StrokeWidth = 5,
                         Color = col.ToSKColor(),
@@ -409,8 +405,8 @@ namespace Garvorio.Views
                     // Box coordinates are fractions of the image (0..1), scaled by the canvas
                     // pixel size cached during the last bitmap paint. Example: XMin 0.25, XMax
                     // 0.75 on a 800px-wide canvas gives x = 200 and width = 400.
-                    canvas.DrawRect((float)r.XMin * wid, (float)r.YMin * hgt, (float)(r.XMax - r.XMin) * wid, (float)(r.YMax - r.YMin) * hgt, paint2);
-                    paint2.Dispose();
+                    canvas.DrawRect((float)r.XMin * cvWidth, (float)r.YMin * cvHeight, (float)(r.XMax - r.XMin) * cvWidth, (float)(r.YMax - r.YMin) * cvHeight, paint);
+                    paint.Dispose();
 
                 }
             }
