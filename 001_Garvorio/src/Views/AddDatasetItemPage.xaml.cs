@@ -82,7 +82,7 @@ namespace Garvorio.Views
 
             // The shutter is re-enabled before syncing, so a slow sync does not hold up the next
             // photo.
-            doCameraThings.IsEnabled = true;
+            shutterButton.IsEnabled = true;
 
             // sync to web
             await Sync(false);
@@ -102,7 +102,7 @@ namespace Garvorio.Views
 
             // The shutter and slider work only while the camera is available. Both start disabled
             // in the XAML.
-            doCameraThings.IsEnabled = e;
+            shutterButton.IsEnabled = e;
             zoomSlider.IsEnabled = e;
         }
 
@@ -114,8 +114,8 @@ namespace Garvorio.Views
         private async void CameraButtonClicked(object sender, EventArgs e)
         {
             // we stop automatically appearing button being grey/disabled
-            await doCameraThings.ScaleTo(0.8, 50);
-            await doCameraThings.ScaleTo(1, 50);
+            await shutterButton.ScaleTo(0.8, 50);
+            await shutterButton.ScaleTo(1, 50);
         }
 
         private void PinchGestureRecognizer_PinchUpdated(object sender, PinchGestureUpdatedEventArgs e)
