@@ -37,7 +37,7 @@ namespace Garvorio.Views
                 FloatingAddImageButton.BackgroundColor = Utils.Constants.GARVORIO_DISABLED_COLOR;
             }
 
-            ItemSelected = new Command(async () => await SelectableItemsView());
+            ItemSelected = new Command(async () => await OpenSelectedItem());
 
             //Threshold for determining when to begin requesting the next page.
             ItemCollectionView.RemainingItemsThreshold = viewModel.RemainingThreshold;
@@ -74,7 +74,7 @@ namespace Garvorio.Views
             await viewModel.GetItems(false);
         }
 
-        private async Task SelectableItemsView()
+        private async Task OpenSelectedItem()
         {
             // ToList passes a copy of the items loaded so far, so pages loaded afterwards are not
             // in the detail list.
