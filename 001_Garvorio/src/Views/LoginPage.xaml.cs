@@ -21,7 +21,7 @@ namespace Garvorio.Views
             // instance.
             BindingContext = viewModel = new LoginViewModel();
 
-            RegisterButton.Clicked += async (a, b) => await Navigation.PushModalAsync(new RegistrationPage());
+            RegisterButton.Clicked += async (sender, e) => await Navigation.PushModalAsync(new RegistrationPage());
         }
 
         protected override void OnAppearing()
