@@ -26,7 +26,7 @@ namespace Garvorio.Droid
         public const int batchSize = 1;
 
         private const float divider = 255.0f;
-        private const int shift = 0xff;
+        private const int channelMask = 0xff;
 
         private const int minimalYoloSquareCount = 13;
         private const int rectPredsYolo = 4;
@@ -36,12 +36,12 @@ namespace Garvorio.Droid
         private Interpreter _interpreter;
         private Object _outputs;
         private IDictionary<Integer, Object> _objectDetectionDict;
-        private float[][][][] oots;
+        private float[][][][] headOutput;
         /// <summary>
         /// Setting this converts the Java output object into a managed 4-D array; every read of
-        /// oots sees the last head assigned.
+        /// headOutput sees the last head assigned.
         /// </summary>
-        private Object Oots { set => oots = value.ToArray<float[][][]>(); }
+        private Object HeadOutput { set => headOutput = value.ToArray<float[][][]>(); }
 
         private List<string> _labels;
         private int _labelCount;
@@ -86,18 +86,18 @@ namespace Garvorio.Droid
             // Each anchor slot holds 4 box values, 1 objectness score and one score per label;
             // with 80 labels that is 85 floats, and a cell holds 3 slots (255 floats).
             var predictionSize = _labelCount + rectPredsYolo + 1; // Prediction size for each bounding box
-            // bw indexes rows of maskYolo in dictionary enumeration order, so the heads must
-            // enumerate in the same order as the mask rows.
-            var bw = 0;
+            // headIndex indexes rows of maskYolo in dictionary enumeration order, so the heads
+            // must enumerate in the same order as the mask rows.
+            var headIndex = 0;
             foreach (var output in _objectDetectionDict)
             {
                 //Prepare the output
-                Oots = output.Value;
-                var predictions = oots[0];
+                HeadOutput = output.Value;
+                var predictions = headOutput[0];
 
                 for (int y = 0, lenY = predictions.Length; y < lenY; y++)
                     for (int x = 0, lenX = predictions[y].Length; x < lenX; x++)
-                        for (int layer = 0; layer < 3; layer++)
+                        for (int layer = 0; layer < Constants.BOXES_PER_CELL; layer++)
                         {
                             //Each cell holds 3 bounding boxes of {predictionSize} values each
                             var box = predictions[y][x]
@@ -107,7 +107,7 @@ namespace Garvorio.Droid
 
                             // Index 4 is the objectness score; class scores start at index 5.
                             var confidenceInClass = box[4];
-                            var anchorIndex = maskYolo[bw, layer];
+                            var anchorIndex = maskYolo[headIndex, layer];
 
                             bool detectedObject = false;
                             // Class scores are only examined when objectness exceeds 0.25, which
@@ -162,7 +162,7 @@ namespace Garvorio.Droid
                                 }
                             }
                         }
-                bw++;
+                headIndex++;
             }
 
             return boxes;
@@ -170,7 +170,7 @@ namespace Garvorio.Droid
 
          public async Task<Detection> ObjectDetection(Stream imageStream)
          {
-             var task = Task.Run(async () =>
+             return await Task.Run(async () =>
              {
                 Detection detection = new Detection();
                   
@@ -208,12 +208,11 @@ namespace Garvorio.Droid
 
                 return detection;
             });
-            return await task;
         }
 
         public async Task<Inference> ClassifyImage(Stream imageStream)
         {
-            var task = Task.Run(async () =>
+            return await Task.Run(async () =>
             {
                 byte[] bytesArray =  await Utils.Utils.StreamToBytes(imageStream);
                 // Classification input is normalised with these per-channel means and standard
@@ -239,7 +238,6 @@ namespace Garvorio.Droid
                 // First throws if the labels list is empty.
                 return orderedInferences.First();
             });
-            return await task;
         }
 
         public string CompileStream(Stream stream, string fromFilename, string toFilename)
@@ -322,14 +320,13 @@ namespace Garvorio.Droid
                     inputHeight = shape[2];
 
                     // Matrix (Batchs) of vector of Location that yields 5 elements (4 * position + level of confidence)
-                    int last = _interpreter.OutputTensorCount;
-                    var labelCount = _labelCount;
+                    int outputTensorCount = _interpreter.OutputTensorCount;
                     // Three anchor slots of (5 + labels) floats each make up the last dimension of
                     // each output grid.
-                    var relevantInfo = 3 * (5 + labelCount);
+                    var relevantInfo = Constants.BOXES_PER_CELL * (5 + _labelCount);
                     _objectDetectionDict = new Dictionary<Integer, Object>();
 
-                    for (var outputTensorNumber = 0; outputTensorNumber < last; outputTensorNumber++)
+                    for (var outputTensorNumber = 0; outputTensorNumber < outputTensorCount; outputTensorNumber++)
                     {
                         // Head n is assumed to have a grid of 13 × 2^n squares, i.e. 13, 26 and
                         // 52. Output tensors of any other size would not match these buffers.
@@ -398,13 +395,13 @@ namespace Garvorio.Droid
 
             using (var bitmap = await BitmapFactory.DecodeByteArrayAsync(bytes, 0, bytes.Length))
             {
-                using (var rzBitmap = Bitmap.CreateScaledBitmap(bitmap, width, height, true))
+                using (var resizedBitmap = Bitmap.CreateScaledBitmap(bitmap, width, height, true))
                 {
                     int[] pixels = new int[width * height];
 
                     // ARGB ints are read row by row using the scaled bitmap's own width as the
                     // stride.
-                    rzBitmap.GetPixels(pixels, 0, rzBitmap.Width, 0, 0, rzBitmap.Width, rzBitmap.Height);
+                    resizedBitmap.GetPixels(pixels, 0, resizedBitmap.Width, 0, 0, resizedBitmap.Width, resizedBitmap.Height);
 
                     int picturePixels = width * height;
 
@@ -420,9 +417,9 @@ namespace Garvorio.Droid
                         // Each channel is masked to 0–255, scaled to 0–1, then has the mean
                         // subtracted and is divided by the std. For example, 255 with mean 0.485
                         // and std 0.229 gives about 2.249.
-                        float r = ((((pixelValue >> 16) & shift) / divider) - means[0]) / stds[0];
-                        float g = ((((pixelValue >> 8) & shift) / divider) - means[1]) / stds[1];
-                        float b = (((pixelValue & shift) / divider) - means[2]) / stds[2];
+                        float r = ((((pixelValue >> 16) & channelMask) / divider) - means[0]) / stds[0];
+                        float g = ((((pixelValue >> 8) & channelMask) / divider) - means[1]) / stds[1];
+                        float b = (((pixelValue & channelMask) / divider) - means[2]) / stds[2];
 
                         // Channel-first (NCHW) input holds all red values, then all green, then all
                         // blue; otherwise (NHWC) each pixel's three values sit together.
@@ -435,13 +432,13 @@ namespace Garvorio.Droid
                     }); // Full performance
 
                     // Converting the array of floating points into bytes array as float is 4 bytes (32 bits), will use ByteBuffer for help
-                    var rearranged = new byte[floats.Length * 4];
+                    var rearranged = new byte[floats.Length * FloatSize];
                     System.Buffer.BlockCopy(floats, 0, rearranged, 0, rearranged.Length);
 
                     imgData = ByteBuffer.Wrap(rearranged, 0, modelInputSize);
                     imgData.Order(ByteOrder.NativeOrder());
 
-                    rzBitmap.Recycle();
+                    resizedBitmap.Recycle();
                 }
 
                 bitmap.Recycle();
