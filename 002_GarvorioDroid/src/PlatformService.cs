@@ -24,23 +24,23 @@ namespace Garvorio.Droid
                 if (rotatedImage != rawBitmap)
                     rawBitmap.Recycle();
 
-                var reHeight = 1024;
+                var resampledHeight = 1024;
 
                 // The width is computed as 1024 × width / height of the rotated bitmap while the
                 // height is fixed at 1024, so the aspect ratio is kept. For example, a 3000 × 4000
                 // source gives 768 × 1024, or 1365 × 1024 when rotated by 90 degrees.
-                var reWidth = (reHeight * rotatedImage.Width) / rotatedImage.Height;
-                using (var reSampleBitmap = Bitmap.CreateScaledBitmap(rotatedImage, reWidth, reHeight, true))
+                var resampledWidth = (resampledHeight * rotatedImage.Width) / rotatedImage.Height;
+                using (var resampledBitmap = Bitmap.CreateScaledBitmap(rotatedImage, resampledWidth, resampledHeight, true))
                 {
-                    MemoryStream memoryStreamReSampled = new MemoryStream();
+                    MemoryStream resampledStream = new MemoryStream();
                     // PNG is lossless, so the quality value of 100 has no effect on the output.
-                    reSampleBitmap.Compress(Bitmap.CompressFormat.Png, 100, memoryStreamReSampled);
+                    resampledBitmap.Compress(Bitmap.CompressFormat.Png, 100, resampledStream);
 
-                    var byteArrayRe = memoryStreamReSampled.ToArray();
-                    reSampleBitmap.Recycle();
+                    var resampledBytes = resampledStream.ToArray();
+                    resampledBitmap.Recycle();
                     rotatedImage.Recycle();
 
-                    return byteArrayRe;
+                    return resampledBytes;
                 }
             }
         }
