@@ -258,11 +258,11 @@ namespace Garvorio.Services
         {
             var uri = UriForEndpoint(endpoint, id, endpointSuffix);
             MultipartFormDataContent form = new MultipartFormDataContent();
-            ByteArrayContent x = new ByteArrayContent(File.ReadAllBytes(path));
+            ByteArrayContent fileContent = new ByteArrayContent(File.ReadAllBytes(path));
             // Takes the last segment after '/' as the file name sent in the form.
-            var filename = path.Split('/');
-            var fileName = filename[filename.Length - 1];
-            form.Add(x, "file", fileName);
+            var pathSegments = path.Split('/');
+            var fileName = pathSegments[pathSegments.Length - 1];
+            form.Add(fileContent, "file", fileName);
             try
             {
                 var response = await _client.PostAsync(uri, form);
