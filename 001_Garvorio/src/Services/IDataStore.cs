@@ -10,9 +10,9 @@ namespace Garvorio.Services
 		Task<bool> UpdateItemAsync<T>(T item);
 		Task<bool> DeleteItemAsync<T>(string id);
 		/// <summary>
-		/// The timeout default is 100000, matching IRestService.GetAll; forceRefresh and
+		/// The timeout default is DEFAULT_HTTP_TIMEOUT, as in IRestService.GetAll; forceRefresh and
 		/// endpointParam are optional.
 		/// </summary>
-		Task<IEnumerable<T>> GetItemsAsync<T>(bool forceRefresh = false, string endpointParam = null, double timeout = 100000);
+		Task<IEnumerable<T>> GetItemsAsync<T>(bool forceRefresh = false, string endpointParam = null, double timeout = Utils.Constants.DEFAULT_HTTP_TIMEOUT);
 	}
 }

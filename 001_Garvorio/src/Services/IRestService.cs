@@ -16,7 +16,7 @@ namespace Garvorio.Services
         bool HasWifi();
         bool HasCellular();
 
-        Task<List<T>> GetAll<T>(string endpoint, double timeout = 100000);
+        Task<List<T>> GetAll<T>(string endpoint, double timeout = Utils.Constants.DEFAULT_HTTP_TIMEOUT);
 
         Task<T> Get<T>(string endpoint, string id);
 

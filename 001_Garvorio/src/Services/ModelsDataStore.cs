@@ -33,7 +33,7 @@ namespace Garvorio.Services
         /// An explicit endpointParam takes precedence over the endpoint derived from T; timeout is
         /// in milliseconds.
         /// </summary>
-        public async Task<IEnumerable<T>> GetItemsAsync<T>(bool forceRefresh = false, string endpointParam = null, double timeout = 100000)
+        public async Task<IEnumerable<T>> GetItemsAsync<T>(bool forceRefresh = false, string endpointParam = null, double timeout = Utils.Constants.DEFAULT_HTTP_TIMEOUT)
         {
             string endpoint;
             if (!string.IsNullOrEmpty(endpointParam))

@@ -40,7 +40,7 @@ namespace Garvorio.Services
         {
             var uri = UriForEndpoint("status");
             var cts = new CancellationTokenSource();
-            cts.CancelAfter(TimeSpan.FromMilliseconds(3500));
+            cts.CancelAfter(TimeSpan.FromMilliseconds(Constants.REACHABLE_TIMEOUT));
             try
             {
                 var response = await _client.GetAsync(uri, cts.Token);
@@ -80,7 +80,7 @@ namespace Garvorio.Services
         /// <summary>
         /// Timeout is in milliseconds; a non-success status or cancellation yields null.
         /// </summary>
-        public async Task<List<T>> GetAll<T>(string endpoint, double timeout = 100000)
+        public async Task<List<T>> GetAll<T>(string endpoint, double timeout = Constants.DEFAULT_HTTP_TIMEOUT)
         {
             var uri = UriForEndpoint(endpoint);
             var cts = new CancellationTokenSource();
@@ -337,7 +337,7 @@ namespace Garvorio.Services
             var endpoint = UriForEndpoint("models");
             var path = $"{endpoint}/{modelId}/download/{assetType}";
             var cts = new CancellationTokenSource();
-            cts.CancelAfter(TimeSpan.FromMinutes(10));
+            cts.CancelAfter(TimeSpan.FromMinutes(Constants.DOWNLOAD_TIMEOUT));
             try
             {
                 var response = await _client.GetAsync(path, cts.Token);
