@@ -95,8 +95,7 @@ namespace Garvorio.Controls
                     float height = (float)(prediction.Rectangle.YMax - prediction.Rectangle.YMin) * imageHeight * detectionScale;
                     // Every predicted label needs an entry in Colors, or the indexer throws
                     // KeyNotFoundException.
-                    var color = Colors[prediction.Label];
-                    Xamarin.Forms.Color formsColor = Color.FromRgba(color.R, color.G, color.B, color.A);
+                    Color formsColor = Colors[prediction.Label];
                     // Colours with luminosity below 0.3 are lightened by 0.4 so they stand out on
                     // the white background. For example, 0.1 becomes 0.5.
                     var strokePaint = new SKPaint
