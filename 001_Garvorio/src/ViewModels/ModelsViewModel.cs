@@ -132,9 +132,7 @@ namespace Garvorio.ViewModels
             IsLoading = true;
             try
             {
-                List<Model> items = new List<Model>();
-
-                items = await Db.GetAllAsync<Model>();
+                List<Model> items = await Db.GetAllAsync<Model>();
 
 
                 if (items == null)
