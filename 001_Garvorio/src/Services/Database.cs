@@ -80,7 +80,7 @@ namespace Garvorio.Services
             await DBConnection.DeleteAllAsync<T>();
             // Distinct uses the item's own equality; duplicate Ids that survive it are collapsed
             // by InsertOrReplace.
-            var distinctItems = items.Select(i => i).Distinct().ToList();
+            var distinctItems = items.Distinct().ToList();
             int rows = 0;
             foreach (var item in distinctItems)
             {
