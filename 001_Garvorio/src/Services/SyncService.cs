@@ -97,8 +97,7 @@ namespace Garvorio.Services
                             // Cleared so the server assigns the Id; the old local row is then
                             // found through StorageId.
                             tempItem.Id = null;
-                            var i = await _restService.Post(tempItem.Endpoint, tempItem);
-                            result = i as T;
+                            result = await _restService.Post(tempItem.Endpoint, tempItem) as T;
                             // A failed post keeps the local row for the next sync and goes on with
                             // the other items.
                             if (result == null)
@@ -113,8 +112,7 @@ namespace Garvorio.Services
                             var inf = item as Inference;
                             inf.InferenceItems = await Db.GetAllAsync<InferenceItem>(inferenceItem => inferenceItem.InferenceId == inf.StorageId);
                             var modelPath = inf.Endpoint + "/" + inf.ModelId + "/add";
-                            var i = await _restService.Post(modelPath, inf);
-                            result = i as T;
+                            result = await _restService.Post(modelPath, inf) as T;
                             if (result == null)
                                 continue;
 
