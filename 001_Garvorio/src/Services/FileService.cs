@@ -35,8 +35,7 @@ namespace Garvorio.Services
 
         public byte[] LoadImage(string filename)
         {
-            var bytes = File.ReadAllBytes(GetFileLocation(filename));
-            return bytes;
+            return File.ReadAllBytes(GetFileLocation(filename));
         }
 
         /// <summary>

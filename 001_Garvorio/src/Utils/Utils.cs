@@ -64,8 +64,7 @@ namespace Garvorio.Utils
     public static byte[] LoadFile(string filename)
     {
       var path = StoragePathFromFile(filename);
-      byte[] data = File.ReadAllBytes(path);
-      return data;
+      return File.ReadAllBytes(path);
     }
 
     public static async Task<byte[]> StreamToBytes(Stream stream)
