@@ -247,35 +247,35 @@ namespace Garvorio.Droid
 
         private static float[][][][] NestedArray(int layer1, int layer2, int layer3, int layer4)
         {
-            var list1 = new float[layer1][][][];
+            var outer = new float[layer1][][][];
             for (int i = 0; i < layer1; i++)
             {
-                list1[i] = NestedArray(layer2, layer3, layer4);
+                outer[i] = NestedArray(layer2, layer3, layer4);
             }
 
-            return list1;
+            return outer;
         }
 
         private static float[][][] NestedArray(int layer1, int layer2, int layer3)
         {
-            var list1 = new float[layer1][][];
+            var outer = new float[layer1][][];
             for (int i = 0; i < layer1; i++)
             {
-                list1[i] = NestedArray(layer2, layer3);
+                outer[i] = NestedArray(layer2, layer3);
             }
 
-            return list1;
+            return outer;
         }
 
         private static float[][] NestedArray(int layer1, int layer2)
         {
-            var list1 = new float[layer1][];
+            var outer = new float[layer1][];
             for (int i = 0; i < layer1; i++)
             {
-                list1[i] = new float[layer2];
+                outer[i] = new float[layer2];
             }
 
-            return list1;
+            return outer;
         }
 
 
